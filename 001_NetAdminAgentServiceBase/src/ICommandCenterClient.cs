@@ -1,0 +1,13 @@
+namespace NetAdmin.Agent.ServiceBase
+{
+    /// <summary>
+    /// ICommandCenterClient interface.
+    /// </summary>
+    public interface ICommandCenterClient
+    {
+        /// <summary>
+        /// StartSendReceive.
+        /// </summary>
+        byte[] StartSendReceive();
+    }
+}

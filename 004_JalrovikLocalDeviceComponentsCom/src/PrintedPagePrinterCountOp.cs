@@ -1,0 +1,19 @@
+namespace Jalrovik.LocalDeviceComponents.CommandCodec.Operators
+{
+    /// <summary>
+    /// Retrieves A coutner for printed pages from printer of current device.
+    /// </summary>    
+    public class PrintedPagePrinterCountOp : BaseCounterOp
+    {
+        /// <summary>
+        /// Gets the requested command.
+        /// </summary>
+        /// <param name="initResponse">The response was send by device on initialization.</param>
+        /// <returns>The command.</returns>
+        public override string GetCommand(string initResponse)
+        {
+            // Single-object counter query; parsing comes from the counter base.
+            return "@PJL KGETOBJ OBJ=\"#1.3.6.1.4.1.1347.42.3.1.1.1.1.1\""; 
+        }
+    }
+}
