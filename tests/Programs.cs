@@ -1,0 +1,46 @@
+using System;
+using System.Diagnostics;
+using System.IO;
+
+namespace NetAdmin.Agent.Tests
+{
+	/// <summary>Finds the run tree under out/ and starts its programs under Mono.</summary>
+	static class Programs
+	{
+		public static readonly string Out = FindOut();
+
+		public static string Bin(string file) => Path.Combine(Out, "bin", file);
+
+		static string FindOut()
+		{
+			var dir = new DirectoryInfo(AppDomain.CurrentDomain.BaseDirectory);
+			while (!Directory.Exists(Path.Combine(dir.FullName, "out", "bin")))
+				dir = dir.Parent;
+			return Path.Combine(dir.FullName, "out");
+		}
+
+		public static Process Start(string exe, string args, string workDir = null)
+		{
+			var info = new ProcessStartInfo("mono", "\"" + Bin(exe) + "\" " + args)
+			{
+				UseShellExecute = false,
+				RedirectStandardInput = true,
+				RedirectStandardOutput = true,
+				RedirectStandardError = true,
+				WorkingDirectory = workDir ?? Path.Combine(Out, "bin"),
+			};
+			info.EnvironmentVariables["MONO_IOMAP"] = "all";
+			return Process.Start(info);
+		}
+
+		public static string Run(string exe, string args, string workDir = null)
+		{
+			using (var process = Start(exe, args, workDir))
+			{
+				string output = process.StandardOutput.ReadToEnd();
+				process.WaitForExit();
+				return output;
+			}
+		}
+	}
+}
