@@ -1,6 +1,9 @@
 using System;
 using System.Diagnostics;
 using System.IO;
+using Xunit;
+
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
 
 namespace NetAdmin.Agent.Tests
 {
@@ -30,8 +33,25 @@ namespace NetAdmin.Agent.Tests
 				WorkingDirectory = workDir ?? Path.Combine(Out, "bin"),
 			};
 			info.EnvironmentVariables["MONO_IOMAP"] = "all";
+			info.EnvironmentVariables["MONO_THREADS_PER_CPU"] = "50";
 			return Process.Start(info);
 		}
+
+		/// <summary>Loads the add-in tree once from the shipped .addin files under out/system, as the hosts do.</summary>
+		public static void LoadAddIns()
+		{
+			lock (typeof(Programs))
+			{
+				if (addInsLoaded)
+					return;
+				var coreStartup = new ICSharpCode.Core.CoreStartup("Agent");
+				coreStartup.AddAddInsFromDirectory(Path.Combine(Out, "system"));
+				coreStartup.RunInitialization();
+				addInsLoaded = true;
+			}
+		}
+
+		static bool addInsLoaded;
 
 		public static string Run(string exe, string args, string workDir = null)
 		{

@@ -84,6 +84,7 @@ namespace NetAdmin.Agent.ServiceBase
         public bool update_model_support(byte[] updateArchive)
         {
             string updateFileName = createUpdateFileName();
+            Directory.CreateDirectory(getUpdatesDirectory());
             if (updateArchive is byte[])
             {
                 using (Stream fileStream = new FileStream(updateFileName, FileMode.Create, FileAccess.Write, FileShare.None))

@@ -5,18 +5,10 @@ using System.Runtime.Serialization;
 using System.Security.Cryptography;
 using System.Security.Cryptography.X509Certificates;
 using System.Security.Principal;
-using Core;
 using Fenvevo.Core.Adaptors;
 using Fenvevo.Core.Adaptors.Snmp;
-using Fenvevo.Core.Data;
-using Fenvevo.Core.Certificates;
-using Fenvevo.Core.Interfaces;
-using Fenvevo.Core.PlugIns;
 using Fenvevo.Core.Security;
 using Fenvevo.Core.Security.Protection;
-using Fenvevo.Core.Workflow.Common;
-using Fenvevo.Core.Workflow.ProblemManaging;
-using Fenvevo.Core.Wrappers;
 using log4net;
 using NetAdmin.Agent;
 
@@ -38,7 +30,7 @@ namespace NetAdmin.Agent {
         private string ensureIpAddress(string address) {
             IPAddress ipAddress = null ;
 
-            if (! IPAddress.TryParse(address, out ipAddress)) {
+            if (! System.Net.IPAddress.TryParse(address, out ipAddress)) {
                 // Not an IP address, host name may be passed
                 IPHostEntry entry = Dns.GetHostEntry(address);
 

@@ -80,8 +80,8 @@ namespace NetAdmin.Agent
             DeviceSettings.SCEP_REVOCATION_CHECK_TYPE revoceType, bool isRevocTypeEmpty,
             string proxyUsername, string proxyPassword, string countryCode, string state,
             string localName, string orgName, string orgUnName, string commonName, string email,
-            CertificationManagement.CREATE_SELF_CERTIFICATE_KEY_LENGTH_TYPE keyLength,
-            CertificationManagement.SUBJECT_ALTERNATIVE_NAME_TYPE subjAltName)
+            CREATE_SELF_CERTIFICATE_KEY_LENGTH_TYPE keyLength,
+            SUBJECT_ALTERNATIVE_NAME_TYPE subjAltName)
         {
             // The arguments are passed in the same order as declared, so any change to the
             // signature must change both lists together.

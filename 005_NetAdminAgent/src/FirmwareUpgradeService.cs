@@ -6,8 +6,6 @@ using log4net;
 using System.Diagnostics;
 using System.Net.Sockets;
 
-using NetAdmin.ModelManagement;
-using NetAdmin.FirmwareManagement;
 
 namespace NetAdmin.Agent
 {

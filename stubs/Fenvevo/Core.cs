@@ -1,0 +1,136 @@
+// Stand-in for the Fenvevo core framework (the device maker's): the event manager, the extension
+// handler, the workspace configuration and log protection, small and working.
+using System;
+using System.Collections;
+using System.Collections.Generic;
+using System.Text.RegularExpressions;
+
+namespace Fenvevo.Core.Services.Messaging
+{
+	public delegate void FenvevoEventHandler(string eventName, Hashtable properties);
+
+	public interface IEventManager
+	{
+		void AddHandler(string eventName, FenvevoEventHandler handler);
+		void RemoveHandler(string eventName, FenvevoEventHandler handler);
+		void RaiseEvent(string eventName, Hashtable properties);
+	}
+
+	/// <summary>Named events, each carrying a Hashtable of properties, delivered to every handler in turn.</summary>
+	public class EventManager : IEventManager
+	{
+		readonly Dictionary<string, FenvevoEventHandler> handlers = new Dictionary<string, FenvevoEventHandler>();
+
+		public void AddHandler(string eventName, FenvevoEventHandler handler)
+		{
+			lock (handlers)
+			{
+				FenvevoEventHandler existing;
+				handlers.TryGetValue(eventName, out existing);
+				handlers[eventName] = existing + handler;
+			}
+		}
+
+		public void RemoveHandler(string eventName, FenvevoEventHandler handler)
+		{
+			lock (handlers)
+			{
+				FenvevoEventHandler existing;
+				if (handlers.TryGetValue(eventName, out existing))
+					handlers[eventName] = existing - handler;
+			}
+		}
+
+		public void RaiseEvent(string eventName, Hashtable properties)
+		{
+			FenvevoEventHandler handler;
+			lock (handlers)
+				handlers.TryGetValue(eventName, out handler);
+			handler?.Invoke(eventName, properties);
+		}
+	}
+
+	public static class EventManagerFactory
+	{
+		static readonly EventManager manager = new EventManager();
+
+		public static EventManager GetEventManager() => manager;
+	}
+}
+
+namespace Fenvevo.Core.Extension
+{
+	public interface IActivator
+	{
+		event EventHandler OwnerChanged;
+		object Owner { get; set; }
+		void Initialize(Dictionary<string, string[]> args);
+		void Start(Dictionary<string, string[]> args);
+		void Stop(Dictionary<string, string[]> args);
+	}
+
+	/// <summary>Initialises and starts the activators that the add-in tree lists under ActivatorsPath.</summary>
+	public static class ExtensionHandler
+	{
+		public const string ActivatorsPath = "/Fenvevo/Activators";
+
+		public static void InitializeAddins(Dictionary<string, string[]> args)
+		{
+			foreach (IActivator activator in ICSharpCode.Core.AddInTree.BuildItems<IActivator>(ActivatorsPath, null))
+			{
+				activator.Initialize(args);
+				activator.Start(args);
+			}
+		}
+	}
+}
+
+namespace Fenvevo.Core.Services.Configuration
+{
+	/// <summary>Workspace properties kept in memory for the folder they were initialised with.</summary>
+	public class PropertyXml
+	{
+		public string Folder { get; private set; }
+		public string Name { get; private set; }
+
+		public void Initialize(string folder, string name)
+		{
+			Folder = folder;
+			Name = name;
+		}
+	}
+
+	public static class Configuration
+	{
+		public static PropertyXml WorkspaceProperty { get; set; }
+	}
+}
+
+namespace Fenvevo.Core.Security.Protection
+{
+	/// <summary>Masks the values of password-like fields in text bound for a log.</summary>
+	public static class LogProtector
+	{
+		static readonly Regex secret = new Regex(@"((?:password|pwd|passwd|community)[^:=\r\n]*[:=]\s*)([^\r\n,;]*)", RegexOptions.IgnoreCase);
+
+		public static string Protect(object value)
+		{
+			return value == null ? null : secret.Replace(value.ToString(), m => m.Groups[1].Value + (m.Groups[2].Value.Length == 0 ? "" : "********"));
+		}
+	}
+}
+
+namespace Fenvevo.Core.Services.Soap.DeviceSettingManagement
+{
+	public static class DeviceSettings
+	{
+		public enum SCEP_REVOCATION_CHECK_TYPE { OFF }
+	}
+}
+
+namespace Fenvevo.Core.Services.Soap.DeviceSettingManagement.CertificationManagement
+{
+	public enum CREATE_SELF_CERTIFICATE_KEY_LENGTH_TYPE { RSA_2048 }
+
+	public enum SUBJECT_ALTERNATIVE_NAME_TYPE { NONE }
+}

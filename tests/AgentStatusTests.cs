@@ -1,0 +1,58 @@
+using System.IO;
+using System.ServiceModel;
+using System.Xml;
+using Ionic.Zip;
+using Xunit;
+
+namespace NetAdmin.Agent.Tests
+{
+	public class AgentStatusTests
+	{
+		static string VersionsFile => Path.Combine(Programs.Out, "system", "Device.Base", "def", "versions.xml");
+
+		[Fact]
+		public void ReportsAgentStatusThroughTheFacade()
+		{
+			Programs.LoadAddIns();
+			var service = new AgentStatusService();
+			var versions = new XmlDocument();
+			versions.Load(VersionsFile);
+
+			Assert.True(service.agent_alive());
+			Assert.Equal(versions.SelectSingleNode("versions/agent/@version").Value, service.get_agent_version());
+			Assert.Equal(int.Parse(versions.SelectSingleNode("versions/modelsupport/@version").Value), service.get_model_support_revision());
+		}
+
+		[Fact]
+		public void RefusesAnUpdateWithoutModelFiles()
+		{
+			Programs.LoadAddIns();
+			var service = new AgentStatusService();
+			int revision = service.get_model_support_revision();
+			var archive = new MemoryStream();
+			using (var zip = new ZipFile())
+			{
+				zip.AddEntry("versions.xml", "<versions><modelsupport version=\"" + (revision + 1) + "\" /></versions>");
+				zip.Save(archive);
+			}
+
+			Assert.False(service.update_model_support(archive.ToArray()));
+			Assert.Equal(revision, service.get_model_support_revision());
+		}
+
+		[Fact]
+		public void ConsoleHostAnswersOverHttp()
+		{
+			using (var host = Programs.Start("AgentConsoleHost.exe", ""))
+			{
+				Assert.Equal("The service is ready.", host.StandardOutput.ReadLine());
+				var factory = new ChannelFactory<IAgentStatusService>(new BasicHttpBinding(), "http://localhost:8731/AgentStatusService");
+				bool alive = factory.CreateChannel().agent_alive();
+				factory.Close();
+				host.StandardInput.WriteLine();
+				Assert.True(host.WaitForExit(30000));
+				Assert.True(alive);
+			}
+		}
+	}
+}
