@@ -53,6 +53,18 @@ namespace NetAdmin.Agent.Tests
 
 		static bool addInsLoaded;
 
+		/// <summary>How a console addresses a device of the device stand-in (devices.xml).</summary>
+		public static CommunicationInfo Device(string address, string model, string moid, string password = "Admin")
+		{
+			return new CommunicationInfo
+			{
+				IPAddress = address,
+				SnmpTarget = new Fenvevo.Core.Adaptors.Snmp.SnmpTarget(),
+				LoginParams = new LoginParams { Login = "Admin", Password = password, CommandCenterPassword = "admin00" },
+				AdditionalParams = new AdditionalParams { BaseModelName = model, MOID = moid },
+			};
+		}
+
 		public static string Run(string exe, string args, string workDir = null)
 		{
 			using (var process = Start(exe, args, workDir))

@@ -451,7 +451,7 @@ namespace NetAdmin.Agent.ServiceBase
             catch (Exception exception)
             {
                 log.Error("ServiceBase.DevicePropertyService.get_property_ex: Exception: ", exception);
-                response.OperationResult = OperationResultEnum.ERROR;
+                response.OperationResult = OperationResultEnum.GENERAL_ERROR;
                 response.ErrorDescription = exception.Message;
             }
             finally
@@ -481,7 +481,7 @@ namespace NetAdmin.Agent.ServiceBase
             catch (Exception exception)
             {
                 log.Error("get_properties_ex: ", exception);
-                response.OperationResult = OperationResultEnum.ERROR;
+                response.OperationResult = OperationResultEnum.GENERAL_ERROR;
                 response.ErrorDescription = exception.Message;
             }
             finally
@@ -511,7 +511,7 @@ namespace NetAdmin.Agent.ServiceBase
             catch (Exception exception)
             {
                 log.Error("ServiceBase.DevicePropertyService.set_property_ex: Exception: ", exception);
-                response.OperationResult = OperationResultEnum.ERROR;
+                response.OperationResult = OperationResultEnum.GENERAL_ERROR;
                 response.ErrorDescription = exception.Message;
             }
             finally
@@ -542,7 +542,7 @@ namespace NetAdmin.Agent.ServiceBase
             catch (Exception exception)
             {
                 log.Error("ServiceBase.DevicePropertyService.set_properties_ex: Exception: ", exception);
-                response.OperationResult = OperationResultEnum.ERROR;
+                response.OperationResult = OperationResultEnum.GENERAL_ERROR;
                 response.ErrorDescription = exception.Message;
             }
             finally
@@ -879,9 +879,9 @@ namespace NetAdmin.Agent.ServiceBase
             int result = MAX_WORKER_THREADS_IN_GROUP;
             try
             {
-                // Integer division: a configured value below 15 gives 0 general threads, and 0 as
-                // numberInGroup would throw and fall back to 15.
-                result = threadNumber / numberInGroup;
+                // Integer division, at least one thread: 0 as numberInGroup would throw and fall
+                // back to 15.
+                result = Math.Max(1, threadNumber / numberInGroup);
             }
             catch (Exception ex)
             {

@@ -128,11 +128,11 @@ namespace NetAdmin.Agent.ServiceBase
             retVal.Settings.V3Authentication = device.SnmpTarget.Level == SnmpWrapper.SecLevel.AuthNoPriv ||
                                      device.SnmpTarget.Level == SnmpWrapper.SecLevel.AuthPriv;
             retVal.Settings.V3AuthenticationMethod = device.SnmpTarget.AuthProtocol == SnmpWrapper.AuthProtocol.Sha ?
-                                               SnmpParams.AuthProtocol.SHA : SnmpParams.AuthProtocol.MD5;
+                                               Fenvevo.Core.Adaptors.Snmp.SnmpParams.AuthProtocol.SHA : Fenvevo.Core.Adaptors.Snmp.SnmpParams.AuthProtocol.MD5;
 
             retVal.Settings.V3Encryption = device.SnmpTarget.Level == SnmpWrapper.SecLevel.AuthPriv;
             retVal.Settings.V3EncryptionType = device.SnmpTarget.PrivProtocol == SnmpWrapper.PrivProtocol.Aes ?
-                SnmpParams.PrivProtocol.AES : SnmpParams.PrivProtocol.DES;
+                Fenvevo.Core.Adaptors.Snmp.SnmpParams.PrivProtocol.AES : Fenvevo.Core.Adaptors.Snmp.SnmpParams.PrivProtocol.DES;
 
             retVal.Settings.V3Password = device.SnmpTarget.Password;
             retVal.Settings.V3Username = device.SnmpTarget.User;
@@ -313,7 +313,7 @@ namespace NetAdmin.Agent.ServiceBase
             }
 
             AdaptorParams adaptorParams = new AdaptorParams(commInfo.IPAddress);
-            adaptorParams.AdaptorSnmpParams = new SnmpParams(commInfo.SnmpTarget.ToHashtable());
+            adaptorParams.AdaptorSnmpParams = new Fenvevo.Core.Adaptors.Snmp.SnmpParams(commInfo.SnmpTarget.ToHashtable());
             // It is important to specify Model for legasy devices.
             IDeviceController controller = DeviceController.GetController(commInfo.AdditionalParams.BaseModelName, adaptorParams);
             try
@@ -354,7 +354,7 @@ namespace NetAdmin.Agent.ServiceBase
             AddPropertyToEntry(controller, deviceEntry, 5014);
             AddPropertyToEntry(controller, deviceEntry, 5016);
             AddPropertyToEntry(controller, deviceEntry, 5021, info.HostName);
-            deviceEntry.Properties.Add("DISPLAY_NAME", deviceEntry.Properties[5003]);
+            deviceEntry.Properties.Add("DISPLAY_NAME", deviceEntry.Properties[DeviceProperty.GetPropertyName(5003)]);
             AddPropertyToEntry(controller, deviceEntry, 2104323);
             AddPropertyToEntry(controller, deviceEntry, 2104324);
             AddPropertyToEntry(controller, deviceEntry, 2104325);
@@ -401,13 +401,13 @@ namespace NetAdmin.Agent.ServiceBase
         /// Checks the device.
         /// </summary>
         /// <param name="commInfo">The comm info.</param>
-        /// <returns>DeviceNotFound if the device is not reachable or has no MOID, DifMOID if another device was detected at the address.</returns>
+        /// <returns>OK if the expected device answers, DEVICE_NOT_CONNECTED if the device is not reachable or has no MOID, INCORRECT_DEVICE if another device was detected at the address.</returns>
         public static OperationResultEnum CheckDevice(CommunicationInfo commInfo)
         {
-            OperationResultEnum result = OperationResultEnum.UnableToCheckDevice;
+            OperationResultEnum result = OperationResultEnum.OK;
             if (!IsDeviceConnected(commInfo))
             {
-                result = OperationResultEnum.DeviceNotFound;
+                result = OperationResultEnum.DEVICE_NOT_CONNECTED;
                 return result;
             }
 
@@ -422,14 +422,14 @@ namespace NetAdmin.Agent.ServiceBase
             {
                 if (!moid.Equals(commInfo.AdditionalParams.MOID))
                 {
-                    result = OperationResultEnum.DifMOID;
+                    result = OperationResultEnum.INCORRECT_DEVICE;
                     log.Debug("ServiceBaseHelper.CheckDevice: FAILED: " + commInfo.IPAddress + " " + commInfo.AdditionalParams.MOID +
                               " " + commInfo.AdditionalParams.BaseModelName + " - Another device was detected: " + moid);
                 }
             }
             else
             {
-                result = OperationResultEnum.DeviceNotFound;
+                result = OperationResultEnum.DEVICE_NOT_CONNECTED;
                 log.Debug("ServiceBaseHelper.CheckDevice: FAILED: " + commInfo.IPAddress + " " + commInfo.AdditionalParams.MOID +
                           " " + commInfo.AdditionalParams.BaseModelName + " - Target MOID was not created");
             }

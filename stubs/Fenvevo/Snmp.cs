@@ -68,6 +68,18 @@ namespace Fenvevo.Core.Adaptors.Snmp
 
 		public IPAddress InetAddress => HostAddress == null ? null : IPAddress.Parse(HostAddress);
 
+		/// <summary>The SNMP key table, as SnmpParams.ConvertToHashtable gives it.</summary>
+		public Hashtable ToHashtable()
+		{
+			return new Hashtable
+			{
+				{ "address", HostAddress }, { "snmp-version", Protocol }, { "snmp-port", Port }, { "snmp-timeout", Timeout },
+				{ "snmp-retry", Retry }, { "snmp-readcomm", ReadCommunity }, { "snmp-writecomm", WriteCommunity },
+				{ "snmp-v3-usr", User }, { "snmp-v3-pwd", Password }, { "snmp-v3-level", Level },
+				{ "snmp-v3-hash", AuthProtocol }, { "snmp-v3-encryption", PrivProtocol },
+			};
+		}
+
 		public void SetAddress(string address)
 		{
 			HostAddress = address;

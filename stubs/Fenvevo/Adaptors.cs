@@ -1,0 +1,148 @@
+// Stand-in for the Fenvevo adaptor parameters (the device maker's): what a controller needs to
+// reach a device by SNMP, SOAP, TCP, FTP and its login. Plain holders; SnmpParams is a hashtable.
+using System.Collections;
+using System.Collections.Generic;
+using Fenvevo.Core.Adaptors.Ftp;
+using Fenvevo.Core.Adaptors.Login;
+using Fenvevo.Core.Adaptors.Snmp;
+using Fenvevo.Core.Adaptors.Soap;
+using Fenvevo.Core.Adaptors.Tcp;
+
+namespace Fenvevo.Core.Adaptors
+{
+	public class AdaptorParams
+	{
+		public AdaptorParams(string address)
+		{
+			Address = address;
+			AdaptorSnmpParams = new SnmpParams(new Hashtable { { "address", address } });
+		}
+
+		/// <summary>From the SNMP key table; its "address" is the device's.</summary>
+		public AdaptorParams(Hashtable snmpParams)
+		{
+			Address = (string)snmpParams["address"];
+			AdaptorSnmpParams = new SnmpParams(snmpParams);
+		}
+
+		public string Address { get; set; }
+		public SnmpParams AdaptorSnmpParams { get; set; }
+		public SoapParams AdaptorSoapParams { get; set; }
+		public TcpParams AdaptorTcpParams { get; set; }
+		public FtpParams AdaptorFtpParams { get; set; }
+		public LoginParams AdaptorLoginParams { get; set; }
+
+		public Hashtable ToHashtable()
+		{
+			var table = new Hashtable(AdaptorSnmpParams ?? new Hashtable());
+			table["address"] = Address;
+			return table;
+		}
+	}
+}
+
+namespace Fenvevo.Core.Adaptors.Snmp
+{
+	/// <summary>The SNMP key table ("address", "snmp-version", "snmp-readcomm", ...).</summary>
+	public class SnmpParams : Hashtable
+	{
+		public enum AuthProtocol { MD5, SHA }
+
+		public enum PrivProtocol { DES, AES }
+
+		public SnmpParams(Hashtable properties) : base(properties)
+		{
+		}
+	}
+}
+
+namespace Fenvevo.Core.Adaptors.Soap
+{
+	public class SoapParams
+	{
+		public enum FeatureList { USBDevice, AddressBook, Authenticate, DeviceCondition, DeviceConfiguration, DeviceInfo, DeviceJob, Print }
+
+		readonly Dictionary<FeatureList, string> requestVersions = new Dictionary<FeatureList, string>();
+
+		public SoapParams(string address, bool isUseSoap, bool useSsl, int port, int timeout, string login, string password, string version, string systemFirmware)
+		{
+			Address = address;
+			IsUseSoap = isUseSoap;
+			UseSsl = useSsl;
+			Port = port;
+			Timeout = timeout;
+			Login = login;
+			Password = password;
+			Version = version;
+			SystemFirmware = systemFirmware;
+		}
+
+		public string Address { get; }
+		public bool IsUseSoap { get; }
+		public bool UseSsl { get; }
+		public int Port { get; }
+		public int Timeout { get; }
+		public string Login { get; }
+		public string Password { get; }
+		public string Version { get; }
+		public string SystemFirmware { get; }
+		public string SerialNumber { get; set; }
+
+		public void SetRequestVersion(FeatureList feature, string version)
+		{
+			requestVersions[feature] = version;
+		}
+
+		public string GetRequestVersion(FeatureList feature)
+		{
+			string version;
+			return requestVersions.TryGetValue(feature, out version) ? version : Version;
+		}
+	}
+}
+
+namespace Fenvevo.Core.Adaptors.Tcp
+{
+	public class TcpParams
+	{
+		public TcpParams(int port)
+		{
+			Port = port;
+		}
+
+		public int Port { get; set; }
+	}
+}
+
+namespace Fenvevo.Core.Adaptors.Ftp
+{
+	public class FtpParams
+	{
+		public FtpParams(string user, string password)
+		{
+			User = user;
+			Password = password;
+		}
+
+		public string User { get; set; }
+		public string Password { get; set; }
+	}
+}
+
+namespace Fenvevo.Core.Adaptors.Login
+{
+	/// <summary>The credentials a controller logs in to the device with.</summary>
+	public class LoginParams
+	{
+		public LoginParams(string user, string password, string commandCenterPassword)
+		{
+			User = user;
+			Password = password;
+			CommandCenterPassword = commandCenterPassword;
+		}
+
+		public string User { get; set; }
+		public string Password { get; set; }
+		public string CommandCenterPassword { get; set; }
+	}
+}
