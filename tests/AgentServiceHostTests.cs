@@ -1,0 +1,73 @@
+using System;
+using System.Collections.Generic;
+using System.Diagnostics;
+using System.IO;
+using System.Reflection;
+using System.ServiceModel;
+using System.Threading;
+using Xunit;
+
+namespace NetAdmin.Agent.Tests
+{
+	public class AgentServiceHostTests
+	{
+		[Fact]
+		public void RunsUnderMonoServiceAndStops()
+		{
+			string agentLog = Path.Combine(Programs.Out, "logs", "agent.log");
+			long logStart = File.Exists(agentLog) ? new FileInfo(agentLog).Length : 0;
+			var info = new ProcessStartInfo("mono-service", "--no-daemon -l:" + Path.Combine(Path.GetTempPath(), Guid.NewGuid() + ".lock") + " AgentServiceHost.exe")
+			{
+				UseShellExecute = false,
+				WorkingDirectory = Path.Combine(Programs.Out, "bin"),
+			};
+			info.EnvironmentVariables["MONO_IOMAP"] = "all";
+			info.EnvironmentVariables["MONO_THREADS_PER_CPU"] = "50";
+			using (var service = Process.Start(info))
+			{
+				bool alive = false;
+				for (int attempt = 0; attempt < 60 && !alive; attempt++)
+				{
+					try
+					{
+						var factory = new ChannelFactory<IAgentStatusService>(new BasicHttpBinding(), "http://localhost:8731/AgentStatusService");
+						alive = factory.CreateChannel().agent_alive();
+						factory.Close();
+					}
+					catch (CommunicationException)
+					{
+						Thread.Sleep(500);
+					}
+				}
+				Process.Start("kill", service.Id.ToString()).WaitForExit();
+				Assert.True(service.WaitForExit(30000));
+				Assert.True(alive);
+			}
+
+			string log;
+			using (var stream = new FileStream(agentLog, FileMode.Open, FileAccess.Read, FileShare.ReadWrite))
+			{
+				stream.Position = logStart;
+				log = new StreamReader(stream).ReadToEnd();
+			}
+			Assert.Contains("Agent Service is available for requests.", log);
+			Assert.Contains("Services were stopped.", log);
+		}
+
+		[Theory]
+		[InlineData(2.0, "25")]
+		[InlineData(0.2, "15")]
+		[InlineData(9.0, "35")]
+		public void ChoosesTheThreadCategoryByClockSpeed(double clockGHz, string discoveryThreads)
+		{
+			MethodInfo choose = Assembly.LoadFrom(Programs.Bin("AgentServiceHost.exe"))
+				.GetType("NetAdmin.Agent.AgentServiceHost.AgentServiceHost")
+				.GetMethod("GetThreadValuesFromConfig", BindingFlags.NonPublic | BindingFlags.Static);
+			var resources = new Dictionary<string, object> { { "AddressWidth", 64u }, { "MaxClockSpeed", clockGHz } };
+
+			var values = (Dictionary<string, uint>)choose.Invoke(null, new object[] { log4net.LogManager.GetLogger("agent.log"), Path.Combine(Programs.Out, "conf", "threadingconf.xml"), resources });
+
+			Assert.Equal(discoveryThreads, values["DeviceDiscoveryService"].ToString());
+		}
+	}
+}
