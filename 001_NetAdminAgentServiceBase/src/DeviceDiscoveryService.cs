@@ -18,9 +18,7 @@ using Fenvevo.Device.Services.SnmpDiscovery.Api;
 using Fenvevo.Device.Services.DeviceConnection;
 using Fenvevo.Device.Controllers.DeviceController;
 
-using Fenvevo.Core.DomainTypes;
 using Fenvevo.Core.Services.Messaging;
-using Fenvevo.Core.Utilities;
 using Fenvevo.Core.Adaptors;
 using Fenvevo.Core.Adaptors.Snmp;
 

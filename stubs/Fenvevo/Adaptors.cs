@@ -1,7 +1,8 @@
-// Stand-in for the Fenvevo adaptor parameters (the device maker's): what a controller needs to
-// reach a device by SNMP, SOAP, TCP, FTP and its login. Plain holders; SnmpParams is a hashtable.
+// Stand-in for the Fenvevo adaptors (the device maker's): what a controller needs to reach a device
+// by SNMP, SOAP, TCP, FTP and its login, and the TCP adaptor, which really writes to the port given.
 using System.Collections;
 using System.Collections.Generic;
+using System.Net.Sockets;
 using Fenvevo.Core.Adaptors.Ftp;
 using Fenvevo.Core.Adaptors.Login;
 using Fenvevo.Core.Adaptors.Snmp;
@@ -10,6 +11,13 @@ using Fenvevo.Core.Adaptors.Tcp;
 
 namespace Fenvevo.Core.Adaptors
 {
+	public class AdaptorFactory
+	{
+		public static AdaptorFactory Instance { get; } = new AdaptorFactory();
+
+		public Interfaces.ITcpAdaptor GetTcpAdaptor() => new TcpAdaptor();
+	}
+
 	public class AdaptorParams
 	{
 		public AdaptorParams(string address)
@@ -105,12 +113,58 @@ namespace Fenvevo.Core.Adaptors.Tcp
 {
 	public class TcpParams
 	{
-		public TcpParams(int port)
+		public TcpParams(string address, int port)
 		{
+			Address = address;
 			Port = port;
 		}
 
+		public string Address { get; set; }
 		public int Port { get; set; }
+	}
+
+	/// <summary>Writes raw bytes to a device port over a real TCP connection.</summary>
+	public class TcpAdaptor : Interfaces.ITcpAdaptor
+	{
+		TcpClient client;
+
+		public void Connect(TcpParams tcpParams)
+		{
+			Disconnect();
+			client = new TcpClient();
+			client.Connect(tcpParams.Address, tcpParams.Port);
+		}
+
+		/// <summary>Status 1 when not connected (connect first), 0 once all bytes are sent.</summary>
+		public Interfaces.AdaptorResult Write(byte[] data)
+		{
+			if (client == null || !client.Connected)
+				return new Interfaces.AdaptorResult { ErrorStatus = 1 };
+			client.GetStream().Write(data, 0, data.Length);
+			client.GetStream().Flush();
+			return new Interfaces.AdaptorResult { ErrorStatus = 0 };
+		}
+
+		public void Disconnect()
+		{
+			client?.Close();
+			client = null;
+		}
+	}
+}
+
+namespace Fenvevo.Core.Adaptors.Interfaces
+{
+	public class AdaptorResult
+	{
+		public int ErrorStatus { get; set; }
+	}
+
+	public interface ITcpAdaptor
+	{
+		void Connect(TcpParams tcpParams);
+		AdaptorResult Write(byte[] data);
+		void Disconnect();
 	}
 }
 

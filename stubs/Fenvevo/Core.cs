@@ -7,46 +7,62 @@ using System.Text.RegularExpressions;
 
 namespace Fenvevo.Core.Services.Messaging
 {
-	public delegate void FenvevoEventHandler(string eventName, Hashtable properties);
+	/// <summary>A named event and its properties.</summary>
+	public class GlobalEventArgs : EventArgs
+	{
+		readonly Hashtable properties;
+
+		public GlobalEventArgs(string eventName, Hashtable properties)
+		{
+			EventName = eventName;
+			this.properties = properties;
+		}
+
+		public string EventName { get; }
+
+		public Hashtable GetProperties() => properties;
+	}
+
+	public delegate void GlobalEventHandler(object sender, GlobalEventArgs e);
 
 	public interface IEventManager
 	{
-		void AddHandler(string eventName, FenvevoEventHandler handler);
-		void RemoveHandler(string eventName, FenvevoEventHandler handler);
-		void RaiseEvent(string eventName, Hashtable properties);
+		void AddHandler(string eventName, GlobalEventHandler handler);
+		void RemoveHandler(string eventName, GlobalEventHandler handler);
+		void RaiseEvent(object sender, string eventName, Hashtable properties);
 	}
 
 	/// <summary>Named events, each carrying a Hashtable of properties, delivered to every handler in turn.</summary>
 	public class EventManager : IEventManager
 	{
-		readonly Dictionary<string, FenvevoEventHandler> handlers = new Dictionary<string, FenvevoEventHandler>();
+		readonly Dictionary<string, GlobalEventHandler> handlers = new Dictionary<string, GlobalEventHandler>();
 
-		public void AddHandler(string eventName, FenvevoEventHandler handler)
+		public void AddHandler(string eventName, GlobalEventHandler handler)
 		{
 			lock (handlers)
 			{
-				FenvevoEventHandler existing;
+				GlobalEventHandler existing;
 				handlers.TryGetValue(eventName, out existing);
 				handlers[eventName] = existing + handler;
 			}
 		}
 
-		public void RemoveHandler(string eventName, FenvevoEventHandler handler)
+		public void RemoveHandler(string eventName, GlobalEventHandler handler)
 		{
 			lock (handlers)
 			{
-				FenvevoEventHandler existing;
+				GlobalEventHandler existing;
 				if (handlers.TryGetValue(eventName, out existing))
 					handlers[eventName] = existing - handler;
 			}
 		}
 
-		public void RaiseEvent(string eventName, Hashtable properties)
+		public void RaiseEvent(object sender, string eventName, Hashtable properties)
 		{
-			FenvevoEventHandler handler;
+			GlobalEventHandler handler;
 			lock (handlers)
 				handlers.TryGetValue(eventName, out handler);
-			handler?.Invoke(eventName, properties);
+			handler?.Invoke(sender, new GlobalEventArgs(eventName, properties));
 		}
 	}
 

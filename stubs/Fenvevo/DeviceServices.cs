@@ -74,7 +74,7 @@ namespace Fenvevo.Device.Services.DeviceConnection.ValueObjects
 
 		public LoginParams getLoginParams() => new LoginParams(Login.UserAccessLogin, Login.UserAccessPassword, Settings.CommandCenterPassword);
 
-		public TcpParams getTcpParams() => new TcpParams(Settings.TcpIpPort);
+		public TcpParams getTcpParams() => new TcpParams(IpAddress, Settings.TcpIpPort);
 
 		public FtpParams getFtpParams() => new FtpParams(Login.UserAccessLogin, Login.UserAccessPassword);
 
@@ -95,9 +95,18 @@ namespace Fenvevo.Device.Services.DeviceConnection.ValueObjects
 
 namespace Fenvevo.Device.Services.DeviceConnection
 {
+	public class ConnectException : Exception
+	{
+		public ConnectException(string message, Exception innerException) : base(message, innerException)
+		{
+		}
+	}
+
 	/// <summary>The connection cache, by IP address.</summary>
 	public class DeviceConnection
 	{
+		public static readonly log4net.ILog logger = log4net.LogManager.GetLogger("fenvevo.log");
+
 		readonly Dictionary<string, ConnectionInfo> connections = new Dictionary<string, ConnectionInfo>();
 
 		public static DeviceConnection Instance { get; } = new DeviceConnection();

@@ -104,6 +104,9 @@ namespace Fenvevo.DeviceStandIn
 			return address != null && devices.TryGetValue(address, out device) ? device : null;
 		}
 
+		/// <summary>Every device, by address.</summary>
+		public static IEnumerable<Device> All => devices.Values;
+
 		/// <summary>The model by name, or null for a model the table does not know.</summary>
 		public static Model FindModel(string name)
 		{

@@ -7,7 +7,7 @@ using System.Runtime.Serialization;
 
 namespace Fenvevo.Core.Adaptors.Snmp
 {
-	public class SnmpWrapper
+	public partial class SnmpWrapper
 	{
 		/// <summary>The three spellings the callers use name the same versions.</summary>
 		public enum ProtocolVersion { Unknown = 0, Version1 = 1, V1 = 1, SNMPV1 = 1, SNMPV2 = 2, Version3 = 3, V3 = 3, SNMPV3 = 3 }

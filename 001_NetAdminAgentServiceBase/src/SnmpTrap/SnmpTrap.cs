@@ -4,7 +4,7 @@ namespace NetAdmin.Agent.ServiceBase.SnmpTrap
     using System.Collections.Generic;
     using Fenvevo.Core.Adaptors;
     using Fenvevo.Core.Adaptors.Snmp;
-    using Fenvevo.Core.Adaptors.Snmp.SnmpWrapper;
+    using static Fenvevo.Core.Adaptors.Snmp.SnmpWrapper;
 
     /// <summary>
     /// Classe SnmpTrap.
