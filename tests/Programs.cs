@@ -65,6 +65,25 @@ namespace NetAdmin.Agent.Tests
 			};
 		}
 
+		/// <summary>A self-signed certificate and its key as a PKCS#12 file made by openssl, with the password given.</summary>
+		public static string MakePkcs12(string subject, string password)
+		{
+			string dir = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), Path.GetRandomFileName())).FullName;
+			foreach (string command in new[]
+			{
+				"req -x509 -newkey rsa:2048 -nodes -days 2 -subj /CN=" + subject + " -keyout key.pem -out cert.pem",
+				"pkcs12 -export -certpbe PBE-SHA1-3DES -keypbe PBE-SHA1-3DES -macalg sha1 -inkey key.pem -in cert.pem -out cert.p12 -passout pass:" + password,
+			})
+			{
+				using (var openssl = Process.Start(new ProcessStartInfo("openssl", command) { UseShellExecute = false, WorkingDirectory = dir, RedirectStandardError = true }))
+				{
+					openssl.StandardError.ReadToEnd();
+					openssl.WaitForExit();
+				}
+			}
+			return Path.Combine(dir, "cert.p12");
+		}
+
 		public static string Run(string exe, string args, string workDir = null)
 		{
 			using (var process = Start(exe, args, workDir))

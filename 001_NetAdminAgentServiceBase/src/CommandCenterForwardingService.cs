@@ -1,6 +1,5 @@
 using System;
 
-using Fenvevo.Communication;
 using Fenvevo.Device.Controllers.LoginController;
 using log4net;
 

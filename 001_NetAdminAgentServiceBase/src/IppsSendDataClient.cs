@@ -21,7 +21,7 @@ namespace NetAdmin.Agent.ServiceBase
         /// <summary>
         /// comunicationParams.
         /// </summary>
-        private Core.CoreServices.CommunicationInfo comunicationParams = null;
+        private CommunicationInfo comunicationParams = null;
 
         /// <summary>
         /// url.
@@ -42,7 +42,7 @@ namespace NetAdmin.Agent.ServiceBase
         /// Gets or sets ComunicationParams.
         /// </summary>
         /// <value>ComunicationParams.</value>
-        public Core.CoreServices.CommunicationInfo ComunicationParams 
+        public CommunicationInfo ComunicationParams 
         { 
             get { return this.comunicationParams; } 
             set { this.comunicationParams = value; } 
@@ -75,7 +75,7 @@ namespace NetAdmin.Agent.ServiceBase
         /// <param name="url">url.</param>
         /// <param name="dataToSend">dataToSend.</param>
         /// <param name="sendResult">sendResult.</param>
-        public IppsSendDataClient(Core.CoreServices.CommunicationInfo comunicationParams, string url, byte[] dataToSend, SessionResult sendResult)
+        public IppsSendDataClient(CommunicationInfo comunicationParams, string url, byte[] dataToSend, SessionResult sendResult)
         {
             // A missing address rejects the instance up front, so RunSendData can read
             // ComunicationParams.IPAddress without a null check.
@@ -110,7 +110,7 @@ namespace NetAdmin.Agent.ServiceBase
                 if (!auth.CheckDeviceAuthentication())
                 {
                     this.sendResult.AddDeviceResult(address, "Authentication error");
-                    this.sendResult.SessionStatus = StatusEnum.Failed;
+                    this.sendResult.SessionStatus = StatusEnum.Error;
                     return;
                 }
 
@@ -149,7 +149,7 @@ namespace NetAdmin.Agent.ServiceBase
                 }
 
                 this.sendResult.AddDeviceResult(address, "Failed to broadcast data with IPPS");
-                this.sendResult.SessionStatus = StatusEnum.Failed;
+                this.sendResult.SessionStatus = StatusEnum.Error;
             }
             catch (Exception ex)
             {
@@ -169,7 +169,7 @@ namespace NetAdmin.Agent.ServiceBase
                 }
 
                 this.sendResult.AddDeviceResult(address, reason);
-                this.sendResult.SessionStatus = StatusEnum.Failed;
+                this.sendResult.SessionStatus = StatusEnum.Error;
             }
             finally
             {

@@ -20,12 +20,12 @@ namespace NetAdmin.Agent.ServiceBase
         ///  Create the static logger.
         /// </summary>
         private static ILog log = LogManager.GetLogger("agent.log");
-        private Core.CoreServices.CommunicationInfo comunicationParams = null;
+        private CommunicationInfo comunicationParams = null;
         private int port;
         private byte[] dataToSend;
         private SessionResult sendResult;
 
-        public Core.CoreServices.CommunicationInfo ComunicationParams
+        public CommunicationInfo ComunicationParams
         {
             get { return this.comunicationParams; }
             set { this.comunicationParams = value; }
@@ -46,7 +46,7 @@ namespace NetAdmin.Agent.ServiceBase
         /// <summary>
         ///	Initializes a new instance of the TCPSendDataClient class.	
         /// </summary>
-        public TCPSendDataClient(Core.CoreServices.CommunicationInfo comunicationParams, int port, byte[] dataToSend, SessionResult sendResult)
+        public TCPSendDataClient(CommunicationInfo comunicationParams, int port, byte[] dataToSend, SessionResult sendResult)
         {
             // The same address precondition as the IPP client applies, so RunSendData can use the
             // address directly.
@@ -78,7 +78,7 @@ namespace NetAdmin.Agent.ServiceBase
                 if (!auth.CheckDeviceAuthentication())
                 {
                     this.sendResult.AddDeviceResult(address, "Authentication error");
-                    this.sendResult.SessionStatus = StatusEnum.Failed;
+                    this.sendResult.SessionStatus = StatusEnum.Error;
                     return;
                 }
 
@@ -118,7 +118,7 @@ namespace NetAdmin.Agent.ServiceBase
                 log.Debug("TcpSendDataClient: RunSendData: SocketErrorCode: " + se.SocketErrorCode.ToString());
                 log.Debug("TcpSendDataClient: RunSendData: " + se.StackTrace);
                 this.sendResult.AddDeviceResult(address, "Failed to broadcast data");
-                this.sendResult.SessionStatus = StatusEnum.Failed;
+                this.sendResult.SessionStatus = StatusEnum.Error;
             }
             catch (Exception ex)
             {
@@ -132,7 +132,7 @@ namespace NetAdmin.Agent.ServiceBase
                     reason = "Could not connect to device";
                 }
                 this.sendResult.AddDeviceResult(address, reason);
-                this.sendResult.SessionStatus = StatusEnum.Failed;
+                this.sendResult.SessionStatus = StatusEnum.Error;
             }
             finally
             {

@@ -33,7 +33,7 @@ namespace NetAdmin.Agent.ServiceBase
         /// </returns>
         public SessionResult TCPSendData(CommunicationInfo[] communicationsParams, int port, byte[] data)
         {
-            return SendData(ProtocolEnum.TCP,communicationsParams, port, data);
+            return SendData(ProtocolEnum.Tcp,communicationsParams, port, data);
         }
         #endregion
 
@@ -60,7 +60,7 @@ namespace NetAdmin.Agent.ServiceBase
                     {
                         address = communicationsParams[index].IPAddress;
                         log.Debug(string.Format("TCP sed data to {0} called.", address));
-                        if (protocol == ProtocolEnum.IPP)
+                        if (protocol == ProtocolEnum.Ipps)
                         {
                             client = new IppsSendDataClient(communicationsParams[index], (string)conParam, data, result);
                         }
@@ -90,7 +90,7 @@ namespace NetAdmin.Agent.ServiceBase
             string url,
             byte[] data)
         {
-            return SendData(ProtocolEnum.IPP,communicationsParams, url, data);
+            return SendData(ProtocolEnum.Ipps,communicationsParams, url, data);
         }
         #endregion
         #region WaitAll

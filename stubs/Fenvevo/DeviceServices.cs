@@ -122,6 +122,16 @@ namespace Fenvevo.Device.Services.DeviceConnection
 			return info;
 		}
 
+		/// <summary>The cached connection of the device with this id, or null.</summary>
+		public ConnectionInfo GetPrimaryConnection(string deviceId)
+		{
+			lock (connections)
+				foreach (ConnectionInfo info in connections.Values)
+					if (info.DeviceId == deviceId)
+						return info;
+			return null;
+		}
+
 		public void UpdateConnection(ConnectionInfo info)
 		{
 			lock (connections)

@@ -429,13 +429,13 @@ namespace NetAdmin.Agent.ServiceBase.DeviceRegistrationServiceBase
                     // each device.
                     this.AddMessageToLog("Model name,IP address,Host name,Process type,Result,Reason" + Environment.NewLine);
                     this.notProccessedDevices = new List<string>();
-                    foreach (Core.CoreServices.CommunicationInfo comInfo in this.commInfoList)
+                    foreach (CommunicationInfo comInfo in this.commInfoList)
                     {
                         // Null login fields are replaced with empty strings so the Equals checks
                         // below cannot throw.
                         if (comInfo.LoginParams == null)
                         {
-                            comInfo.LoginParams = new Core.CoreServices.LoginParams();
+                            comInfo.LoginParams = new LoginParams();
                         }
 
                         if (comInfo.LoginParams.CommandCenterPassword == null)
