@@ -4,7 +4,6 @@ using System.Linq;
 using Fenvevo.Core.Adaptors.Soap;
 using log4net;
 using Fenvevo.Device.Controllers.DeviceController;
-using Device.Agent;
 using Fenvevo.Device.Applications.CommonDeviceProperties;
 using Fenvevo.Device.Services.DeviceConnection;
 using Fenvevo.Device.Services.DeviceConnection.ValueObjects;
@@ -93,7 +92,7 @@ namespace NetAdmin.Agent.ServiceBase
                     if (string.IsNullOrEmpty(deviceID))
                     {
                         log.Debug("ServiceBase.DeviceRestartService.RestartDevices(): Cannot add device to cache");
-                        thisResult.SessionStatus = StatusEnum.OPERATION_FAILED;
+                        thisResult.SessionStatus = StatusEnum.Error;
                         thisResult.AddDeviceResult(deviceInfo.IPAddress, "Failed");
                         continue;
                     }
@@ -104,7 +103,7 @@ namespace NetAdmin.Agent.ServiceBase
                     List<string> loginResult = GuiCheckLogin.LoginWithoutAuthDialog(messageSaver, deviceID, GuiCheckLogin.LoginLevel.TYPE_MANAGER);
                     if (loginResult != null && loginResult.Count > 0)
                     {
-                        thisResult.SessionStatus = StatusEnum.OPERATION_FAILED;
+                        thisResult.SessionStatus = StatusEnum.Error;
                         foreach (string s in loginResult)
                         {
                             log.DebugFormat("ServiceBase.DeviceRestartService.RestartDevices(): Login has failed. Reason; {0}", s);
@@ -120,7 +119,7 @@ namespace NetAdmin.Agent.ServiceBase
                     if (controller == null)
                     {
                         log.Debug("ServiceBase.DeviceRestartService.RestartDevices(): Get controller failed.");
-                        thisResult.SessionStatus = StatusEnum.OPERATION_FAILED;
+                        thisResult.SessionStatus = StatusEnum.Error;
                         thisResult.AddDeviceResult(deviceInfo.IPAddress, "Failed");
                         continue;
                     }
@@ -130,7 +129,7 @@ namespace NetAdmin.Agent.ServiceBase
                 }
                 catch (Exception ex)
                 {
-                    thisResult.SessionStatus = StatusEnum.OPERATION_FAILED;
+                    thisResult.SessionStatus = StatusEnum.Error;
                     thisResult.AddDeviceResult(deviceInfo.IPAddress, "Failed");
                     log.Error("ServiceBase.DeviceRestartService.RestartDevices.Exception.Message: " + ex.Message);
                     log.Error("ServiceBase.DeviceRestartService.RestartDevices.Exception.StackTrace: " + ex.StackTrace);

@@ -173,7 +173,7 @@ namespace NetAdmin.Agent.ServiceBase
 
         public void startRestartDevices(String rstSessionID)
         {
-            log.DebugFormat("ServiceBase.RestartDeviceWizardService.startRestartDevices called. session: \"{0}\", needRestart \"{1}\", isOverride, \"{2}\"", rstSessionID);
+            log.DebugFormat("ServiceBase.RestartDeviceWizardService.startRestartDevices called. session: \"{0}\"", rstSessionID);
             lock (startSessionLocker)
             {
                 if (String.IsNullOrEmpty(rstSessionID))
@@ -391,7 +391,7 @@ namespace NetAdmin.Agent.ServiceBase
             try
             {
 
-                RequestResult result = (RequestResult)Fenvevo.Device.Controllers.DeviceController.DeviceController.GetController(modelName, null).GetProperty(2108159);
+                RequestResult result = (RequestResult)Fenvevo.Device.Controllers.DeviceController.DeviceController.GetController(modelName, null).GetProperty((int)DeviceProperty.VERSION_RESTART_DEV);
                 if (result.VectorValue != null && result.VectorValue.Count > 0)
                 {
                     string minimumVersion = (string)result.VectorValue[0];
@@ -436,7 +436,7 @@ namespace NetAdmin.Agent.ServiceBase
 
             foreach (var item in sessionResult)
             {
-                if (item.SessionStatus.Equals(StatusEnum.SUCCESS))
+                if (item.SessionStatus.Equals(StatusEnum.Success))
                 {
                     continue;
                 }
@@ -540,7 +540,7 @@ namespace NetAdmin.Agent.ServiceBase
 
                     if (String.IsNullOrEmpty(deviceID))
                     {
-                        currentSessionResult.SessionStatus = StatusEnum.FAILED;
+                        currentSessionResult.SessionStatus = StatusEnum.Error;
                         currentSessionResult.AddDeviceResult(devInfo.IPAddress, "Device Status Error (Not connected)");
 
                         log.Error("ServiceBase.RestartDeviceWizardService.RestartDevicesCustom: AddDeviceToCache: Device Status Error (Not connected)");
@@ -554,7 +554,7 @@ namespace NetAdmin.Agent.ServiceBase
                     var loginResult = GuiCheckLogin.LoginWithoutAuthDialog(msgSaver, deviceID, GuiCheckLogin.LoginLevel.USER);
                     if (loginResult != null && loginResult.Count > 0)
                     {
-                        currentSessionResult.SessionStatus = StatusEnum.FAILED;
+                        currentSessionResult.SessionStatus = StatusEnum.Error;
                         foreach (var r in loginResult)
                         {
                             log.DebugFormat("ServiceBase.RestartDeviceWizardService.RestartDevicesCustom: Login has failed. Reason; {0}", r);
@@ -569,7 +569,7 @@ namespace NetAdmin.Agent.ServiceBase
                     if (restartController == null)
                     {
                         log.Error("ServiceBase.RestartDeviceWizardService.RestartDevicesCustom: Get controller failed.");
-                        currentSessionResult.SessionStatus = StatusEnum.FAILED;
+                        currentSessionResult.SessionStatus = StatusEnum.Error;
                         currentSessionResult.AddDeviceResult(devInfo.IPAddress, "Failed");
                         continue;
                     }
@@ -582,7 +582,7 @@ namespace NetAdmin.Agent.ServiceBase
                 }
                 catch (DeviceControllerAuthenticationException de)
                 {
-                    currentSessionResult.SessionStatus = StatusEnum.FAILED;
+                    currentSessionResult.SessionStatus = StatusEnum.Error;
                     var deMessage = string.Empty;
                     try
                     {
@@ -596,7 +596,7 @@ namespace NetAdmin.Agent.ServiceBase
                 }
                 catch (DeviceControllerTimeoutException de)
                 {
-                    currentSessionResult.SessionStatus = StatusEnum.FAILED;
+                    currentSessionResult.SessionStatus = StatusEnum.Error;
                     var deMessage = string.Empty;
                     try
                     {
@@ -610,7 +610,7 @@ namespace NetAdmin.Agent.ServiceBase
                 }
                 catch (DeviceControllerException de)
                 {
-                    currentSessionResult.SessionStatus = StatusEnum.FAILED;
+                    currentSessionResult.SessionStatus = StatusEnum.Error;
                     var deMessage = string.Empty;
                     try
                     {
@@ -624,7 +624,7 @@ namespace NetAdmin.Agent.ServiceBase
                 }
                 catch (Exception expt)
                 {
-                    currentSessionResult.SessionStatus = StatusEnum.FAILED;
+                    currentSessionResult.SessionStatus = StatusEnum.Error;
                     currentSessionResult.AddDeviceResult(devInfo.IPAddress, "UNEXPECTED_RESPONSE");
                     log.Error("ServiceBase.RestartDeviceWizardService.RestartDevices.Exception.Message: " + expt.Message);
                     log.Error("ServiceBase.RestartDeviceWizardService.RestartDevices.Exception.StackTrace: " + expt.StackTrace);

@@ -72,6 +72,11 @@ namespace Fenvevo.Core.Adaptors.Soap
 
 		readonly Dictionary<FeatureList, string> requestVersions = new Dictionary<FeatureList, string>();
 
+		public SoapParams(string address)
+		{
+			Address = address;
+		}
+
 		public SoapParams(string address, bool isUseSoap, bool useSsl, int port, int timeout, string login, string password, string version, string systemFirmware)
 		{
 			Address = address;
@@ -95,6 +100,23 @@ namespace Fenvevo.Core.Adaptors.Soap
 		public string Version { get; }
 		public string SystemFirmware { get; }
 		public string SerialNumber { get; set; }
+		/// <summary>The device's system firmware version, such as "2.2.0.0015".</summary>
+		public string VersionSystem { get; set; }
+
+		/// <summary>True when VersionSystem is at least the minimum, compared number by number.</summary>
+		public bool CheckSystemVersion(string minimumVersion)
+		{
+			string[] actual = VersionSystem.Split('.');
+			string[] minimum = minimumVersion.Split('.');
+			for (int i = 0; i < minimum.Length; i++)
+			{
+				long have = i < actual.Length ? long.Parse(actual[i]) : 0;
+				long need = long.Parse(minimum[i]);
+				if (have != need)
+					return have > need;
+			}
+			return true;
+		}
 
 		public void SetRequestVersion(FeatureList feature, string version)
 		{

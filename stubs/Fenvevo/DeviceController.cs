@@ -119,6 +119,9 @@ namespace Fenvevo.Device.Controllers.DeviceController
 	/// <summary>Names the device-info columns by property id.</summary>
 	public static class DeviceProperty
 	{
+		/// <summary>The model's minimum system firmware for a restart.</summary>
+		public const int VERSION_RESTART_DEV = 2108200;
+
 		public static string GetPropertyName(int propertyId) => "PROPERTY_" + propertyId;
 	}
 
@@ -174,6 +177,8 @@ namespace Fenvevo.Device.Controllers.DeviceController
 		public object GetProperty(int propertyId, Hashtable parameters)
 		{
 			string version;
+			if (model != null && propertyId == DeviceProperty.VERSION_RESTART_DEV)
+				return RequestResult.Of(new ArrayList { model.RestartMinVersion });
 			if (model != null && model.SoapVersions.TryGetValue(propertyId, out version))
 				return RequestResult.Of(new ArrayList { version });
 			DeviceStandIn.Device device = Reach("GetProperty");
