@@ -122,7 +122,17 @@ namespace Fenvevo.Device.Controllers.DeviceController
 		/// <summary>The model's minimum system firmware for a restart.</summary>
 		public const int VERSION_RESTART_DEV = 2108200;
 
-		public static string GetPropertyName(int propertyId) => "PROPERTY_" + propertyId;
+		static readonly System.Collections.Generic.Dictionary<int, string> columns = new System.Collections.Generic.Dictionary<int, string>
+		{
+			{ 5003, "MODEL_NAME" }, { 5021, "HOST_NAME" }, { 5070, "IP_ADDRESS" },
+		};
+
+		/// <summary>The device-info column of a property: the named ones, else "PROPERTY_" and its id.</summary>
+		public static string GetPropertyName(int propertyId)
+		{
+			string name;
+			return columns.TryGetValue(propertyId, out name) ? name : "PROPERTY_" + propertyId;
+		}
 	}
 
 	public interface IDeviceController

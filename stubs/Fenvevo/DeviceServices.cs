@@ -165,6 +165,13 @@ namespace Fenvevo.Device.Data.DeviceInfoData
 				entries[entry.Id ?? string.Empty] = entry;
 		}
 
+		/// <summary>One column of a cached device, or null.</summary>
+		public static object GetPropertyByColumnName(string id, string column)
+		{
+			ObjectEntry entry = GetDeviceInfoEntry(id);
+			return entry == null ? null : entry.Properties[column];
+		}
+
 		public static ObjectEntry GetDeviceInfoEntry(string id)
 		{
 			ObjectEntry entry;

@@ -36,6 +36,7 @@ namespace Fenvevo.DeviceStandIn
 		public readonly Dictionary<int, object> Properties = new Dictionary<int, object>();
 		/// <summary>What was done to the device, in order ("restart", "network-restart", ...).</summary>
 		public readonly List<string> History = new List<string>();
+		public readonly List<Fenvevo.Device.Controllers.OptionKitController.OptionKit> OptionKits = new List<Fenvevo.Device.Controllers.OptionKitController.OptionKit>();
 
 		public bool Accepts(string user, string password)
 		{
@@ -83,6 +84,14 @@ namespace Fenvevo.DeviceStandIn
 				};
 				foreach (XmlElement property in element.SelectNodes("property"))
 					device.Properties[int.Parse(property.GetAttribute("id"))] = ParseValue(property.GetAttribute("type"), property.GetAttribute("value"));
+				foreach (XmlElement kit in element.SelectNodes("kit"))
+					device.OptionKits.Add(new Fenvevo.Device.Controllers.OptionKitController.OptionKit
+					{
+						Name = kit.GetAttribute("name"),
+						Installed = kit.GetAttribute("installed") == "true",
+						License = kit.GetAttribute("license"),
+						RemainingTrials = uint.Parse(kit.GetAttribute("trials")),
+					});
 				devices[device.Address] = device;
 			}
 		}

@@ -88,3 +88,12 @@ namespace ICSharpCode.Core
 		}
 	}
 }
+
+namespace ICSharpCode.Core
+{
+	/// <summary>Resource strings by key; this stand-in holds none, so a key is its own text.</summary>
+	public static class ResourceService
+	{
+		public static string GetString(string key) => key;
+	}
+}

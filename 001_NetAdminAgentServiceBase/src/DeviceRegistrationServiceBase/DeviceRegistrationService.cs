@@ -469,26 +469,29 @@ namespace NetAdmin.Agent.ServiceBase.DeviceRegistrationServiceBase
                                                     string.Format(LocalizeManager.GetLocalized("hypas_reason_device_status_error"), LocalizeManager.GetLocalized("not_connected")),
                                         string.Empty) + Environment.NewLine);
                             this.wasError = true;
-                            this.finished = true;
                             continue;
                         }
                         else if (comInfo.LoginParams.Login.Equals(string.Empty) || comInfo.LoginParams.Password.Equals(string.Empty))
                         {
                              this.AddToLog(deviceId, "Failed", LocalizeManager.GetLocalized(ResourceService.GetString("pac_auth_fail")));
                             this.wasError = true;
-                            this.finished = true;
                             continue;
 
                         }
 
-                        Thread t = new Thread(ProcessOneDevice);
-                        threads.Add(t);
-                        t.Start(deviceId);
-                        // Finished is set as soon as the first thread starts, not when
-                        // registration completes, so is_operation_finished can report true while
-                        // devices are still being processed.
-                        this.finished = true;
+                        this.notProccessedDevices.Add(deviceId);
                     }
+
+                    // Finished is set when the last queued device has its log row.
+                    lock (this)
+                    {
+                        this.totalNumber = this.notProccessedDevices.Count;
+                    }
+                    for (int i = 0; i < this.totalNumber; i++)
+                    {
+                        this.TryToStartProcessingNextDevice();
+                    }
+                    this.TryToStartProcessingNextDevice();
                 }
                 catch (Exception e)
                 {
@@ -533,7 +536,7 @@ namespace NetAdmin.Agent.ServiceBase.DeviceRegistrationServiceBase
                     lock (this)
                     {
                         --waitingNumber;
-                        ++processedNumber;
+                        ++processingNumber;
                     }
 
                     string reason = string.Empty;
@@ -609,13 +612,14 @@ namespace NetAdmin.Agent.ServiceBase.DeviceRegistrationServiceBase
                 finally
                 {
                     // This runs even after the early return, so the thread list and counters are
-                    // always updated. processedNumber is incremented here as well as at the start.
+                    // always updated, and the next device starts or the session finishes.
                     lock (this)
                     {
                         this.threads.Remove(Thread.CurrentThread);
                         ++processedNumber;
                         --processingNumber;
                     }
+                    this.TryToStartProcessingNextDevice();
                 }
                 log.Debug("DeviceRegistrationService->ProcessOneDevice() ended ");
             }
@@ -658,16 +662,15 @@ namespace NetAdmin.Agent.ServiceBase.DeviceRegistrationServiceBase
                 var ipAddress = (string)CorrectNull(DeviceInfoMemoryDB.GetPropertyByColumnName(deviceId, "IP_ADDRESS"));
                 var hostName = (string)CorrectNull(DeviceInfoMemoryDB.GetPropertyByColumnName(deviceId, "HOST_NAME"));
 
-                // This appends without taking the lock that AddMessageToLog uses, even though
-                // device threads call it concurrently.
-                this.operationLog += string.Format("\"{0}\",\"{1}\",\"{2}\",\"{3}\",\"{4}\",\"{5}\"",
+                // Device threads call this concurrently, so the row goes through the lock that
+                // AddMessageToLog takes.
+                this.AddMessageToLog(string.Format("\"{0}\",\"{1}\",\"{2}\",\"{3}\",\"{4}\",\"{5}\"",
                     modelName,
                     ipAddress,
                     hostName,
                     LocalizeManager.GetLocalized("DeviceRegistration"),
                     publishResult,
-                    LocalizeManager.GetLocalized(reason));
-                this.operationLog += Environment.NewLine;
+                    LocalizeManager.GetLocalized(reason)) + Environment.NewLine);
             }
 
             private void Debug(string message, string result)
