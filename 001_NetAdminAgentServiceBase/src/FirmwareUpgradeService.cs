@@ -14,7 +14,6 @@ using Fenvevo.Core.Adaptors;
 using Fenvevo.Core.Adaptors.Tcp;
 using Fenvevo.Core.Adaptors.Ftp;
 using Fenvevo.Core.Adaptors.Soap;
-using Device.Agent;
 using Fenvevo.Device.Controllers.LoginController;
 using Fenvevo.Device.Controllers.DeviceController;
 using Fenvevo.Device.Controllers.DeviceController.Session;
@@ -180,7 +179,7 @@ namespace NetAdmin.Agent.ServiceBase
             {
                 lock (upgradeStatuses)
                 {
-                    upgradeStatuses[key] = UpgradeStatus.UPGRADE_COMPLETED;
+                    upgradeStatuses[key] = UpgradeStatus.Success;
                 }
             }
             else
@@ -189,21 +188,21 @@ namespace NetAdmin.Agent.ServiceBase
                 {
                     lock (upgradeStatuses)
                     {
-                        upgradeStatuses[key] = UpgradeStatus.UPGRADE_ERROR_OTHER;
+                        upgradeStatuses[key] = UpgradeStatus.CannotWriteFirmwareError;
                     }
                     return;
                 }
 
                 lock (upgradeStatuses)
                 {
-                    upgradeStatuses[key] = UpgradeStatus.UPGRADE_ERROR_OTHER;
+                    upgradeStatuses[key] = UpgradeStatus.CannotWriteFirmwareError;
                 }
 
                 if (result.Message.Equals(LocalizeManager.GetLocalized("No Response")))
                 {
                     lock (upgradeStatuses)
                     {
-                        upgradeStatuses[key] = UpgradeStatus.UPGRADE_ERROR_SOCKET_TIMEOUT;
+                        upgradeStatuses[key] = UpgradeStatus.NoResponseError;
                     }
                 }
 
@@ -211,7 +210,7 @@ namespace NetAdmin.Agent.ServiceBase
                 {
                     lock (upgradeStatuses)
                     {
-                        upgradeStatuses[key] = UpgradeStatus.UPGRADE_ERROR_UNKNOWN;
+                        upgradeStatuses[key] = UpgradeStatus.UnknownError;
                     }
                 }
 
@@ -219,7 +218,7 @@ namespace NetAdmin.Agent.ServiceBase
                 {
                     lock (upgradeStatuses)
                     {
-                        upgradeStatuses[key] = UpgradeStatus.UPGRADE_ERROR_AUTH;
+                        upgradeStatuses[key] = UpgradeStatus.AuthenticationError;
                     }
                 }
 
@@ -227,7 +226,7 @@ namespace NetAdmin.Agent.ServiceBase
                 {
                     lock (upgradeStatuses)
                     {
-                        upgradeStatuses[key] = UpgradeStatus.UPGRADE_ERROR_PERMITTED;
+                        upgradeStatuses[key] = UpgradeStatus.DeviceStatusError;
                     }
                 }
 
@@ -265,7 +264,7 @@ namespace NetAdmin.Agent.ServiceBase
                 }
 
             }
-            return UpgradeStatus.NO_UPGRADE_IN_PROGRESS;
+            return UpgradeStatus.NotAvailable;
         }
 
         private byte[] GetRawBytes(string file)
@@ -431,7 +430,7 @@ namespace NetAdmin.Agent.ServiceBase
                 if (firmware == null || firmware.Status != Fenvevo.Device.Controllers.FirmwareController.FirmwareStatus.OK)
                 {
                     log.Debug("Firmware file is corrupted.");
-                    upgradeStatuses[upgradeId] = UpgradeStatus.UPGRADE_FIRMWARE_INVALID;
+                    upgradeStatuses[upgradeId] = UpgradeStatus.FirmwareFileCorruptError;
                     return upgradeId;
                 }
             }
@@ -469,7 +468,7 @@ namespace NetAdmin.Agent.ServiceBase
                     log.Debug("Authentication is failed.");
                     lock (upgradeStatuses)
                     {
-                        upgradeStatuses[upgradeId] = UpgradeStatus.UPGRADE_ERROR_AUTH;
+                        upgradeStatuses[upgradeId] = UpgradeStatus.AuthenticationError;
                     }
                     return upgradeId;
                 }
@@ -480,7 +479,7 @@ namespace NetAdmin.Agent.ServiceBase
                 log.Debug("FirmwareUpgradeService.upgrade_device: Authentication: DeviceControllerTimeoutException: " + dcte.Message);
                 lock (upgradeStatuses)
                 {
-                    upgradeStatuses[upgradeId] = UpgradeStatus.UPGRADE_ERROR_AUTH;
+                    upgradeStatuses[upgradeId] = UpgradeStatus.AuthenticationError;
                 }
                 return upgradeId;
             }
@@ -489,7 +488,7 @@ namespace NetAdmin.Agent.ServiceBase
                 log.Debug("FirmwareUpgradeService.upgrade_device: Authentication: DeviceControllerException: " + dce.Message);
                 lock (upgradeStatuses)
                 {
-                    upgradeStatuses[upgradeId] = UpgradeStatus.UPGRADE_ERROR_AUTH;
+                    upgradeStatuses[upgradeId] = UpgradeStatus.AuthenticationError;
                 }
                 return upgradeId;
             }
@@ -498,14 +497,14 @@ namespace NetAdmin.Agent.ServiceBase
                 log.Debug("FirmwareUpgradeService.upgrade_device: Authentication: Exception: " + ex.Message);
                 lock (upgradeStatuses)
                 {
-                    upgradeStatuses[upgradeId] = UpgradeStatus.UPGRADE_ERROR_UNKNOWN;
+                    upgradeStatuses[upgradeId] = UpgradeStatus.UnknownError;
                 }
                 return upgradeId;
             }
 
             lock (upgradeStatuses)
             {
-                upgradeStatuses[upgradeId] = UpgradeStatus.UPGRADING;
+                upgradeStatuses[upgradeId] = UpgradeStatus.Upgrading;
             }
 
             fwController.Upgrade(firmware, new UpgradeTarget[] { target }, true);

@@ -135,14 +135,21 @@ namespace Fenvevo.Core.Adaptors.Tcp
 {
 	public class TcpParams
 	{
-		public TcpParams(string address, int port)
+		public TcpParams(string address)
 		{
 			Address = address;
+			Timeout = 30000;
+		}
+
+		public TcpParams(string address, int port) : this(address)
+		{
 			Port = port;
 		}
 
 		public string Address { get; set; }
 		public int Port { get; set; }
+		/// <summary>Milliseconds.</summary>
+		public int Timeout { get; set; }
 	}
 
 	/// <summary>Writes raw bytes to a device port over a real TCP connection.</summary>
@@ -194,14 +201,19 @@ namespace Fenvevo.Core.Adaptors.Ftp
 {
 	public class FtpParams
 	{
-		public FtpParams(string user, string password)
+		public FtpParams(string address)
 		{
-			User = user;
-			Password = password;
+			Address = address;
+			Port = 21;
+			Timeout = 30000;
 		}
 
+		public string Address { get; set; }
+		public int Port { get; set; }
+		/// <summary>Milliseconds.</summary>
+		public int Timeout { get; set; }
 		public string User { get; set; }
-		public string Password { get; set; }
+		public string Pass { get; set; }
 	}
 }
 

@@ -76,7 +76,7 @@ namespace Fenvevo.Device.Services.DeviceConnection.ValueObjects
 
 		public TcpParams getTcpParams() => new TcpParams(IpAddress, Settings.TcpIpPort);
 
-		public FtpParams getFtpParams() => new FtpParams(Login.UserAccessLogin, Login.UserAccessPassword);
+		public FtpParams getFtpParams() => new FtpParams(IpAddress) { User = Login.UserAccessLogin, Pass = Login.UserAccessPassword };
 
 		public AdaptorParams GetAdaptorParams()
 		{

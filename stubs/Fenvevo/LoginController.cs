@@ -15,7 +15,7 @@ namespace Fenvevo.Device.Controllers.LoginController
 	public class LoginController : ILoginController
 	{
 		/// <summary>The access a login asks for; the stand-in's one account has both.</summary>
-		public enum LoginLevel { user, admin }
+		public enum LoginLevel { user, admin, TYPE_GUEST, TYPE_MANAGER, TYPE_ADMIN }
 
 		readonly AdaptorParams adaptorParams;
 
