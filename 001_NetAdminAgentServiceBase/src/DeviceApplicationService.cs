@@ -505,7 +505,7 @@ namespace NetAdmin.Agent.ServiceBase
 												  actionTypeStr,
 												  resultStr,
 												  LocalizeManager.GetLocalized(reason),
-												  device_status));
+												  device_status) + Environment.NewLine);
 				}
 				else {
 					AddMessageToLog(string.Format("\"{0}\",\"{1}\",\"{2}\",\"{3}\",\"{4}\",\"{5}\"",
@@ -514,10 +514,8 @@ namespace NetAdmin.Agent.ServiceBase
 												  host_name,
 					 							  actionTypeStr,
 												  resultStr,
-												  LocalizeManager.GetLocalized(reason)));
+												  LocalizeManager.GetLocalized(reason)) + Environment.NewLine);
 				}
-				
-				operationLog += Environment.NewLine;
 			}
 
 			private void Debug(string message, HyPasResult result)
@@ -637,7 +635,7 @@ namespace NetAdmin.Agent.ServiceBase
 					ApplicationInfo info = new ApplicationInfo();
 					info.ApplicationID = app.ApplicationID;
 					info.ApplicationName = app.ApplicationName;
-					info.ApplicationState = app.ApplicationState;
+					info.ApplicationState = (ApplicationStateEnum)app.ApplicationState;
 					info.ApplicationVersion = app.ApplicationVersion;
 					applicationsInfo.Add(info);
 				}

@@ -36,6 +36,7 @@ namespace Fenvevo.DeviceStandIn
 		public readonly Dictionary<int, object> Properties = new Dictionary<int, object>();
 		/// <summary>What was done to the device, in order ("restart", "network-restart", ...).</summary>
 		public readonly List<string> History = new List<string>();
+		public readonly List<Fenvevo.Device.Controllers.HyPASController.Types.InstalledApplication> Applications = new List<Fenvevo.Device.Controllers.HyPASController.Types.InstalledApplication>();
 		public readonly List<Fenvevo.Device.Controllers.OptionKitController.OptionKit> OptionKits = new List<Fenvevo.Device.Controllers.OptionKitController.OptionKit>();
 
 		public bool Accepts(string user, string password)
