@@ -151,7 +151,49 @@ namespace NetAdmin.Agent
         [EnumMember]
         IPSEC_RULE9,
         [EnumMember]
-        IPSEC_RULE10
+        IPSEC_RULE10,
+        [EnumMember]
+        SSL_TLS_4,
+        [EnumMember]
+        SSL_TLS_C,
+        [EnumMember]
+        TCPIP_HTTP_S,
+        [EnumMember]
+        RP_HTTPS,
+        [EnumMember]
+        IPP_S,
+        [EnumMember]
+        FTP_S,
+        [EnumMember]
+        CERTPROV_GPF,
+        [EnumMember]
+        _802_1x_EAP_TLS,
+        [EnumMember]
+        _802_1x_PEAP_MSCHAPv2,
+        [EnumMember]
+        _802_1x_PEAP_TLS,
+        [EnumMember]
+        NetworkSql,
+        [EnumMember]
+        NetworkLdap,
+        [EnumMember]
+        NetworkEmail,
+        [EnumMember]
+        RP_HTTP,
+        [EnumMember]
+        TCPIP_HTTP,
+        [EnumMember]
+        IPP,
+        [EnumMember]
+        FTP,
+        [EnumMember]
+        HTTPS_CLIENT,
+        [EnumMember]
+        IPsec_IKEv1,
+        [EnumMember]
+        IPsec_IKEv2_RFC7296,
+        [EnumMember]
+        IPsec_IKEv2_RFC8247
     }
 
     /// <summary>

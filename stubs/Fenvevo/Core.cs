@@ -141,6 +141,13 @@ namespace Fenvevo.Core.Services.Soap.DeviceSettingManagement
 	public static class DeviceSettings
 	{
 		public enum SCEP_REVOCATION_CHECK_TYPE { OFF }
+
+		/// <summary>The account a device uses with a proxy.</summary>
+		public class PROXY_ACCOUNT_ENTRY
+		{
+			public string user_name;
+			public string password;
+		}
 	}
 }
 
@@ -149,4 +156,13 @@ namespace Fenvevo.Core.Services.Soap.DeviceSettingManagement.CertificationManage
 	public enum CREATE_SELF_CERTIFICATE_KEY_LENGTH_TYPE { RSA_2048 }
 
 	public enum SUBJECT_ALTERNATIVE_NAME_TYPE { NONE }
+
+	public enum DEVICE_CERTIFICATE_INSTALLATION_AREA_TYPE { Device_certificate_1, Device_certificate_2, Device_certificate_3, Device_certificate_4, Device_certificate_5 }
+
+	/// <summary>The protocols a device certificate can be assigned to.</summary>
+	public enum ASSIGNMENT_PROTOCOL_TYPE
+	{
+		SSL_TLS_4, SSL_TLS_C, TCPIP_HTTP_S, RP_HTTPS, IPP_S, FTP_S, CERTPROV_GPF, _802_1x_EAP_TLS, _802_1x_PEAP, _802_1x_PEAP_TLS,
+		TCP_SQL, TCP_LDAP, TCP_SMTP, RP_HTTP, TCPIP_HTTP, IPP, FTP, HTTPS_Client, IPSEC_IKEv1, IPSEC_IKEv2_RFC7296, IPSEC_IKEv2_RFC8247,
+	}
 }

@@ -64,6 +64,8 @@ namespace Fenvevo.Device.Controllers.DeviceController
 
 		public int getError() => error;
 
+		public bool isError() => error != 0 || Type == (int)TypeCommonEnum.TYPE_ERROR;
+
 		public object getValue()
 		{
 			switch ((TypeCommonEnum)Type)
@@ -191,6 +193,8 @@ namespace Fenvevo.Device.Controllers.DeviceController
 				return RequestResult.Of(new ArrayList { model.RestartMinVersion });
 			if (model != null && model.SoapVersions.TryGetValue(propertyId, out version))
 				return RequestResult.Of(new ArrayList { version });
+			if (adaptorParams == null)
+				return RequestResult.NoSuchInstance(propertyId);
 			DeviceStandIn.Device device = Reach("GetProperty");
 			lock (device)
 			{

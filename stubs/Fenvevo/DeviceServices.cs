@@ -172,6 +172,8 @@ namespace Fenvevo.Device.Data.DeviceInfoData
 			return entry == null ? null : entry.Properties[column];
 		}
 
+		public static string GetCorrectModelName(string id) => (string)GetPropertyByColumnName(id, "MODEL_NAME");
+
 		public static ObjectEntry GetDeviceInfoEntry(string id)
 		{
 			ObjectEntry entry;

@@ -18,6 +18,7 @@ namespace Fenvevo.DeviceStandIn
 		public string RestartMinVersion;
 		public string DevFile;
 		public bool AutoCertificate;
+		public bool CertificateSetup;
 		public readonly Dictionary<int, string> SoapVersions = new Dictionary<int, string>();
 	}
 
@@ -36,6 +37,9 @@ namespace Fenvevo.DeviceStandIn
 		public readonly Dictionary<int, object> Properties = new Dictionary<int, object>();
 		/// <summary>What was done to the device, in order ("restart", "network-restart", ...).</summary>
 		public readonly List<string> History = new List<string>();
+		public readonly List<Fenvevo.Device.Controllers.CertificateSetupController.ValueObjects.DeviceCertificate> Certificates = new List<Fenvevo.Device.Controllers.CertificateSetupController.ValueObjects.DeviceCertificate>();
+		public readonly List<Fenvevo.Device.Controllers.CertificateSetupController.ValueObjects.RootCertificate> RootCertificates = new List<Fenvevo.Device.Controllers.CertificateSetupController.ValueObjects.RootCertificate>();
+		public Fenvevo.Device.Controllers.CertificateSetupController.ValueObjects.ScepValue Scep;
 		public readonly List<Fenvevo.Device.Controllers.HyPASController.Types.InstalledApplication> Applications = new List<Fenvevo.Device.Controllers.HyPASController.Types.InstalledApplication>();
 		public readonly List<Fenvevo.Device.Controllers.OptionKitController.OptionKit> OptionKits = new List<Fenvevo.Device.Controllers.OptionKitController.OptionKit>();
 
@@ -64,6 +68,7 @@ namespace Fenvevo.DeviceStandIn
 					RestartMinVersion = element.GetAttribute("restartMinVersion"),
 					DevFile = element.GetAttribute("devFile"),
 					AutoCertificate = element.GetAttribute("autoCertificate") == "true",
+					CertificateSetup = element.GetAttribute("certificateSetup") == "true",
 				};
 				foreach (XmlElement soap in element.SelectNodes("soap"))
 					model.SoapVersions[int.Parse(soap.GetAttribute("id"))] = soap.GetAttribute("version");
