@@ -13,7 +13,6 @@ using Fenvevo.Device.Data.DeviceInfoData;
 using Fenvevo.Device.Services.MultiSetService;
 using log4net;
 using Fenvevo.Device.Applications.CommonMultiSet;
-using Fenvevo.Device.Services.DeviceMultiSetService;
 using Fenvevo.Device.Controllers.DeviceController;
 
 namespace NetAdmin.Agent.ServiceBase
@@ -46,7 +45,7 @@ namespace NetAdmin.Agent.ServiceBase
         {
             log.Debug("ServiceBase.DeviceMultiSetService.get_mset_feature_from_device_advanced: Called");
             LoadFeatureResult result = new LoadFeatureResult();
-            result.Result = LoadResult.CANCEL;
+            result.Result = LoadResult.UNEXPECTED_ERROR;
 
             string instanceFolder = this.GetInstanceFolder();
             string filename = System.DateTime.Now.Ticks + ".xml";
@@ -71,7 +70,7 @@ namespace NetAdmin.Agent.ServiceBase
                 if (string.IsNullOrEmpty(deviceID))
                 {
                     log.Error("ServiceBase.DeviceMultiSetService.get_mset_feature_from_device_advanced: Device ID is null or empty.");
-                    result.Result = LoadResult.BAD_CONNECT;
+                    result.Result = LoadResult.COMMUNICATION_ERROR;
                     return result;
                 }
 
@@ -93,26 +92,26 @@ namespace NetAdmin.Agent.ServiceBase
                     switch (authenticationResult)
                         {
                             case GuiCheckLogin.AuthenticationResult.BAD_CONNECT:
-                                result.Result = LoadResult.BAD_CONNECT;
+                                result.Result = LoadResult.COMMUNICATION_ERROR;
                                 break;
                             case GuiCheckLogin.AuthenticationResult.CANCEL:
-                                result.Result = LoadResult.CANCEL;
+                                result.Result = LoadResult.UNEXPECTED_ERROR;
                                 break;
                             case GuiCheckLogin.AuthenticationResult.COMMON_AUTH_FAIL:
-                                result.Result = LoadResult.AUTHENTICATION_FAILED;
-                                result.AuthenticationErrorType = AuthenticationErrorType.CommonAuthFail;
+                                result.Result = LoadResult.AUTHENTICATION_ERROR;
+                                result.AuthenticationErrorType = AuthenticationErrorType.USERNAME_PASSWORD;
                                 break;
                             case GuiCheckLogin.AuthenticationResult.USER_ADMIN_AUTH_FAIL:
-                                result.Result = LoadResult.AUTHENTICATION_FAILED;
-                                result.AuthenticationErrorType = AuthenticationErrorType.UserAdminAuthFail;
+                                result.Result = LoadResult.AUTHENTICATION_ERROR;
+                                result.AuthenticationErrorType = AuthenticationErrorType.ACCOUNT_ADMINISTRATOR_CODE;
                                 break;
                             case GuiCheckLogin.AuthenticationResult.BASIC_AUTH_FAIL:
-                                result.Result = LoadResult.AUTHENTICATION_FAILED;
-                                result.AuthenticationErrorType = AuthenticationErrorType.BasicAuthFail;
+                                result.Result = LoadResult.AUTHENTICATION_ERROR;
+                                result.AuthenticationErrorType = AuthenticationErrorType.COMMAND_CENTER_PASSWORD;
                                 break;
                             case GuiCheckLogin.AuthenticationResult.COMMON_SYSTEM_AUTH_FAIL:
-                                result.Result = LoadResult.AUTHENTICATION_FAILED;
-                                result.AuthenticationErrorType = AuthenticationErrorType.SystemAdminAuthFail;
+                                result.Result = LoadResult.AUTHENTICATION_ERROR;
+                                result.AuthenticationErrorType = AuthenticationErrorType.USERNAME_PASSWORD_USE_LOCAL;
                                 break;
                         }
                     return result;
@@ -149,7 +148,7 @@ namespace NetAdmin.Agent.ServiceBase
                     log.Error("ServiceBase.DeviceMultiSetService.get_mset_feature_from_device_advanced: File.Delete(filePath) Exception.Message: " + e.Message);
                 }
 
-                result.Result = LoadResult.COMPLETED;
+                result.Result = LoadResult.SUCCESS;
                 result.Feature = featureFile;
 
             }
@@ -171,7 +170,7 @@ namespace NetAdmin.Agent.ServiceBase
         {
             log.Debug("ServiceBase.DeviceMultiSetService.get_mset_featureS_from_device: Called");
             LoadFeatureResultEx result = new LoadFeatureResultEx();
-            result.Result = LoadResult.CANCEL;
+            result.Result = LoadResult.UNEXPECTED_ERROR;
 
             string instanceFolder = this.GetInstanceFolder();
             string filename = System.DateTime.Now.Ticks + ".zip";
@@ -195,7 +194,7 @@ namespace NetAdmin.Agent.ServiceBase
                 if (string.IsNullOrEmpty(deviceID))
                 {
                     log.Error("ServiceBase.DeviceMultiSetService.get_mset_featureS_from_device: Device ID is null or empty.");
-                    result.Result = LoadResult.BAD_CONNECT;
+                    result.Result = LoadResult.COMMUNICATION_ERROR;
                     return result;
                 }
                 
@@ -224,26 +223,26 @@ namespace NetAdmin.Agent.ServiceBase
                     switch (authenticationResult)
                     {
                         case GuiCheckLogin.AuthenticationResult.BAD_CONNECT:
-                            result.Result = LoadResult.BAD_CONNECT;
+                            result.Result = LoadResult.COMMUNICATION_ERROR;
                             break;
                         case GuiCheckLogin.AuthenticationResult.CANCEL:
-                            result.Result = LoadResult.CANCEL;
+                            result.Result = LoadResult.UNEXPECTED_ERROR;
                             break;
                         case GuiCheckLogin.AuthenticationResult.COMMON_AUTH_FAIL:
-                            result.Result = LoadResult.AUTHENTICATION_FAILED;
-                            result.AuthenticationErrorType = AuthenticationErrorType.CommonAuthFail;
+                            result.Result = LoadResult.AUTHENTICATION_ERROR;
+                            result.AuthenticationErrorType = AuthenticationErrorType.USERNAME_PASSWORD;
                             break;
                         case GuiCheckLogin.AuthenticationResult.USER_ADMIN_AUTH_FAIL:
-                            result.Result = LoadResult.AUTHENTICATION_FAILED;
-                            result.AuthenticationErrorType = AuthenticationErrorType.UserAdminAuthFail;
+                            result.Result = LoadResult.AUTHENTICATION_ERROR;
+                            result.AuthenticationErrorType = AuthenticationErrorType.ACCOUNT_ADMINISTRATOR_CODE;
                             break;
                         case GuiCheckLogin.AuthenticationResult.BASIC_AUTH_FAIL:
-                            result.Result = LoadResult.AUTHENTICATION_FAILED;
-                            result.AuthenticationErrorType = AuthenticationErrorType.BasicAuthFail;
+                            result.Result = LoadResult.AUTHENTICATION_ERROR;
+                            result.AuthenticationErrorType = AuthenticationErrorType.COMMAND_CENTER_PASSWORD;
                             break;
                         case GuiCheckLogin.AuthenticationResult.COMMON_SYSTEM_AUTH_FAIL:
-                            result.Result = LoadResult.AUTHENTICATION_FAILED;
-                            result.AuthenticationErrorType = AuthenticationErrorType.SystemAdminAuthFail;
+                            result.Result = LoadResult.AUTHENTICATION_ERROR;
+                            result.AuthenticationErrorType = AuthenticationErrorType.USERNAME_PASSWORD_USE_LOCAL;
                             break;
                     }
 
@@ -255,7 +254,7 @@ namespace NetAdmin.Agent.ServiceBase
                 featureFile = File.ReadAllBytes(filepath);
                 File.Delete(filepath);
 
-                result.Result = LoadResult.COMPLETED;
+                result.Result = LoadResult.SUCCESS;
                 result.Feature = featureFile;
 
             }
@@ -275,7 +274,7 @@ namespace NetAdmin.Agent.ServiceBase
         }
 
 
-        public Fenvevo.Device.Services.DeviceMultiSetService.TemplateFileEnum check_multiset_template(byte[] templateFile, MultiSetFeatureEnum feature, string targetModelName)
+        public TemplateFileEnum check_multiset_template(byte[] templateFile, MultiSetFeatureEnum feature, string targetModelName)
         {
             log.Debug("ServiceBase.DeviceMultiSetService.check_multiset_template called. Feature: "+feature);
 
@@ -306,7 +305,7 @@ namespace NetAdmin.Agent.ServiceBase
                     if (templateCopier == null)
                     {
                         log.Debug("ServiceBase.DeviceMultiSetService.check_multiset_template. Cannot find copier.");
-                        return Fenvevo.Device.Services.DeviceMultiSetService.TemplateFileEnum.INVALID_TEMPLATE_FILE;
+                        return TemplateFileEnum.INVALID;
                     }
                     templateCopier.SetDestinationType(targetModelName);
                     try
@@ -319,11 +318,11 @@ namespace NetAdmin.Agent.ServiceBase
                         log.Debug("ServiceBase.DeviceMultiSetService.check_multiset_template. Expected type: " + templateCopier.Name);
                         log.Debug("ServiceBase.DeviceMultiSetService.check_multiset_template.Exception.Message: " + e2.Message);
                         log.Debug("ServiceBase.DeviceMultiSetService.check_multiset_template.Exception.StackTrace: " + e2.StackTrace);
-                        return Fenvevo.Device.Services.DeviceMultiSetService.TemplateFileEnum.INVALID_TEMPLATE_FILE;
+                        return TemplateFileEnum.INVALID;
                     }
-                    return Fenvevo.Device.Services.DeviceMultiSetService.TemplateFileEnum.INVALID_FEATURE;
+                    return TemplateFileEnum.NO_FEATURE;
                 }
-                return Fenvevo.Device.Services.DeviceMultiSetService.TemplateFileEnum.VALID;
+                return TemplateFileEnum.OK;
             }
             finally
             {
@@ -387,11 +386,11 @@ namespace NetAdmin.Agent.ServiceBase
                 }
                 else if ("INVALID".Equals(validationResult))
                 {
-                    checkResult.Result = TemplateFileEnumEx.INVALID_TEMPLATE_FILE;
+                    checkResult.Result = TemplateFileEnumEx.INVALID;
                 }
                 else
                 {
-                    checkResult.Result = TemplateFileEnumEx.VALID;
+                    checkResult.Result = TemplateFileEnumEx.OK;
                 }
 
             }
@@ -399,7 +398,7 @@ namespace NetAdmin.Agent.ServiceBase
             {
                 log.Debug("ServiceBase.DeviceMultiSetService.check_multiset_template_ex.Global.Exception.Message: " + e.Message);
                 log.Debug("ServiceBase.DeviceMultiSetService.check_multiset_template_ex.Global.Exception.StackTrace: " + e.StackTrace);
-                checkResult.Result = TemplateFileEnumEx.INVALID_TEMPLATE_FILE;
+                checkResult.Result = TemplateFileEnumEx.INVALID;
             
             }
 
@@ -444,7 +443,7 @@ namespace NetAdmin.Agent.ServiceBase
         }
 
 
-        public Fenvevo.Device.Services.DeviceMultiSetService.RebootOptionEnum is_restart_needed(string msetSessionID)
+        public RebootOptionEnum is_restart_needed(string msetSessionID)
         {
             log.Debug("ServiceBase.DeviceMultiSetService.is_restart_needed called. session: " + msetSessionID);
             string filePath = null;
@@ -471,7 +470,7 @@ namespace NetAdmin.Agent.ServiceBase
                 if (deviceID == null)
                 {
                     log.Debug("ServiceBase.DeviceMultiSetService.is_restart_needed. Cannot find connected device.");
-                    return Fenvevo.Device.Services.DeviceMultiSetService.RebootOptionEnum.CAN_SKIP;
+                    return RebootOptionEnum.NO;
                 }
 
                 File.WriteAllBytes(filePath, session.TemplateFile);
@@ -497,15 +496,15 @@ namespace NetAdmin.Agent.ServiceBase
                 switch (isRestartNeededResult)
                 {
                     case Fenvevo.Device.Applications.CommonMultiSet.RebootOptionEnum.NOT_APPLICABLE:
-                        return Fenvevo.Device.Services.DeviceMultiSetService.RebootOptionEnum.NOT_APPLICABLE;
+                        return RebootOptionEnum.NO;
                     case Fenvevo.Device.Applications.CommonMultiSet.RebootOptionEnum.MUST_RESTART:
-                        return Fenvevo.Device.Services.DeviceMultiSetService.RebootOptionEnum.MUST_RESTART;
+                        return RebootOptionEnum.DEVICE_YES;
                     case Fenvevo.Device.Applications.CommonMultiSet.RebootOptionEnum.CAN_SKIP:
-                        return Fenvevo.Device.Services.DeviceMultiSetService.RebootOptionEnum.CAN_SKIP;
+                        return RebootOptionEnum.NO;
                     case Fenvevo.Device.Applications.CommonMultiSet.RebootOptionEnum.CAN_BE_POSTPONED:
-                        return Fenvevo.Device.Services.DeviceMultiSetService.RebootOptionEnum.CAN_BE_POSTPONED;
+                        return RebootOptionEnum.DEVICE_AUTO;
                     case Fenvevo.Device.Applications.CommonMultiSet.RebootOptionEnum.DIP_SW_RESTART_NEEDED:
-                        return Fenvevo.Device.Services.DeviceMultiSetService.RebootOptionEnum.DIP_SW_RESTART_NEEDED;
+                        return RebootOptionEnum.DEVICE_YES;
                 }
             }
             catch (Exception e)
@@ -513,7 +512,7 @@ namespace NetAdmin.Agent.ServiceBase
                 log.Error("ServiceBase.DeviceMultiSetService.is_restart_needed Exception session: "+msetSessionID);
                 log.Error("ServiceBase.DeviceMultiSetService.is_restart_needed.Exception.Message: " + e.Message);
                 log.Error("ServiceBase.DeviceMultiSetService.is_restart_needed.Exception.StackTrace: " + e.StackTrace);
-                return Fenvevo.Device.Services.DeviceMultiSetService.RebootOptionEnum.CAN_SKIP;
+                return RebootOptionEnum.NO;
             }
             finally
             {
@@ -527,7 +526,7 @@ namespace NetAdmin.Agent.ServiceBase
             
             }
 
-            return Fenvevo.Device.Services.DeviceMultiSetService.RebootOptionEnum.CAN_SKIP;
+            return RebootOptionEnum.NO;
         }
 
         public void start_multiset(string msetSessionID, bool needRestart, bool isOverride)
@@ -569,7 +568,7 @@ namespace NetAdmin.Agent.ServiceBase
             }
         }
 
-        public Fenvevo.Device.Services.DeviceMultiSetService.MultisetResult get_mset_result(string msetSessionID)
+        public MultisetResult get_mset_result(string msetSessionID)
         {
             log.Debug("ServiceBase.DeviceMultiSetService.get_mset_result called. session: " + msetSessionID);
 
@@ -582,7 +581,7 @@ namespace NetAdmin.Agent.ServiceBase
                 return null;
             }
 
-            Fenvevo.Device.Services.DeviceMultiSetService.MultisetResult mr = new Fenvevo.Device.Services.DeviceMultiSetService.MultisetResult();
+            MultisetResult mr = new MultisetResult();
             SessionInfo session = this.sessions[msetSessionID];
 
             mr.IsSuccessful = !session.WasError;
@@ -636,7 +635,7 @@ namespace NetAdmin.Agent.ServiceBase
             bool result = true;
             try
             {
-                IMultiSetCopier featureMultiSetCopier = CoperUtilites.GetTemplateTypeByName(GetFeatureName(MultiSetFeatureEnum.DeviceDocumentBox));
+                IMultiSetCopier featureMultiSetCopier = CoperUtilites.GetTemplateTypeByName(GetFeatureName(MultiSetFeatureEnum.DocumentBox));
 
                 string deviceID = ServiceBaseHelper.AddDeviceToCache(commInfo, log); 
 
@@ -1127,34 +1126,34 @@ namespace NetAdmin.Agent.ServiceBase
                 case MultiSetFeatureEnum.AddressBook:
                     featureName = "AddressBook";
                     break;
-                case MultiSetFeatureEnum.DeviceAuthenticationSettings:
+                case MultiSetFeatureEnum.AuthSettings:
                     featureName = "DeviceAuthenticationSettings";
                     break;
-                case MultiSetFeatureEnum.DeviceDefaultSettings:
+                case MultiSetFeatureEnum.DefaultSettings:
                     featureName = "DeviceDefaultSettings";
                     break;
-                case MultiSetFeatureEnum.DeviceAccountingSettings:
+                case MultiSetFeatureEnum.DeviceAccountsSettings:
                     featureName = "DeviceAccountingSettings";
                     break;                    
-                case MultiSetFeatureEnum.DeviceDocumentBox:
+                case MultiSetFeatureEnum.DocumentBox:
                     featureName = "Device Document Box";
                     break;
-                case MultiSetFeatureEnum.FileProtocol:
+                case MultiSetFeatureEnum.NetworkGroups:
                     featureName = "PAC";
                     break;
-                case MultiSetFeatureEnum.DeviceNetworkSettings:
+                case MultiSetFeatureEnum.NetworkSettings:
                     featureName = "DeviceNetworkSettings";
                     break;
-                case MultiSetFeatureEnum.DeviceSystemSettings:
+                case MultiSetFeatureEnum.SystemSettings:
                     featureName = "DeviceSystemSettings";
                     break;
-                case MultiSetFeatureEnum.DeviceUserList:
+                case MultiSetFeatureEnum.UserList:
                     featureName = "DeviceUserList";
                     break;
-                case MultiSetFeatureEnum.VmbInfo:
+                case MultiSetFeatureEnum.VMB:
                     featureName = "VMB";
                     break;
-                case MultiSetFeatureEnum.RemoteServicesSettings:
+                case MultiSetFeatureEnum.RemoteSettings:
                     featureName = "RemoteServicesSettings";
                     break;
             }
@@ -1298,7 +1297,7 @@ namespace NetAdmin.Agent.ServiceBase
 
         #region temp
 
-        public List<Fenvevo.Device.Services.DeviceMultiSetService.MultiSetFeatureEnum> get_features_from_file(byte[] file)
+        public List<MultiSetFeatureEnum> get_features_from_file(byte[] file)
         {
             List<MultiSetFeatureEnum> features = new List<MultiSetFeatureEnum>();
             log.Debug("get_features_from_file() started file.size="+file.Length);
@@ -1321,8 +1320,8 @@ namespace NetAdmin.Agent.ServiceBase
                 foreach (XMLValidationUtils.MultiSetFeature rawFeature in rawFeatures)
                 {
                     log.Debug("get_features_from_file() feature"+rawFeature);
-                    Fenvevo.Device.Services.DeviceMultiSetService.MultiSetFeatureEnum feature;
-                    if (Enum.TryParse<Fenvevo.Device.Services.DeviceMultiSetService.MultiSetFeatureEnum>(rawFeature.ToString(),out feature)) {
+                    MultiSetFeatureEnum feature;
+                    if (Enum.TryParse<MultiSetFeatureEnum>(rawFeature.ToString(),out feature)) {
                         log.Debug("get_features_from_file() feature"+feature);
                         features.Add(feature);
                     }

@@ -37,6 +37,8 @@ namespace Fenvevo.DeviceStandIn
 		public readonly Dictionary<int, object> Properties = new Dictionary<int, object>();
 		/// <summary>What was done to the device, in order ("restart", "network-restart", ...).</summary>
 		public readonly List<string> History = new List<string>();
+		/// <summary>The settings of each multi-set feature, by name.</summary>
+		public readonly Dictionary<string, Dictionary<string, string>> Settings = new Dictionary<string, Dictionary<string, string>>();
 		public readonly List<Fenvevo.Device.Controllers.CertificateSetupController.ValueObjects.DeviceCertificate> Certificates = new List<Fenvevo.Device.Controllers.CertificateSetupController.ValueObjects.DeviceCertificate>();
 		public readonly List<Fenvevo.Device.Controllers.CertificateSetupController.ValueObjects.RootCertificate> RootCertificates = new List<Fenvevo.Device.Controllers.CertificateSetupController.ValueObjects.RootCertificate>();
 		public Fenvevo.Device.Controllers.CertificateSetupController.ValueObjects.ScepValue Scep;
@@ -90,6 +92,12 @@ namespace Fenvevo.DeviceStandIn
 				};
 				foreach (XmlElement property in element.SelectNodes("property"))
 					device.Properties[int.Parse(property.GetAttribute("id"))] = ParseValue(property.GetAttribute("type"), property.GetAttribute("value"));
+				foreach (XmlElement feature in element.SelectNodes("settings"))
+				{
+					var settings = device.Settings[feature.GetAttribute("feature")] = new Dictionary<string, string>();
+					foreach (XmlElement setting in feature.SelectNodes("setting"))
+						settings[setting.GetAttribute("name")] = setting.GetAttribute("value");
+				}
 				foreach (XmlElement kit in element.SelectNodes("kit"))
 					device.OptionKits.Add(new Fenvevo.Device.Controllers.OptionKitController.OptionKit
 					{

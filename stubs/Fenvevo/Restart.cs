@@ -55,6 +55,9 @@ namespace Fenvevo.Device.Applications.CommonDeviceProperties
 	/// <summary>Collects the progress messages of an operation.</summary>
 	public class ServiceMessageSaver
 	{
+		/// <summary>Set by a listener to stop the operation that reports through this saver.</summary>
+		public bool IsCanceled { get; set; }
+
 		public List<string> Messages { get; } = new List<string>();
 
 		public void SendMessage(string message)
@@ -65,7 +68,7 @@ namespace Fenvevo.Device.Applications.CommonDeviceProperties
 	}
 
 	/// <summary>Logs in to a cached device with its cached credentials, without asking anyone.</summary>
-	public static class GuiCheckLogin
+	public static partial class GuiCheckLogin
 	{
 		public enum LoginLevel { USER, TYPE_MANAGER }
 
