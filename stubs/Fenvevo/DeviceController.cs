@@ -177,11 +177,7 @@ namespace Fenvevo.Device.Controllers.DeviceController
 		/// <summary>The device at the adaptor's address; an address where nothing answers times out.</summary>
 		protected DeviceStandIn.Device Reach(string operatorName)
 		{
-			string address = adaptorParams == null ? null : adaptorParams.Address;
-			DeviceStandIn.Device device = Devices.Find(address);
-			if (device == null)
-				throw new DeviceControllerTimeoutException(address, operatorName, "No Response");
-			return device;
+			return Devices.Reach(adaptorParams == null ? null : adaptorParams.Address, operatorName);
 		}
 
 		public object GetProperty(int propertyId) => GetProperty(propertyId, null);

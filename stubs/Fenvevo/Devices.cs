@@ -120,6 +120,26 @@ namespace Fenvevo.DeviceStandIn
 			return value;
 		}
 
+		/// <summary>The device at the address; where nothing answers, the controllers' timeout.</summary>
+		public static Device Reach(string address, string operatorName)
+		{
+			Device device = Find(address);
+			if (device == null)
+				throw new Fenvevo.Device.Controllers.DeviceController.DeviceControllerTimeoutException(address, operatorName, "No Response");
+			return device;
+		}
+
+		/// <summary>Reaches the device and logs in with the adaptor's credentials; wrong ones give the controllers' authentication error.</summary>
+		public static Device LogIn(Fenvevo.Core.Adaptors.AdaptorParams adaptorParams, string operatorName)
+		{
+			Device device = Reach(adaptorParams.Address, operatorName);
+			var login = adaptorParams.AdaptorLoginParams;
+			lock (device)
+				if (login == null || !device.Accepts(login.User, login.Password))
+					throw new Fenvevo.Device.Controllers.DeviceController.DeviceControllerAuthenticationException(adaptorParams.Address, operatorName, "authenticationError");
+			return device;
+		}
+
 		/// <summary>The device at the address, or null when nothing answers there.</summary>
 		public static Device Find(string address)
 		{

@@ -154,9 +154,7 @@ namespace Fenvevo.Device.Controllers.HyPASController
 		/// <summary>Logs in with the user's credentials and runs the action on the device, locked.</summary>
 		T OnDevice<T>(string operatorName, Func<DeviceStandIn.Device, T> action, Func<int, T> refused)
 		{
-			DeviceStandIn.Device device = Devices.Find(adaptorParams.Address);
-			if (device == null)
-				throw new DeviceController.DeviceControllerTimeoutException(adaptorParams.Address, operatorName, "No Response");
+			DeviceStandIn.Device device = Devices.Reach(adaptorParams.Address, operatorName);
 			lock (device)
 				return device.Accepts(user.User, user.Password) ? action(device) : refused(HyPasResult.REASON_AUTHENTICATION);
 		}

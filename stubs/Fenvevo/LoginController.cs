@@ -29,18 +29,10 @@ namespace Fenvevo.Device.Controllers.LoginController
 			return new LoginController(adaptorParams);
 		}
 
-		DeviceStandIn.Device Reach(string operatorName)
-		{
-			DeviceStandIn.Device device = Devices.Find(adaptorParams.Address);
-			if (device == null)
-				throw new DeviceControllerTimeoutException(adaptorParams.Address, operatorName, "No Response");
-			return device;
-		}
-
 		/// <summary>True when the device takes the adaptor's user name and password.</summary>
 		public bool Login(LoginLevel level)
 		{
-			DeviceStandIn.Device device = Reach("Login");
+			DeviceStandIn.Device device = Devices.Reach(adaptorParams.Address, "Login");
 			var login = adaptorParams.AdaptorLoginParams;
 			lock (device)
 				return login != null && device.Accepts(login.User, login.Password);
@@ -49,7 +41,7 @@ namespace Fenvevo.Device.Controllers.LoginController
 		/// <summary>Needs the current Command Center password in the adaptor's login parameters.</summary>
 		public void ChangeCommandCenterPassword(string newPassword, string nicFirmwareVersion)
 		{
-			DeviceStandIn.Device device = Reach("ChangeCommandCenterPassword");
+			DeviceStandIn.Device device = Devices.Reach(adaptorParams.Address, "ChangeCommandCenterPassword");
 			lock (device)
 			{
 				var login = adaptorParams.AdaptorLoginParams;

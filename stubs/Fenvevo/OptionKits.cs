@@ -34,16 +34,9 @@ namespace Fenvevo.Device.Controllers.OptionKitController
 		/// <summary>Logs in with the adaptor's credentials and runs the action on the device, locked.</summary>
 		T OnDevice<T>(string operatorName, Func<DeviceStandIn.Device, T> action)
 		{
-			DeviceStandIn.Device device = Devices.Find(adaptorParams.Address);
-			if (device == null)
-				throw new DeviceControllerTimeoutException(adaptorParams.Address, operatorName, "No Response");
-			var login = adaptorParams.AdaptorLoginParams;
+			DeviceStandIn.Device device = Devices.LogIn(adaptorParams, operatorName);
 			lock (device)
-			{
-				if (login == null || !device.Accepts(login.User, login.Password))
-					throw new DeviceControllerAuthenticationException(adaptorParams.Address, operatorName, "authenticationError");
 				return action(device);
-			}
 		}
 
 		OptionKit Kit(DeviceStandIn.Device device, string kitName, string operatorName)

@@ -1,7 +1,6 @@
 // Stand-in for the Fenvevo remote-settings controller (the device maker's): registering a device
 // with a remote service. The device stand-in (Devices.cs) records the proxy and the registration.
 using Fenvevo.Core.Adaptors;
-using Fenvevo.Device.Controllers.DeviceController;
 using Fenvevo.DeviceStandIn;
 
 namespace Fenvevo.Device.Controllers.RemoteSettingsController
@@ -44,16 +43,9 @@ namespace Fenvevo.Device.Controllers.RemoteSettingsController
 		/// <summary>Logs in to the device with the adaptor's credentials, then records the setting.</summary>
 		void Record(string operatorName, string setting)
 		{
-			DeviceStandIn.Device device = Devices.Find(adaptorParams.Address);
-			if (device == null)
-				throw new DeviceControllerTimeoutException(adaptorParams.Address, operatorName, "No Response");
-			var login = adaptorParams.AdaptorLoginParams;
+			DeviceStandIn.Device device = Devices.LogIn(adaptorParams, operatorName);
 			lock (device)
-			{
-				if (login == null || !device.Accepts(login.User, login.Password))
-					throw new DeviceControllerAuthenticationException(adaptorParams.Address, operatorName, "authenticationError");
 				device.History.Add(setting);
-			}
 		}
 
 		public void SetRegistrationProxy(DeviceRegistrationObj registration)

@@ -2,7 +2,6 @@
 // on the device stand-in (Devices.cs), which records each restart in its history.
 using System.Collections.Generic;
 using Fenvevo.Core.Adaptors;
-using Fenvevo.Device.Controllers.DeviceController;
 using Fenvevo.Device.Services.DeviceConnection;
 using Fenvevo.Device.Services.DeviceConnection.ValueObjects;
 using Fenvevo.DeviceStandIn;
@@ -32,16 +31,9 @@ namespace Fenvevo.Device.Controllers.RestartDeviceController
 
 		void Record(string what)
 		{
-			DeviceStandIn.Device device = Devices.Find(adaptorParams.Address);
-			if (device == null)
-				throw new DeviceControllerTimeoutException(adaptorParams.Address, what, "No Response");
-			var login = adaptorParams.AdaptorLoginParams;
+			DeviceStandIn.Device device = Devices.LogIn(adaptorParams, what);
 			lock (device)
-			{
-				if (login == null || !device.Accepts(login.User, login.Password))
-					throw new DeviceControllerAuthenticationException(adaptorParams.Address, what, "authenticationError");
 				device.History.Add(what);
-			}
 		}
 
 		public void RestartDevice() => Record("restart");
