@@ -24,6 +24,10 @@ namespace NetAdmin.Agent.Tests
 			Assert.Equal("English", new PanelLanguageOp().GetValue(Variables, 0));
 			Assert.Equal("AB-1234", new AssetNumberOp().GetValue("@PJL INFO KVARIABLES\r\nKASSETNUM=AB-1234\r\n", 0));
 			Assert.Equal("12345", new MonochromePageCountOp().GetValue(Counter("1.3.6.1.4.1.1347.42.2.2.1.1.3.1.1", 12345), 0));
+			// A table walk answers with one object line per row; the media size names come as hex text.
+			const string media = "@PJL KGETNEXTOBJ OBJ=\"#1.3.6.1.4.1.1347.42.2.1.1.1.2\"\r\n\"#1.3.6.1.4.1.1347.42.2.1.1.1.2.1\" 1 2 \"413400\"\r\n" +
+				"\"#1.3.6.1.4.1.1347.42.2.1.1.1.2.2\" 2 2 \"4C6574746572\"\r\n\f";
+			Assert.Equal("A4;Letter", new MediaSizeNameOp().GetValue(media, 0));
 		}
 
 		[Fact]

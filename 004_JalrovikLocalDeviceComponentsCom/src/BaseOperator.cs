@@ -13,7 +13,7 @@ namespace Jalrovik.LocalDeviceComponents.CommandCodec.Operators
     /// <remarks>
     /// Replies are PJL answers: each starts with the echoed command line ("@PJL ...") and may end
     /// with a form feed. INFO answers hold "KEY=VALUE [n TYPE]" lines and tables (a marker line
-    /// followed by indented rows); KGETOBJ / KGETNEXTOBJ answers hold one object line each:
+    /// followed by indented rows); KGETOBJ / KGETNEXTOBJ answers hold object lines, one per row:
     /// "&quot;#oid&quot; index scope value".
     /// </remarks>
     public abstract class BaseOperator
@@ -64,7 +64,8 @@ namespace Jalrovik.LocalDeviceComponents.CommandCodec.Operators
 
         /// <summary>
         /// Splits a reply to several commands into one reply each: a new one starts at every echoed
-        /// "@PJL" line or after a form feed.
+        /// "@PJL" line or after a form feed. A reply that walks a table (several object lines)
+        /// gives one item per row.
         /// </summary>
         public static string[] SeparateResponses(string response)
         {
@@ -87,11 +88,24 @@ namespace Jalrovik.LocalDeviceComponents.CommandCodec.Operators
 
         private static void AddResponse(List<string> responses, StringBuilder current)
         {
-            if (current.ToString().Trim().Length > 0)
-            {
-                responses.Add(current.ToString());
-            }
+            string response = current.ToString();
             current.Length = 0;
+            List<string> rows = new List<string>();
+            foreach (string line in response.Split('\n'))
+            {
+                if (line.TrimStart().StartsWith("\"#"))
+                {
+                    rows.Add(line + "\n");
+                }
+            }
+            if (rows.Count > 1)
+            {
+                responses.AddRange(rows);
+            }
+            else if (response.Trim().Length > 0)
+            {
+                responses.Add(response);
+            }
         }
 
         /// <summary>
