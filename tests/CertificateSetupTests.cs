@@ -2,7 +2,6 @@ using System;
 using System.IO;
 using System.Linq;
 using System.Text;
-using System.Threading;
 using Fenvevo.Core.Services.Soap.DeviceSettingManagement.CertificationManagement;
 using Fenvevo.DeviceStandIn;
 using Xunit;
@@ -19,8 +18,7 @@ namespace NetAdmin.Agent.Tests
 			var service = new DeviceCertificateSetupService();
 			string session = service.init_operation_session(devices);
 			action(service, session);
-			for (int i = 0; i < 100 && !service.is_operation_finished(session); i++)
-				Thread.Sleep(100);
+			Programs.WaitUntil(() => service.is_operation_finished(session));
 			log = Encoding.UTF8.GetString(service.get_operation_log(session)).Split(new[] { '\r', '\n' }, StringSplitOptions.RemoveEmptyEntries);
 			bool result = service.get_operation_result(session).IsSuccessful;
 			service.close_operation(session);

@@ -1,6 +1,5 @@
 using System.Linq;
 using System.Text;
-using System.Threading;
 using Xunit;
 
 namespace NetAdmin.Agent.Tests
@@ -14,8 +13,7 @@ namespace NetAdmin.Agent.Tests
 		{
 			string session = service.init_operation_session(devices, new IPPSInfo { IPPSPath = "/ipp/hypas", Timeout = 30, Retries = 3 });
 			action(session);
-			for (int i = 0; i < 100 && !service.is_operation_finished(session); i++)
-				Thread.Sleep(100);
+			Programs.WaitUntil(() => service.is_operation_finished(session));
 			log = Encoding.UTF8.GetString(service.get_operation_log(session)).Split(new[] { '\r', '\n' }, System.StringSplitOptions.RemoveEmptyEntries).Skip(1).ToArray();
 			bool result = service.get_operation_result(session).IsSuccessful;
 			service.close_operation(session);

@@ -3,7 +3,6 @@ using System.Collections;
 using System.Linq;
 using System.Net;
 using System.Net.Sockets;
-using System.Threading;
 using Fenvevo.Core.Adaptors.Snmp;
 using Xunit;
 
@@ -26,8 +25,7 @@ namespace NetAdmin.Agent.Tests
 		static DiscoveryData[] Discover(DeviceDiscoveryService service, string first, string last)
 		{
 			string networkId = service.start_device_discovery(Range(first, last));
-			for (int i = 0; i < 100 && service.is_discovery_active(networkId); i++)
-				Thread.Sleep(100);
+			Programs.WaitUntil(() => !service.is_discovery_active(networkId));
 			Assert.False(service.is_discovery_active(networkId));
 			DiscoveryData[] found = service.collect_discovery_data(networkId) ?? new DiscoveryData[0];
 			Assert.Null(service.collect_discovery_data(networkId));
@@ -68,11 +66,7 @@ namespace NetAdmin.Agent.Tests
 				sender.Send(new byte[] { 0x30, 0x00 }, 2, "127.0.0.1", port);
 			}
 			string[] traps = new string[0];
-			for (int i = 0; i < 50 && traps.Length < 2; i++)
-			{
-				Thread.Sleep(100);
-				traps = traps.Concat(service.collect_trap_data()).ToArray();
-			}
+			Programs.WaitUntil(() => (traps = traps.Concat(service.collect_trap_data()).ToArray()).Length >= 2, 50);
 			Assert.True(service.stop_trap_server());
 
 			Assert.Equal(new[] { "127.0.0.1", "127.0.0.1" }, traps);

@@ -1,6 +1,5 @@
 using System;
 using System.IO;
-using System.Threading;
 using Fenvevo.DeviceStandIn;
 using Xunit;
 
@@ -28,8 +27,7 @@ namespace NetAdmin.Agent.Tests
 			string upgradeId = service.upgrade_device(Programs.Device("127.0.0.3", "NA-3500 MFP", null), file);
 
 			Assert.Equal(UpgradeStatus.Upgrading, service.get_upgrade_status(upgradeId));
-			for (int i = 0; i < 100 && service.get_upgrade_status(upgradeId) == UpgradeStatus.Upgrading; i++)
-				Thread.Sleep(100);
+			Programs.WaitUntil(() => service.get_upgrade_status(upgradeId) != UpgradeStatus.Upgrading);
 			Assert.Equal(UpgradeStatus.Success, service.get_upgrade_status(upgradeId));
 			Assert.Equal("2.4.0.0001", Devices.Find("127.0.0.3").Properties[5014]);
 		}

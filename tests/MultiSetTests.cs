@@ -1,7 +1,6 @@
 using System;
 using System.Linq;
 using System.Text;
-using System.Threading;
 using Fenvevo.DeviceStandIn;
 using Xunit;
 
@@ -22,8 +21,7 @@ namespace NetAdmin.Agent.Tests
 			string session = service.init_mset_session(devices, template, new[] { MultiSetFeatureEnum.SystemSettings });
 			Assert.Equal(RebootOptionEnum.NO, service.is_restart_needed(session));
 			service.start_multiset(session, false, false);
-			for (int i = 0; i < 100 && !service.is_multiset_finished(session); i++)
-				Thread.Sleep(100);
+			Programs.WaitUntil(() => service.is_multiset_finished(session));
 			log = Encoding.UTF8.GetString(service.get_multiset_log(session)).Split(new[] { '\r', '\n' }, StringSplitOptions.RemoveEmptyEntries);
 			bool result = service.get_mset_result(session).IsSuccessful;
 			service.close_multiset(session);

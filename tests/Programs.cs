@@ -84,6 +84,13 @@ namespace NetAdmin.Agent.Tests
 			return Path.Combine(dir, "cert.p12");
 		}
 
+		/// <summary>Polls every 100 ms, at most the given number of times, until the condition holds.</summary>
+		public static void WaitUntil(Func<bool> condition, int attempts = 100)
+		{
+			for (int i = 0; i < attempts && !condition(); i++)
+				System.Threading.Thread.Sleep(100);
+		}
+
 		public static string Run(string exe, string args, string workDir = null)
 		{
 			using (var process = Start(exe, args, workDir))

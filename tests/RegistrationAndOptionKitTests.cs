@@ -1,7 +1,6 @@
 using System.Collections.Generic;
 using System.Linq;
 using System.Text;
-using System.Threading;
 using Fenvevo.DeviceStandIn;
 using Xunit;
 
@@ -14,8 +13,7 @@ namespace NetAdmin.Agent.Tests
 			var service = new DeviceRegistrationService();
 			string session = service.init_operation_session(devices);
 			service.register_device(session, "UserUsernamePassword", "https://registry.test/devices", "proxy-user", "proxy-pw", "", "owner", "owner-pw", "office devices");
-			for (int i = 0; i < 100 && !service.is_operation_finished(session); i++)
-				Thread.Sleep(100);
+			Programs.WaitUntil(() => service.is_operation_finished(session));
 			string[] log = Encoding.UTF8.GetString(service.get_operation_log(session)).Split(new[] { '\r', '\n' }, System.StringSplitOptions.RemoveEmptyEntries);
 			Assert.Equal(service.get_operation_result(session).IsSuccessful, log.Skip(1).All(row => row.Contains("hypas_result_success")));
 			service.close_operation(session);
@@ -49,8 +47,7 @@ namespace NetAdmin.Agent.Tests
 		{
 			string session = service.initi_operation(kits);
 			service.start_operation(session);
-			for (int i = 0; i < 100 && !service.is_operation_completed(session); i++)
-				Thread.Sleep(100);
+			Programs.WaitUntil(() => service.is_operation_completed(session));
 			log = Encoding.UTF8.GetString(service.get_operation_log(session));
 			OperationResult result = service.get_operation_result(session);
 			service.close_operation(session);

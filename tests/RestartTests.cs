@@ -1,6 +1,5 @@
 using System.Linq;
 using System.Text;
-using System.Threading;
 using Fenvevo.DeviceStandIn;
 using Xunit;
 
@@ -46,8 +45,7 @@ namespace NetAdmin.Agent.Tests
 
 			string session = wizard.initRestartDevicesSession(new[] { Programs.Device("127.0.0.1", "NA-3500 MFP", null), wrongPassword, Programs.Device("127.0.0.3", "NA-3500 MFP", null) }, false, true);
 			wizard.startRestartDevices(session);
-			for (int i = 0; i < 100 && !wizard.isRestartDevicesFinished(session); i++)
-				Thread.Sleep(100);
+			Programs.WaitUntil(() => wizard.isRestartDevicesFinished(session));
 
 			string[] log = Encoding.UTF8.GetString(wizard.getDeviceRestartLog(session)).Split(new[] { '\r', '\n' }, System.StringSplitOptions.RemoveEmptyEntries);
 			Assert.Equal(2, log.Length);

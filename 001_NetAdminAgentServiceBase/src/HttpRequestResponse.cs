@@ -44,10 +44,14 @@ namespace NetAdmin.Agent.ServiceBase
                 while ((expected < 0 || reply.Length < expected) && (count = stream.Read(buffer, 0, buffer.Length)) > 0)
                 {
                     reply.Write(buffer, 0, count);
+                    if (expected >= 0)
+                    {
+                        continue;
+                    }
                     string text = Encoding.ASCII.GetString(reply.GetBuffer(), 0, (int)reply.Length);
                     int headerEnd = text.IndexOf("\r\n\r\n");
                     int lengthAt = text.IndexOf("\r\nContent-Length:", StringComparison.OrdinalIgnoreCase);
-                    if (expected < 0 && headerEnd >= 0 && lengthAt >= 0 && lengthAt < headerEnd)
+                    if (headerEnd >= 0 && lengthAt >= 0 && lengthAt < headerEnd)
                     {
                         int valueStart = lengthAt + "\r\nContent-Length:".Length;
                         expected = headerEnd + 4 + long.Parse(text.Substring(valueStart, text.IndexOf("\r\n", valueStart) - valueStart).Trim());
