@@ -31,7 +31,9 @@ namespace NetAdmin.Agent.Tests
 					try
 					{
 						var factory = new ChannelFactory<IAgentStatusService>(new BasicHttpBinding(), "http://localhost:8731/AgentStatusService");
-						alive = factory.CreateChannel().agent_alive();
+						IAgentStatusService channel = factory.CreateChannel();
+						alive = channel.agent_alive();
+						((IClientChannel)channel).Close();
 						factory.Close();
 					}
 					catch (CommunicationException)
@@ -40,7 +42,11 @@ namespace NetAdmin.Agent.Tests
 					}
 				}
 				Process.Start("kill", service.Id.ToString()).WaitForExit();
-				Assert.True(service.WaitForExit(30000));
+				bool stopped = service.WaitForExit(30000);
+				// A service left running would hold the port for the tests after this one.
+				if (!stopped)
+					service.Kill();
+				Assert.True(stopped);
 				Assert.True(alive);
 			}
 

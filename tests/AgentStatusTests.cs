@@ -45,13 +45,25 @@ namespace NetAdmin.Agent.Tests
 		{
 			using (var host = Programs.Start("AgentConsoleHost.exe", ""))
 			{
-				Assert.Equal("The service is ready.", host.StandardOutput.ReadLine());
-				var factory = new ChannelFactory<IAgentStatusService>(new BasicHttpBinding(), "http://localhost:8731/AgentStatusService");
-				bool alive = factory.CreateChannel().agent_alive();
-				factory.Close();
-				host.StandardInput.WriteLine();
-				Assert.True(host.WaitForExit(30000));
-				Assert.True(alive);
+				try
+				{
+					Assert.Equal("The service is ready.", host.StandardOutput.ReadLine());
+					var factory = new ChannelFactory<IAgentStatusService>(new BasicHttpBinding(), "http://localhost:8731/AgentStatusService");
+					IAgentStatusService channel = factory.CreateChannel();
+					bool alive = channel.agent_alive();
+					// The channel is closed too, so the host has no open connection to wait for when it stops.
+					((IClientChannel)channel).Close();
+					factory.Close();
+					host.StandardInput.WriteLine();
+					Assert.True(host.WaitForExit(30000));
+					Assert.True(alive);
+				}
+				finally
+				{
+					// A host left running would hold the port for the tests after this one.
+					if (!host.HasExited)
+						host.Kill();
+				}
 			}
 		}
 	}
