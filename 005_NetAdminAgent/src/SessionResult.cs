@@ -21,6 +21,16 @@ namespace NetAdmin.Agent
 			_sessionStatus = StatusEnum.Success;
 		}
 
+		/// <summary>
+		/// The serializer makes the object without running the constructor, so the table the
+		/// DeviceResults setter locks is created here.
+		/// </summary>
+		[OnDeserializing]
+		private void OnDeserializing(StreamingContext context)
+		{
+			_deviceResults = new Hashtable();
+		}
+
 		[DataMember(IsRequired = true)]
 		public StatusEnum SessionStatus
 		{
