@@ -51,10 +51,20 @@ namespace NetAdmin.Agent.Tests
 			Assert.Equal(2, log.Length);
 			Assert.Contains("\"127.0.0.1\"", log[0]);
 			Assert.Contains("\"127.0.0.3\"", log[1]);
+			Assert.True(wizard.isError(session));
 			Assert.Equal("127.0.0.2", wizard.getFailedAuthDevices(session).Single().IPAddress);
 			Assert.Equal(0, wizard.getErrorDevicesCount(session));
 			Assert.Equal(networkRestarts + 1, Devices.Find("127.0.0.3").History.Count(h => h == "network-restart"));
 			wizard.closeRestartDevices(session);
+
+			// A session cancelled before its start restarts nothing.
+			int history = Devices.Find("127.0.0.1").History.Count;
+			string canceled = wizard.initRestartDevicesSession(new[] { Programs.Device("127.0.0.1", "NA-3500 MFP", null) }, true, true);
+			wizard.cancelRestartDevices(canceled);
+			wizard.startRestartDevices(canceled);
+			Programs.WaitUntil(() => wizard.isRestartDevicesFinished(canceled));
+			Assert.True(wizard.isRestartDevicesFinished(canceled));
+			Assert.Equal(history, Devices.Find("127.0.0.1").History.Count);
 		}
 	}
 }

@@ -212,6 +212,12 @@ namespace NetAdmin.Agent.ServiceBase
             {
                 lock (sessionInfo)
                 {
+                    if (sessionInfo.Canceled)
+                    {
+                        log.Debug("ServiceBase.RestartDeviceWizardService.startRestart canceled. session: " + sessionInfo.SessionID);
+                        return;
+                    }
+
                     sessionInfo.sessionResult = this.RestartDevicesCustom(sessionInfo.CommInfoList, sessionInfo.RestartDevice);
 
                     log.Debug("ServiceBase.RestartDeviceWizardService.startRestart called. session: " + sessionInfo.SessionID);
@@ -500,6 +506,7 @@ namespace NetAdmin.Agent.ServiceBase
             if (failedCommDevices != null && failedCommDevices.Count > 0)
             {
                 session.failedCommDevices = failedCommDevices;
+                session.WasError = true;
             }
         }
 
