@@ -153,14 +153,15 @@ namespace NetAdmin.Agent.ServiceBase
 
         public string start_device_discovery_Advanced(SnmpDiscoveryInfo snmpDiscoveryInfo, Property[] properties)
         {
-            // The handle is used as the key for both stores, and the properties are stored only
-            // after the scan has started, so a device found in that short gap is not polled.
-            string networkHandle = start_device_discovery(snmpDiscoveryInfo);
+            // The network id is the handle the device events carry, so both stores are keyed by it
+            // before the scan starts.
+            if (string.IsNullOrEmpty(snmpDiscoveryInfo.NetworkId))
+                snmpDiscoveryInfo.NetworkId = Guid.NewGuid().ToString();
             lock (propertiesForPolling)
-                propertiesForPolling[networkHandle] = properties;
+                propertiesForPolling[snmpDiscoveryInfo.NetworkId] = properties;
             lock (threadsForDiscovery)
-                threadsForDiscovery[networkHandle] = new List<ManualResetEvent>();
-            return networkHandle;
+                threadsForDiscovery[snmpDiscoveryInfo.NetworkId] = new List<ManualResetEvent>();
+            return start_device_discovery(snmpDiscoveryInfo);
         }
 
         /// <summary>

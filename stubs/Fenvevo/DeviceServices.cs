@@ -69,6 +69,9 @@ namespace Fenvevo.Device.Services.DeviceConnection.ValueObjects
 				{ "snmp-timeout", Settings.SnmpTimeout },
 				{ "snmp-v3-usr", Settings.V3Username },
 				{ "snmp-v3-pwd", Settings.V3Password },
+				{ "snmp-v3-level", Settings.V3Encryption ? SnmpWrapper.SecLevel.AUTH_PRIV : Settings.V3Authentication ? SnmpWrapper.SecLevel.AUTH_NO_PRIV : SnmpWrapper.SecLevel.NO_AUTH_NO_PRIV },
+				{ "snmp-v3-hash", Settings.V3AuthenticationMethod == SnmpParams.AuthProtocol.MD5 ? SnmpWrapper.AuthProtocol.AUTH_MD5 : SnmpWrapper.AuthProtocol.AUTH_SHA },
+				{ "snmp-v3-encryption", Settings.V3EncryptionType == SnmpParams.PrivProtocol.AES ? SnmpWrapper.PrivProtocol.PRIV_AES128 : SnmpWrapper.PrivProtocol.PRIV_DES56 },
 			});
 		}
 

@@ -1,7 +1,7 @@
 // Stand-in for the Fenvevo SNMP discovery and trap server (the device maker's). Discovery sends
 // no SNMP: it walks the stand-in devices (Devices.cs) whose addresses lie in the range it is given
-// and raises "NEW_DEVICE_DEVENT" for each. The trap server really listens on UDP and hands each
-// datagram's sender to its listener.
+// and raises "NEW_DEVICE_DEVENT" for each. The trap server really listens on UDP and hands the
+// sender of each SNMP v1 or v2c trap of its community to its listener.
 using System;
 using System.Collections;
 using System.Collections.Generic;
@@ -124,6 +124,8 @@ namespace Fenvevo.Device.Services.SnmpDiscovery
 				{ "snmp-retry", attributes[prefix + "snmp-retry"] ?? 1 },
 				{ "snmp-readcomm", attributes[prefix + "snmp-readcomm"] },
 				{ "snmp-writecomm", attributes[prefix + "snmp-writecomm"] },
+				{ "snmp-v3-usr", attributes[prefix + "snmp-v3-usr"] },
+				{ "snmp-v3-pwd", attributes[prefix + "snmp-v3-pwd"] },
 				{ "snmp-v3-level", attributes[prefix + "snmp-v3-level"] ?? Core.Adaptors.Snmp.SnmpWrapper.SecLevel.NO_AUTH_NO_PRIV },
 				{ "snmp-v3-hash", attributes[prefix + "snmp-v3-hash"] ?? Core.Adaptors.Snmp.SnmpWrapper.AuthProtocol.NO_AUTH_MD5 },
 				{ "snmp-v3-encryption", attributes[prefix + "snmp-v3-encryption"] ?? Core.Adaptors.Snmp.SnmpWrapper.PrivProtocol.PRIV_NO_DES56129 },
@@ -209,16 +211,16 @@ namespace Fenvevo.Core.Adaptors.Snmp
 			void OnClose(int requestId);
 		}
 
-		/// <summary>One datagram heard: its sender.</summary>
+		/// <summary>One trap heard: its sender.</summary>
 		public class Response
 		{
 			public IPAddress RemoteAddress { get; set; }
 		}
 
-		/// <summary>Listens for trap datagrams on "udp:PORT" (IPv4) or "udp6:PORT" (IPv6).</summary>
+		/// <summary>Listens for SNMP v1 and v2c traps of its community on "udp:PORT" (IPv4) or "udp6:PORT" (IPv6).</summary>
 		public class SnmpTrapServer
 		{
-			UdpClient client;
+			Socket client;
 
 			public bool Listening => client != null;
 
@@ -230,17 +232,18 @@ namespace Fenvevo.Core.Adaptors.Snmp
 				if (v6)
 					socket.SetSocketOption(SocketOptionLevel.IPv6, SocketOptionName.IPv6Only, true);
 				socket.Bind(new IPEndPoint(v6 ? IPAddress.IPv6Any : IPAddress.Any, int.Parse(parts[1])));
-				var udp = new UdpClient { Client = socket };
-				client = udp;
+				client = socket;
 				new Thread(() =>
 				{
+					var datagram = new byte[65536];
 					try
 					{
 						while (true)
 						{
-							var sender = new IPEndPoint(v6 ? IPAddress.IPv6Any : IPAddress.Any, 0);
-							udp.Receive(ref sender);
-							listener.OnAsyncResponse(new Response { RemoteAddress = sender.Address });
+							EndPoint sender = new IPEndPoint(v6 ? IPAddress.IPv6Any : IPAddress.Any, 0);
+							int length = socket.ReceiveFrom(datagram, ref sender);
+							if (IsTrap(datagram, length, community))
+								listener.OnAsyncResponse(new Response { RemoteAddress = ((IPEndPoint)sender).Address });
 						}
 					}
 					catch (Exception)
@@ -252,11 +255,53 @@ namespace Fenvevo.Core.Adaptors.Snmp
 				return true;
 			}
 
+			/// <summary>
+			/// True for a BER sequence of the version, the community and the trap PDU: version 0
+			/// (v1) with a Trap-PDU (0xA4), or version 1 (v2c) with an SNMPv2-Trap-PDU (0xA7).
+			/// </summary>
+			static bool IsTrap(byte[] data, int length, string community)
+			{
+				int position = 0, end = length;
+				if (!ReadHeader(data, ref position, ref end, 0x30))
+					return false;
+				int field = end;
+				if (!ReadHeader(data, ref position, ref field, 0x02) || field - position != 1 || data[position] > 1)
+					return false;
+				byte pduTag = data[position] == 0 ? (byte)0xA4 : (byte)0xA7;
+				position = field;
+				field = end;
+				if (!ReadHeader(data, ref position, ref field, 0x04) || System.Text.Encoding.ASCII.GetString(data, position, field - position) != community)
+					return false;
+				position = field;
+				return ReadHeader(data, ref position, ref end, pduTag);
+			}
+
+			/// <summary>Reads a tag and its length at the position, within end; moves the position to the contents and end to their end.</summary>
+			static bool ReadHeader(byte[] data, ref int position, ref int end, byte tag)
+			{
+				if (end - position < 2 || data[position++] != tag)
+					return false;
+				int length = data[position++];
+				if (length >= 0x80)
+				{
+					// Long form: the low bits count the length bytes that follow.
+					int count = length & 0x7F;
+					if (count == 0 || count > 3 || end - position < count)
+						return false;
+					for (length = 0; count > 0; count--)
+						length = (length << 8) | data[position++];
+				}
+				if (length > end - position)
+					return false;
+				end = position + length;
+				return true;
+			}
+
 			public void Close()
 			{
-				UdpClient udp = client;
+				Socket socket = client;
 				client = null;
-				udp?.Close();
+				socket?.Close();
 			}
 		}
 	}
