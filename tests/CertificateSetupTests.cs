@@ -58,6 +58,12 @@ namespace NetAdmin.Agent.Tests
 			Assert.False(Run(Devices2.Take(1).ToArray(), (s, id) => s.import_device_certificate(id, pkcs12, "not the password", new[] { Protocol.IPP_S }), out log));
 			Assert.Contains("password", log.Last(), StringComparison.OrdinalIgnoreCase);
 
+			string keyless = "keyless-" + Guid.NewGuid().ToString("N").Substring(0, 8);
+			byte[] pem = File.ReadAllBytes(Path.Combine(Path.GetDirectoryName(Programs.MakePkcs12(keyless, "x")), "cert.pem"));
+			Assert.False(Run(Devices2, (s, id) => s.import_device_certificate(id, pem, "", new[] { Protocol.IPP_S }), out log));
+			Assert.Equal(2, log.Count(row => row.Contains("Invalid certificate error or already exists on device")));
+			Assert.All(Devices2, device => Assert.DoesNotContain(Devices.Find(device.IPAddress).Certificates, c => c.Subject == "CN=" + keyless));
+
 			Assert.False(Run(Devices2.Take(1).ToArray(), (s, id) => s.delete_root_certificate(id, "CN=nobody"), out log));
 			Assert.Contains("not found", log.Last(), StringComparison.OrdinalIgnoreCase);
 		}

@@ -64,6 +64,10 @@ namespace NetAdmin.Agent.Tests
 			Assert.Equal(TemplateFileEnum.OK, service.check_multiset_template(template, MultiSetFeatureEnum.SystemSettings, "NA-1200 Printer"));
 			Assert.Equal(TemplateFileEnum.NO_FEATURE, service.check_multiset_template(template, MultiSetFeatureEnum.NetworkSettings, "NA-1200 Printer"));
 			Assert.Equal(TemplateFileEnum.INVALID, service.check_multiset_template(Encoding.UTF8.GetBytes("<settings />"), MultiSetFeatureEnum.SystemSettings, "NA-1200 Printer"));
+			// A model that no device has is refused, as the target and as the template's own.
+			Assert.Equal(TemplateFileEnum.INVALID, service.check_multiset_template(template, MultiSetFeatureEnum.SystemSettings, "NA-9999 Unknown"));
+			byte[] unknownModel = Encoding.UTF8.GetBytes(Encoding.UTF8.GetString(template).Replace("\"NA-3500 MFP\"", "\"XX-0000\""));
+			Assert.Equal(TemplateFileEnum.INVALID, service.check_multiset_template(unknownModel, MultiSetFeatureEnum.SystemSettings, "NA-1200 Printer"));
 
 			LoadFeatureResultEx both = service.get_mset_features_from_device(Programs.Device("127.0.0.1", "NA-3500 MFP", null), new[] { MultiSetFeatureEnum.SystemSettings, MultiSetFeatureEnum.NetworkSettings });
 			Assert.Equal(new[] { MultiSetFeatureEnum.SystemSettings, MultiSetFeatureEnum.NetworkSettings }, service.get_features_from_file(both.Feature).ToArray());

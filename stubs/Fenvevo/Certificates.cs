@@ -186,7 +186,8 @@ namespace Fenvevo.Device.Controllers.CertificateSetupController
 			}
 			return OnDevice(device =>
 			{
-				if (device.Certificates.Any(c => c.Subject == certificate.Subject))
+				// A device certificate needs its private key.
+				if (!certificate.HasPrivateKey || device.Certificates.Any(c => c.Subject == certificate.Subject))
 					return Failed(Reason.InvalidOrExistCertificate);
 				device.Certificates.Add(new DeviceCertificate { Subject = certificate.Subject, Protocols = protocols.ToList() });
 				return Done;

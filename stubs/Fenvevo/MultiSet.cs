@@ -211,7 +211,16 @@ namespace Fenvevo.Device.Applications.CommonMultiSet.Copiers
 			List<Template> templates = Template.ReadAll(path);
 			if (templates.Count != 1 || templates[0].Feature != Name)
 				throw new FormatException("Not a " + Name + " template.");
+			RefuseUnknownModels(templates);
 			sourceTemplates = templates;
+		}
+
+		/// <summary>Throws when the destination model, or a template's model, is one that no device of devices.xml has.</summary>
+		internal void RefuseUnknownModels(List<Template> templates)
+		{
+			foreach (string model in templates.Select(t => t.Model).Concat(destinationType == null ? new string[0] : new[] { destinationType }))
+				if (Devices.FindModel(model) == null)
+					throw new NotSupportedException("Unknown model: " + model);
 		}
 
 		/// <summary>True when the device holds this feature's settings.</summary>
@@ -301,6 +310,7 @@ namespace Fenvevo.Device.Applications.CommonMultiSet.Copiers
 			try
 			{
 				sourceTemplates = Template.ReadAll(path);
+				RefuseUnknownModels(sourceTemplates);
 			}
 			catch (Exception)
 			{
