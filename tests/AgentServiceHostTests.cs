@@ -15,7 +15,9 @@ namespace NetAdmin.Agent.Tests
 		public void RunsUnderMonoServiceAndStops()
 		{
 			string agentLog = Path.Combine(Programs.Out, "logs", "agent.log");
+			string sysInfoLog = Path.Combine(Programs.Out, "logs", "sysinfo.log");
 			long logStart = File.Exists(agentLog) ? new FileInfo(agentLog).Length : 0;
+			long sysInfoStart = File.Exists(sysInfoLog) ? new FileInfo(sysInfoLog).Length : 0;
 			var info = new ProcessStartInfo("mono-service", "--no-daemon -l:" + Path.Combine(Path.GetTempPath(), Guid.NewGuid() + ".lock") + " AgentServiceHost.exe")
 			{
 				UseShellExecute = false,
@@ -41,6 +43,8 @@ namespace NetAdmin.Agent.Tests
 						Thread.Sleep(500);
 					}
 				}
+				// The system information is collected beside the start; its last line is the daylight saving period.
+				Programs.WaitUntil(() => Tail(sysInfoLog, sysInfoStart).Contains("Daylight saving time for year"));
 				Process.Start("kill", service.Id.ToString()).WaitForExit();
 				bool stopped = service.WaitForExit(30000);
 				// A service left running would hold the port for the tests after this one.
@@ -50,14 +54,26 @@ namespace NetAdmin.Agent.Tests
 				Assert.True(alive);
 			}
 
-			string log;
-			using (var stream = new FileStream(agentLog, FileMode.Open, FileAccess.Read, FileShare.ReadWrite))
-			{
-				stream.Position = logStart;
-				log = new StreamReader(stream).ReadToEnd();
-			}
+			string log = Tail(agentLog, logStart);
 			Assert.Contains("Agent Service is available for requests.", log);
 			Assert.Contains("Services were stopped.", log);
+			string sysInfo = Tail(sysInfoLog, sysInfoStart);
+			Assert.Contains("Processor: ", sysInfo);
+			Assert.Contains("Logical Processors: ", sysInfo);
+			Assert.Contains("Standard time name:", sysInfo);
+			Assert.DoesNotContain("Cannot write System information.", sysInfo);
+		}
+
+		/// <summary>What a log file holds from the position given on, read while the service may still write it.</summary>
+		static string Tail(string file, long start)
+		{
+			if (!File.Exists(file))
+				return string.Empty;
+			using (var stream = new FileStream(file, FileMode.Open, FileAccess.Read, FileShare.ReadWrite))
+			{
+				stream.Position = start;
+				return new StreamReader(stream).ReadToEnd();
+			}
 		}
 
 		[Theory]

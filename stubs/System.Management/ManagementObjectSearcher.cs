@@ -52,6 +52,8 @@ namespace System.Management
 					{ "Version", File.ReadAllText("/proc/sys/kernel/osrelease").Trim() },
 					{ "Manufacturer", File.ReadAllText("/proc/sys/kernel/ostype").Trim() },
 					{ "CSName", Environment.MachineName },
+					// There is no Windows directory here: this machine's system root stands in for it.
+					{ "WindowsDirectory", "/" },
 					// kB, as WMI gives it.
 					{ "TotalVisibleMemorySize", ReadField("/proc/meminfo", "MemTotal", ':').Split(' ')[0] },
 				}));
