@@ -38,7 +38,9 @@ namespace NetAdmin.Agent.Tests
 						((IClientChannel)channel).Close();
 						factory.Close();
 					}
-					catch (CommunicationException)
+					// Until the host has opened this service, Mono's listener on the port answers 400 for its
+					// path, which comes as a WebException.
+					catch (Exception e) when (e is CommunicationException || e is System.Net.WebException)
 					{
 						Thread.Sleep(500);
 					}
