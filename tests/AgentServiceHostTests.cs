@@ -48,7 +48,7 @@ namespace NetAdmin.Agent.Tests
 				// The system information is collected beside the start; its last line is the daylight saving period.
 				Programs.WaitUntil(() => Tail(sysInfoLog, sysInfoStart).Contains("Daylight saving time for year"));
 				Process.Start("kill", service.Id.ToString()).WaitForExit();
-				bool stopped = service.WaitForExit(30000);
+				bool stopped = service.WaitForExit(Programs.ExitWait);
 				// A service left running would hold the port for the tests after this one.
 				if (!stopped)
 					service.Kill();

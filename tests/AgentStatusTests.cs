@@ -66,7 +66,7 @@ namespace NetAdmin.Agent.Tests
 					SessionResult refused = Call<IDeviceRestartService, SessionResult>("DeviceRestartService",
 						service => service.RestartDevice(Programs.Device("127.0.0.2", "NA-1200 Printer", null, "wrong")));
 					host.StandardInput.WriteLine();
-					Assert.True(host.WaitForExit(30000));
+					Assert.True(host.WaitForExit(Programs.ExitWait));
 					Assert.True(alive);
 					Assert.Equal(StatusEnum.Error, refused.SessionStatus);
 					Assert.Equal("authenticationError", refused.DeviceResults["127.0.0.2"]);

@@ -12,6 +12,12 @@ namespace NetAdmin.Agent.Tests
 	{
 		public static readonly string Out = FindOut();
 
+		/// <summary>
+		/// How long a host may take to exit once stopped, in ms. At its end Mono waits for the thread
+		/// pool's parked workers, which wake after 5 to 60 s when the shutdown does not reach them.
+		/// </summary>
+		public const int ExitWait = 90000;
+
 		public static string Bin(string file) => Path.Combine(Out, "bin", file);
 
 		static string FindOut()
