@@ -32,11 +32,7 @@ namespace NetAdmin.Agent.Tests
 				{
 					try
 					{
-						var factory = new ChannelFactory<IAgentStatusService>(new BasicHttpBinding(), "http://localhost:8731/AgentStatusService");
-						IAgentStatusService channel = factory.CreateChannel();
-						alive = channel.agent_alive();
-						((IClientChannel)channel).Close();
-						factory.Close();
+						alive = Programs.Call<IAgentStatusService, bool>("AgentStatusService", status => status.agent_alive());
 					}
 					// Until the host has opened this service, Mono's listener on the port answers 400 for its
 					// path, which comes as a WebException.

@@ -1,6 +1,4 @@
-using System;
 using System.IO;
-using System.ServiceModel;
 using System.Xml;
 using Ionic.Zip;
 using Xunit;
@@ -41,18 +39,6 @@ namespace NetAdmin.Agent.Tests
 			Assert.Equal(revision, service.get_model_support_revision());
 		}
 
-		/// <summary>Calls a service of the running host through its contract over HTTP, then closes the channel.</summary>
-		static TResult Call<TContract, TResult>(string name, Func<TContract, TResult> call)
-		{
-			var factory = new ChannelFactory<TContract>(new BasicHttpBinding(), "http://localhost:8731/" + name);
-			TContract channel = factory.CreateChannel();
-			TResult result = call(channel);
-			// The channel is closed too, so the host has no open connection to wait for when it stops.
-			((IClientChannel)channel).Close();
-			factory.Close();
-			return result;
-		}
-
 		[Fact]
 		public void ConsoleHostAnswersOverHttp()
 		{
@@ -61,9 +47,9 @@ namespace NetAdmin.Agent.Tests
 				try
 				{
 					Assert.Equal("The service is ready.", host.StandardOutput.ReadLine());
-					bool alive = Call<IAgentStatusService, bool>("AgentStatusService", service => service.agent_alive());
+					bool alive = Programs.Call<IAgentStatusService, bool>("AgentStatusService", service => service.agent_alive());
 					// A SessionResult read back through the contract, as a console reads it.
-					SessionResult refused = Call<IDeviceRestartService, SessionResult>("DeviceRestartService",
+					SessionResult refused = Programs.Call<IDeviceRestartService, SessionResult>("DeviceRestartService",
 						service => service.RestartDevice(Programs.Device("127.0.0.2", "NA-1200 Printer", null, "wrong")));
 					host.StandardInput.WriteLine();
 					Assert.True(host.WaitForExit(Programs.ExitWait));

@@ -1,6 +1,7 @@
 using System;
 using System.Diagnostics;
 using System.IO;
+using System.ServiceModel;
 using Xunit;
 
 [assembly: CollectionBehavior(DisableTestParallelization = true)]
@@ -95,6 +96,18 @@ namespace NetAdmin.Agent.Tests
 		{
 			for (int i = 0; i < attempts && !condition(); i++)
 				System.Threading.Thread.Sleep(100);
+		}
+
+		/// <summary>Calls a service of the running host through its contract over HTTP, then closes the channel.</summary>
+		public static TResult Call<TContract, TResult>(string name, Func<TContract, TResult> call)
+		{
+			var factory = new ChannelFactory<TContract>(new BasicHttpBinding(), "http://localhost:8731/" + name);
+			TContract channel = factory.CreateChannel();
+			TResult result = call(channel);
+			// The channel is closed too, so the host has no open connection to wait for when it stops.
+			((IClientChannel)channel).Close();
+			factory.Close();
+			return result;
 		}
 
 		public static string Run(string exe, string args, string workDir = null)
