@@ -75,17 +75,28 @@ namespace NetAdmin.Agent.Tests
 		}
 
 		[Theory]
-		[InlineData(2.0, "25")]
-		[InlineData(0.2, "15")]
-		[InlineData(9.0, "35")]
-		public void ChoosesTheThreadCategoryByClockSpeed(double clockGHz, string discoveryThreads)
+		[InlineData(2.0, "25", "en-US")]
+		[InlineData(0.2, "15", "en-US")]
+		[InlineData(9.0, "35", "en-US")]
+		// The file's bounds are written with a dot, whatever decimal separator the machine uses.
+		[InlineData(2.0, "25", "de-DE")]
+		public void ChoosesTheThreadCategoryByClockSpeed(double clockGHz, string discoveryThreads, string culture)
 		{
 			MethodInfo choose = Assembly.LoadFrom(Programs.Bin("AgentServiceHost.exe"))
 				.GetType("NetAdmin.Agent.AgentServiceHost.AgentServiceHost")
 				.GetMethod("GetThreadValuesFromConfig", BindingFlags.NonPublic | BindingFlags.Static);
 			var resources = new Dictionary<string, object> { { "AddressWidth", 64u }, { "MaxClockSpeed", clockGHz } };
-
-			var values = (Dictionary<string, uint>)choose.Invoke(null, new object[] { log4net.LogManager.GetLogger("agent.log"), Path.Combine(Programs.Out, "conf", "threadingconf.xml"), resources });
+			System.Globalization.CultureInfo machineCulture = Thread.CurrentThread.CurrentCulture;
+			Thread.CurrentThread.CurrentCulture = new System.Globalization.CultureInfo(culture);
+			Dictionary<string, uint> values;
+			try
+			{
+				values = (Dictionary<string, uint>)choose.Invoke(null, new object[] { log4net.LogManager.GetLogger("agent.log"), Path.Combine(Programs.Out, "conf", "threadingconf.xml"), resources });
+			}
+			finally
+			{
+				Thread.CurrentThread.CurrentCulture = machineCulture;
+			}
 
 			Assert.Equal(discoveryThreads, values["DeviceDiscoveryService"].ToString());
 		}

@@ -241,6 +241,7 @@ namespace NetAdmin.Agent.AgentServiceHost
                     log.Info("Timeout exception is occurred.", exp);
                 }
                 this.WriteEventLog(exp.Message);
+                throw;
             }
             catch (CommunicationException exp)
             {
@@ -249,6 +250,7 @@ namespace NetAdmin.Agent.AgentServiceHost
                     log.Info("Communication exception is occurred.", exp);
                 }
                 this.WriteEventLog(exp.Message);
+                throw;
             }
             catch (Exception exp)
             {
@@ -257,8 +259,8 @@ namespace NetAdmin.Agent.AgentServiceHost
                     log.Info("Unexpected exception is occurred.", exp);
                 }
                 this.WriteEventLog(exp.Message);
-                // Rethrowing lets the service control manager see the start as failed. The timeout
-                // and communication cases above do not rethrow.
+                // Rethrowing lets the service control manager see the start as failed, as in the
+                // timeout and communication cases above.
                 throw exp;
             }
         }
@@ -554,6 +556,7 @@ namespace NetAdmin.Agent.AgentServiceHost
 
                 string SP = reg.GetValue("SP").ToString();
                 log.Info(string.Format("SP {0}", SP));
+                reg.Close();
             }
             else
             {
@@ -575,6 +578,7 @@ namespace NetAdmin.Agent.AgentServiceHost
 
                 string SP = reg.GetValue("SP").ToString();
                 log.Info(string.Format("SP {0}", SP));
+                reg.Close();
             }
             else
             {
@@ -931,7 +935,7 @@ namespace NetAdmin.Agent.AgentServiceHost
                         // Example: a 2.4 GHz clock matches a category with minCPUGHz 2.0 and
                         // maxCPUGHz 3.0. A category with maxCPUGHz 2.4 would also match, because
                         // the comparison is inclusive.
-                        if ((Convert.ToDouble(node.Attributes["minCPUGHz"].Value) <= MaxClockSpeed) && (MaxClockSpeed <= Convert.ToDouble(node.Attributes["maxCPUGHz"].Value)))
+                        if ((Convert.ToDouble(node.Attributes["minCPUGHz"].Value, CultureInfo.InvariantCulture) <= MaxClockSpeed) && (MaxClockSpeed <= Convert.ToDouble(node.Attributes["maxCPUGHz"].Value, CultureInfo.InvariantCulture)))
                         {
                             nodeToload = node;
                             log.InfoFormat("Configuration based on resources belongs to {0}", nodeToload.Attributes["name"].Value);
@@ -939,12 +943,12 @@ namespace NetAdmin.Agent.AgentServiceHost
                         }
                         else
                         {
-                            if ((tmpMinNode == null) || (Convert.ToDouble(node.Attributes["minCPUGHz"].Value) < Convert.ToDouble(tmpMinNode.Attributes["minCPUGHz"].Value)))
+                            if ((tmpMinNode == null) || (Convert.ToDouble(node.Attributes["minCPUGHz"].Value, CultureInfo.InvariantCulture) < Convert.ToDouble(tmpMinNode.Attributes["minCPUGHz"].Value, CultureInfo.InvariantCulture)))
                             {
                                 tmpMinNode = node;
                             }
 
-                            if ((tmpMaxNode == null) || (Convert.ToDouble(node.Attributes["maxCPUGHz"].Value) > Convert.ToDouble(tmpMaxNode.Attributes["maxCPUGHz"].Value)))
+                            if ((tmpMaxNode == null) || (Convert.ToDouble(node.Attributes["maxCPUGHz"].Value, CultureInfo.InvariantCulture) > Convert.ToDouble(tmpMaxNode.Attributes["maxCPUGHz"].Value, CultureInfo.InvariantCulture)))
                             {
                                 tmpMaxNode = node;
                             }
@@ -956,11 +960,11 @@ namespace NetAdmin.Agent.AgentServiceHost
                 if (nodeToload == null)
                 {
                     // let's find at least value that's closest to actual resources of given PC
-                    if (MaxClockSpeed < Convert.ToDouble(tmpMinNode.Attributes["minCPUGHz"].Value))
+                    if (MaxClockSpeed < Convert.ToDouble(tmpMinNode.Attributes["minCPUGHz"].Value, CultureInfo.InvariantCulture))
                     {
                         nodeToload = tmpMinNode;
                     }
-                    else if (MaxClockSpeed > Convert.ToDouble(tmpMaxNode.Attributes["maxCPUGHz"].Value))
+                    else if (MaxClockSpeed > Convert.ToDouble(tmpMaxNode.Attributes["maxCPUGHz"].Value, CultureInfo.InvariantCulture))
                     {
                         nodeToload = tmpMaxNode;
                     }
