@@ -58,6 +58,19 @@ namespace NetAdmin.Agent.Tests
 		}
 
 		[Fact]
+		public void FindsAHardDiskOnlyInTheNameTable()
+		{
+			var op = new HardDiskOp { LogicType = 1 };
+			const string names = "@PJL KGETNEXTOBJ OBJ=\"#1.3.6.1.4.1.1347.43.20.1.1.2\"\r\n\"#1.3.6.1.4.1.1347.43.20.1.1.2.1\" 1 2 3\r\n\f";
+			const string services = "@PJL KGETNEXTOBJ OBJ=\"#1.3.6.1.4.1.1347.43.20.1.1.3\"\r\n\"#1.3.6.1.4.1.1347.43.20.1.1.3.1\" 1 2 4\r\n\f";
+			// A walk that runs past its table answers with the next table's first row.
+			const string nextTable = "@PJL KGETNEXTOBJ OBJ=\"#1.3.6.1.4.1.1347.43.20.1.1.3.1\"\r\n\"#1.3.6.1.4.1.1347.43.20.1.1.4.1\" 1 2 7\r\n\f";
+
+			Assert.Equal("No", op.GetValue(names + services + nextTable, 0));
+			Assert.Equal("Yes", op.GetValue(names.Replace(" 3\r", " 7\r") + services, 0));
+		}
+
+		[Fact]
 		public void ReadsTrayTables()
 		{
 			const string trays = "@PJL INFO KINTRAYSTATUS\r\nIN TRAY STATUS [3 TABLE]\r\n\tMP OK A4\r\n\tCASSETTE1 OK LETTER\r\n\tCASSETTE2 EMPTY \"FF 9X9\"\r\nEND=1\r\n";

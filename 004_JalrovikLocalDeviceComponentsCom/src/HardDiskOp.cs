@@ -54,7 +54,7 @@ namespace Jalrovik.LocalDeviceComponents.CommandCodec.Operators
                     SplitResponse(responseItems[counter], ref i, ref scope, ref oidValue, ref type);
                     // names - "#1.3.6.1.4.1.1347.43.20.1.1.2"
                     // services - "#1.3.6.1.4.1.1347.43.20.1.1.3"
-                    if (type.StartsWith("\"#1.3.6.1.4.1.1347.43.20.1.1.2") && oidValue == "5" || oidValue == "7" || oidValue == "8")
+                    if (type.StartsWith("\"#1.3.6.1.4.1.1347.43.20.1.1.2") && (oidValue == "5" || oidValue == "7" || oidValue == "8"))
                     {
                         // The stored key is the index suffix after the table prefix. A name and a
                         // service row match when their suffixes are equal.
