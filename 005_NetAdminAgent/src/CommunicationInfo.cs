@@ -25,14 +25,23 @@ namespace NetAdmin.Agent {
         /// <summary>
         /// Returns the address in IPAddress text form. A literal address is parsed directly.
         /// Anything else is treated as a host name and resolved by DNS on every call, with no
-        /// caching.
+        /// caching. No address, or a host name that does not resolve, gives null.
         /// </summary>
         private string ensureIpAddress(string address) {
             IPAddress ipAddress = null ;
 
+            if (address == null) {
+                return null;
+            }
+
             if (! System.Net.IPAddress.TryParse(address, out ipAddress)) {
                 // Not an IP address, host name may be passed
-                IPHostEntry entry = Dns.GetHostEntry(address);
+                IPHostEntry entry = null;
+                try {
+                    entry = Dns.GetHostEntry(address);
+                } catch (System.Net.Sockets.SocketException) {
+                    // An unknown host name is logged below, as one that cannot be resolved.
+                }
 
                 if (entry != null && entry.AddressList != null && entry.AddressList.Length > 0) {
                     // All resolved addresses are logged so that a choice between several can be
@@ -49,7 +58,7 @@ namespace NetAdmin.Agent {
             }
 
 
-            return ipAddress.ToString();
+            return (ipAddress == null) ? null : ipAddress.ToString();
         }
 
 
@@ -63,7 +72,7 @@ namespace NetAdmin.Agent {
         public SnmpTarget SnmpTarget {
             get { 
                 // Reading IPAddress here can trigger a DNS lookup.
-                if (_snmpParams.InetAddress == null && IPAddress != null) {
+                if (_snmpParams != null && _snmpParams.InetAddress == null && IPAddress != null) {
                     _snmpParams.SetAddress(IPAddress);
                 }
                 return _snmpParams; 
@@ -658,12 +667,13 @@ namespace NetAdmin.Agent {
         /// </summary>
         public Hashtable ConvertToHashtable() {
             Hashtable property = new Hashtable();
-            // A version outside 1..3 is forced to 1. This also overwrites the field, so the object
-            // reports version 1 from then on.
-            if ((_snmpVersion <= 0) || (_snmpVersion > 3))
+            // A version outside 1..3, and 2, which goes as SNMPv1 with the community strings, is
+            // forced to 1. This also overwrites the field, so the object reports version 1 from then
+            // on.
+            if ((_snmpVersion <= 0) || (_snmpVersion == 2) || (_snmpVersion > 3))
                 _snmpVersion = 1;
             SnmpWrapper.ProtocolVersion version = 0;
-            // Only 1 maps to Version1. Both 2 and 3 map to Version3.
+            // Only 1 maps to Version1, and 3 to Version3.
             if (_snmpVersion == 1)
                 version = SnmpWrapper.ProtocolVersion.Version1;
             else
@@ -674,8 +684,7 @@ namespace NetAdmin.Agent {
             property.Add("snmp-timeout", _timeout);
             property.Add("snmp-retry", _retry);
 
-            // Only versions 1 and 3 add credential entries. Version 1 gets the community strings
-            // and version 3 gets the user-based settings.
+            // Version 1 gets the community strings and version 3 gets the user-based settings.
             if (_snmpVersion == 1) {
                 property.Add("snmp-readcomm", _readCommunity);
                 property.Add("snmp-writecomm", _writeCommunity);

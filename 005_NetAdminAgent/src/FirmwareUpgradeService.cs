@@ -19,8 +19,7 @@ namespace NetAdmin.Agent
         private IFirmwareUpgradeService service;
 
         /// <summary>
-        /// Unlike the other services, a lookup failure is only logged. The field then stays null,
-        /// and every method below throws a NullReferenceException.
+        /// A lookup failure is logged and then thrown to the caller, as the other services do.
         /// </summary>
         public FirmwareUpgradeService()
         {
@@ -37,6 +36,7 @@ namespace NetAdmin.Agent
                 // enabled for this logger.
                 LogManager.GetLogger("agent.log").Debug("NetAdmin.Agent.FirmwareUpgradeService. Exception.Message: " + ex.Message);
                 LogManager.GetLogger("agent.log").Debug("NetAdmin.Agent.FirmwareUpgradeService. Exception.StackTrace: " + ex.StackTrace);
+                throw;
             }
         }
 

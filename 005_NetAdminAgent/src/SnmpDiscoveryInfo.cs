@@ -285,8 +285,9 @@ namespace NetAdmin.Agent
 		{
 			Hashtable discoveryParams = new Hashtable();
 
-			// If the snmp version has not been set correctly, we default it to SNMPv1...
-			if (_snmpVersion <= 0 || _snmpVersion > 3)
+			// If the snmp version has not been set correctly, we default it to SNMPv1... SNMPv2 goes as
+			// SNMPv1 with the community strings, as the constructor reads it.
+			if (_snmpVersion <= 0 || _snmpVersion == 2 || _snmpVersion > 3)
 			{
 				_snmpVersion = 1;
 			}
@@ -297,9 +298,6 @@ namespace NetAdmin.Agent
 			}
 			else
 			{
-				// A version of 2 is not remapped by the range check and lands here as SNMPv3, yet
-				// neither credential branch below matches 2, so such a table carries no community
-				// or v3 user.
 				convertedVersion = SnmpWrapper.ProtocolVersion.SNMPV3;
 			}
 
@@ -381,8 +379,9 @@ namespace NetAdmin.Agent
 		{
 			Hashtable discoveryParams = new Hashtable();
 
-			// If the snmp version has not been set correctly, we default it to SNMPv1...
-			if (_snmpVersion <= 0 || _snmpVersion > 3)
+			// If the snmp version has not been set correctly, we default it to SNMPv1... SNMPv2 goes as
+			// SNMPv1 with the community strings, as the constructor reads it.
+			if (_snmpVersion <= 0 || _snmpVersion == 2 || _snmpVersion > 3)
 			{
 				_snmpVersion = 1;
 			}

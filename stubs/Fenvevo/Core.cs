@@ -127,7 +127,7 @@ namespace Fenvevo.Core.Security.Protection
 	/// <summary>Masks the values of password-like fields in text bound for a log.</summary>
 	public static class LogProtector
 	{
-		static readonly Regex secret = new Regex(@"((?:password|pwd|passwd|community)[^:=\r\n]*[:=]\s*)([^\r\n,;]*)", RegexOptions.IgnoreCase);
+		static readonly Regex secret = new Regex(@"((?:password|pwd|passwd|community)[^:=\r\n]*[:=][ \t]*)([^\r\n,;]*)", RegexOptions.IgnoreCase);
 
 		public static string Protect(object value)
 		{
