@@ -50,12 +50,12 @@ namespace LogDecoder
 
 						do
 						{
-							// A read shorter than the buffer ends the loop. A read of zero bytes
-							// writes nothing.
+							// A read of zero bytes ends the loop and writes nothing; a shorter read
+							// does not end it, since a stream may return less before its end.
 							count = sourceStream.Read(buffer, 0, buffer.Length);
 							DecodeBuffer(buffer, count);
 							destStream.Write(buffer, 0, count);
-						} while (count == buffer.Length);
+						} while (count > 0);
 					}
 				}
 
