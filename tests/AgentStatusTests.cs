@@ -40,6 +40,26 @@ namespace NetAdmin.Agent.Tests
 		}
 
 		[Fact]
+		public void UpdatesModelSupportWithItsSubfolders()
+		{
+			Programs.LoadAddIns();
+			var service = new AgentStatusService();
+			int revision = service.get_model_support_revision();
+			string modelFile = Path.Combine(Path.GetDirectoryName(VersionsFile), "models", "NA-3500 MFP.xml");
+			var archive = new MemoryStream();
+			using (var zip = new ZipFile())
+			{
+				zip.AddEntry("versions.xml", "<versions><modelsupport version=\"" + (revision + 1) + "\" /></versions>");
+				zip.AddEntry("shared/def/models/NA-3500 MFP.xml", "<model name=\"NA-3500 MFP\" revision=\"" + (revision + 1) + "\" />");
+				zip.Save(archive);
+			}
+
+			Assert.True(service.update_model_support(archive.ToArray()));
+			Assert.Equal(revision + 1, service.get_model_support_revision());
+			Assert.Contains("revision=\"" + (revision + 1) + "\"", File.ReadAllText(modelFile));
+		}
+
+		[Fact]
 		public void ConsoleHostAnswersOverHttp()
 		{
 			using (var host = Programs.Start("AgentConsoleHost.exe", ""))

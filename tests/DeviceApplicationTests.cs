@@ -61,6 +61,8 @@ namespace NetAdmin.Agent.Tests
 			Assert.Contains("hypas_reason_authentication_error", log.Single());
 
 			Assert.False(service.get_installation_package_info(Encoding.UTF8.GetBytes("PK\u0003\u0004 not a package")).IsValidPackage);
+			// Install-and-activate reads the package before any device; a session that cannot ends failed.
+			Assert.False(Run(service, new[] { device }, session => service.install_activate_application(session, Encoding.UTF8.GetBytes("not a package"), null), out log));
 		}
 	}
 }

@@ -5,6 +5,7 @@ using System.Linq;
 using System.Net;
 using System.Net.Security;
 using System.Net.Sockets;
+using System.Security.Authentication;
 using System.Security.Cryptography.X509Certificates;
 using System.Text;
 using System.Threading.Tasks;
@@ -39,6 +40,46 @@ namespace NetAdmin.Agent.Tests
 			return listener;
 		}
 
+		/// <summary>
+		/// Answers one connection over TLS 1.2 only, as a device's web server that takes no older protocol:
+		/// gives back the request, its header and the body its Content-Length counts, or null when the
+		/// client ends the handshake.
+		/// </summary>
+		static Task<string> ServeTls(TcpListener listener, X509Certificate2 certificate, byte[] reply)
+		{
+			return Task.Run(() =>
+			{
+				using (TcpClient client = listener.AcceptTcpClient())
+				using (var tls = new SslStream(client.GetStream()))
+				{
+					try
+					{
+						tls.AuthenticateAsServer(certificate, false, SslProtocols.Tls12, false);
+					}
+					catch (Exception e) when (e is IOException || e is AuthenticationException)
+					{
+						return null;
+					}
+					var request = new MemoryStream();
+					var buffer = new byte[8192];
+					int length = -1;
+					while (length < 0 || request.Length < length)
+					{
+						int count = tls.Read(buffer, 0, buffer.Length);
+						if (count == 0)
+							break;
+						request.Write(buffer, 0, count);
+						string text = Encoding.ASCII.GetString(request.ToArray());
+						int end = text.IndexOf("\r\n\r\n");
+						if (end >= 0 && length < 0)
+							length = end + 4 + int.Parse(text.Split('\n').FirstOrDefault(l => l.StartsWith("Content-Length:", StringComparison.OrdinalIgnoreCase))?.Substring(15).Trim() ?? "0");
+					}
+					tls.Write(reply, 0, reply.Length);
+					return Encoding.ASCII.GetString(request.ToArray());
+				}
+			});
+		}
+
 		[Fact]
 		public void RelaysARequestToTheDeviceWebServer()
 		{
@@ -64,6 +105,57 @@ namespace NetAdmin.Agent.Tests
 
 			Assert.EndsWith("hello", Encoding.ASCII.GetString(response));
 			Assert.Contains("Host: 127.0.0.1\n", server.Result);
+			listener.Stop();
+		}
+
+		[Fact]
+		public void RelaysARequestOverTlsToATrustedDeviceOnly()
+		{
+			Programs.LoadAddIns();
+			string pkcs12 = Programs.MakePkcs12("127.0.0.1", "secret");
+			var certificate = new X509Certificate2(pkcs12, "secret");
+			TcpListener listener = Listen();
+			// The high bit of the port asks for TLS.
+			int port = ((IPEndPoint)listener.LocalEndpoint).Port | 0x10000000;
+			byte[] request = Encoding.ASCII.GetBytes("GET /start.htm HTTP/1.0\r\nHost: console.example\r\n\r\n");
+
+			byte[] reply = Encoding.ASCII.GetBytes("HTTP/1.0 200 OK\r\nContent-Length: 5\r\n\r\nhello");
+			Task<string> trusted = ServeTls(listener, certificate, reply);
+			Action untrust = Programs.Trust(pkcs12);
+			byte[] response;
+			try
+			{
+				response = new CommandCenterForwardingService().GetResponce("127.0.0.1", port, request);
+			}
+			finally
+			{
+				untrust();
+			}
+			Assert.EndsWith("hello", Encoding.ASCII.GetString(response));
+			Assert.Contains("Host: 127.0.0.1\r\n", trusted.Result);
+
+			// Once the machine no longer trusts the device's certificate, nothing is sent to it.
+			Task<string> untrusted = ServeTls(listener, certificate, reply);
+			Assert.Empty(new CommandCenterForwardingService().GetResponce("127.0.0.1", port, request));
+			Assert.Null(untrusted.Result);
+			listener.Stop();
+		}
+
+		[Fact]
+		public void GivesUpOnADeviceThatNeverReplies()
+		{
+			Programs.LoadAddIns();
+			TcpListener listener = Listen();
+			int port = ((IPEndPoint)listener.LocalEndpoint).Port;
+			Task<TcpClient> silent = Task.Run(() => listener.AcceptTcpClient());
+
+			Task<byte[]> forwarded = Task.Run(() => new CommandCenterForwardingService().GetResponce("127.0.0.1", port,
+				Encoding.ASCII.GetBytes("GET /start.htm HTTP/1.0\r\nHost: console.example\r\n\r\n")));
+
+			// The reply is waited for, then read, 30 s each at the most.
+			Assert.True(forwarded.Wait(90000));
+			Assert.Empty(forwarded.Result);
+			silent.Result.Close();
 			listener.Stop();
 		}
 
@@ -114,47 +206,60 @@ namespace NetAdmin.Agent.Tests
 		}
 
 		[Fact]
-		public void PostsAnIppPrintJobOverHttps()
+		public void AnswersForEveryDeviceOfALongOrFaultyList()
 		{
 			Programs.LoadAddIns();
-			var certificate = new X509Certificate2(Programs.MakePkcs12("127.0.0.1", "secret"), "secret");
+			// More devices than one wait takes at once.
+			CommunicationInfo[] many = Enumerable.Range(1, 65).Select(i => Programs.Device("127.0.0.1", "NA-3500 MFP", null, "wrong")).ToArray();
+			many[64].IPAddress = "127.0.0.2";
+
+			SessionResult result = new TCPSendDataService().TCPSendData(many, 9, new byte[] { 1 });
+
+			Assert.Equal(StatusEnum.Error, result.SessionStatus);
+			Assert.Equal("Authentication error", result.DeviceResults["127.0.0.2"]);
+
+			// A device without an address is answered for, and the others are still sent to.
+			result = new TCPSendDataService().TCPSendData(new[] { Programs.Device(null, null, null), Programs.Device("127.0.0.1", "NA-3500 MFP", null, "wrong") }, 9, new byte[] { 1 });
+
+			Assert.Equal(StatusEnum.Error, result.SessionStatus);
+			Assert.Equal("Unexpected response", result.DeviceResults[""]);
+			Assert.Equal("Authentication error", result.DeviceResults["127.0.0.1"]);
+		}
+
+		[Fact]
+		public void PostsAnIppPrintJobOverHttpsToATrustedDeviceOnly()
+		{
+			Programs.LoadAddIns();
+			string pkcs12 = Programs.MakePkcs12("127.0.0.1", "secret");
+			var certificate = new X509Certificate2(pkcs12, "secret");
 			TcpListener listener = Listen();
 			int port = ((IPEndPoint)listener.LocalEndpoint).Port;
-			Task<byte[]> server = Task.Run(() =>
-			{
-				using (TcpClient client = listener.AcceptTcpClient())
-				using (var tls = new SslStream(client.GetStream()))
-				{
-					tls.AuthenticateAsServer(certificate);
-					var request = new MemoryStream();
-					var buffer = new byte[8192];
-					int length = -1;
-					while (length < 0 || request.Length < length)
-					{
-						int count = tls.Read(buffer, 0, buffer.Length);
-						if (count == 0)
-							break;
-						request.Write(buffer, 0, count);
-						string text = Encoding.ASCII.GetString(request.ToArray());
-						int end = text.IndexOf("\r\n\r\n");
-						if (end >= 0 && length < 0)
-							length = end + 4 + int.Parse(text.Split('\n').First(l => l.StartsWith("Content-Length:", StringComparison.OrdinalIgnoreCase)).Substring(15).Trim());
-					}
-					byte[] ipp = { 1, 1, 0, 0, 0, 0, 0, 1, 3 };
-					byte[] head = Encoding.ASCII.GetBytes("HTTP/1.1 200 OK\r\nContent-Type: application/ipp\r\nContent-Length: " + ipp.Length + "\r\nConnection: close\r\n\r\n");
-					tls.Write(head.Concat(ipp).ToArray());
-					return request.ToArray();
-				}
-			});
+			byte[] ipp = { 1, 1, 0, 0, 0, 0, 0, 1, 3 };
+			byte[] reply = Encoding.ASCII.GetBytes("HTTP/1.1 200 OK\r\nContent-Type: application/ipp\r\nContent-Length: " + ipp.Length + "\r\nConnection: close\r\n\r\n").Concat(ipp).ToArray();
 			byte[] data = Encoding.ASCII.GetBytes("print me securely");
+			CommunicationInfo[] device = { Programs.Device("127.0.0.1", "NA-3500 MFP", null) };
 
-			SessionResult result = new TCPSendDataService().IppsSendData(new[] { Programs.Device("127.0.0.1", "NA-3500 MFP", null) }, ":" + port + "/ipp/print", data);
+			Task<string> server = ServeTls(listener, certificate, reply);
+			Action untrust = Programs.Trust(pkcs12);
+			SessionResult result;
+			try
+			{
+				result = new TCPSendDataService().IppsSendData(device, ":" + port + "/ipp/print", data);
+			}
+			finally
+			{
+				untrust();
+			}
 
 			Assert.Equal(StatusEnum.Success, result.SessionStatus);
-			string request = Encoding.ASCII.GetString(server.Result);
-			Assert.StartsWith("POST /ipp/print", request);
-			Assert.Contains("application/ipp", request);
-			Assert.EndsWith("print me securely", request);
+			Assert.StartsWith("POST /ipp/print", server.Result);
+			Assert.Contains("application/ipp", server.Result);
+			Assert.EndsWith("print me securely", server.Result);
+
+			// A device whose certificate this machine does not trust gets no print data.
+			server = ServeTls(listener, certificate, reply);
+			Assert.Equal(StatusEnum.Error, new TCPSendDataService().IppsSendData(device, ":" + port + "/ipp/print", data).SessionStatus);
+			Assert.Null(server.Result);
 			listener.Stop();
 		}
 	}

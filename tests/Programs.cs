@@ -1,6 +1,7 @@
 using System;
 using System.Diagnostics;
 using System.IO;
+using System.Security.Cryptography.X509Certificates;
 using System.ServiceModel;
 using Xunit;
 
@@ -72,23 +73,53 @@ namespace NetAdmin.Agent.Tests
 			};
 		}
 
-		/// <summary>A self-signed certificate and its key as a PKCS#12 file made by openssl, with the password given.</summary>
+		/// <summary>
+		/// A self-signed certificate and its key as a PKCS#12 file made by openssl, with the password given;
+		/// cert.pem and key.pem stay beside it.
+		/// </summary>
 		public static string MakePkcs12(string subject, string password)
 		{
 			string dir = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), Path.GetRandomFileName())).FullName;
-			foreach (string command in new[]
-			{
-				"req -x509 -newkey rsa:2048 -nodes -days 2 -subj /CN=" + subject + " -keyout key.pem -out cert.pem",
-				"pkcs12 -export -certpbe PBE-SHA1-3DES -keypbe PBE-SHA1-3DES -macalg sha1 -inkey key.pem -in cert.pem -out cert.p12 -passout pass:" + password,
-			})
-			{
-				using (var openssl = Process.Start(new ProcessStartInfo("openssl", command) { UseShellExecute = false, WorkingDirectory = dir, RedirectStandardError = true }))
-				{
-					openssl.StandardError.ReadToEnd();
-					openssl.WaitForExit();
-				}
-			}
+			OpenSsl(dir, "req -x509 -newkey rsa:2048 -nodes -days 2 -subj /CN=" + subject + " -keyout key.pem -out cert.pem");
+			OpenSsl(dir, "pkcs12 -export -certpbe PBE-SHA1-3DES -keypbe PBE-SHA1-3DES -macalg sha1 -inkey key.pem -in cert.pem -out cert.p12 -passout pass:" + password);
 			return Path.Combine(dir, "cert.p12");
+		}
+
+		/// <summary>Runs openssl in the folder given; gives back what it printed.</summary>
+		public static string OpenSsl(string dir, string command)
+		{
+			using (var openssl = Process.Start(new ProcessStartInfo("openssl", command) { UseShellExecute = false, WorkingDirectory = dir, RedirectStandardOutput = true, RedirectStandardError = true }))
+			{
+				openssl.StandardError.ReadToEnd();
+				string output = openssl.StandardOutput.ReadToEnd();
+				openssl.WaitForExit();
+				return output;
+			}
+		}
+
+		/// <summary>
+		/// Makes Mono trust the certificate of a MakePkcs12 file until the action given back runs: TLS
+		/// reads the trusted certificates as hashed PEM files, certificate chains from the user's root store.
+		/// </summary>
+		public static Action Trust(string pkcs12)
+		{
+			string dir = Path.GetDirectoryName(pkcs12);
+			var certificate = new X509Certificate2(Path.Combine(dir, "cert.pem"));
+			string trusted = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), ".mono", "new-certs", "Trust",
+				OpenSsl(dir, "x509 -noout -subject_hash -in cert.pem").Trim() + ".0");
+			Directory.CreateDirectory(Path.GetDirectoryName(trusted));
+			File.Copy(Path.Combine(dir, "cert.pem"), trusted, true);
+			var roots = new X509Store(StoreName.Root, StoreLocation.CurrentUser);
+			roots.Open(OpenFlags.ReadWrite);
+			roots.Add(certificate);
+			roots.Close();
+			return () =>
+			{
+				File.Delete(trusted);
+				roots.Open(OpenFlags.ReadWrite);
+				roots.Remove(certificate);
+				roots.Close();
+			};
 		}
 
 		/// <summary>Polls every 100 ms, at most the given number of times, until the condition holds.</summary>

@@ -158,7 +158,11 @@ namespace NetAdmin.Agent.ServiceBase
             {
                 if (Directory.Exists(@fileName))
                 {
-                    copyUpdatedFiles(fileName, @toDir + "\\" + Path.GetFileName(fileName));
+                    Directory.CreateDirectory(@toDir + "\\" + Path.GetFileName(fileName));
+                    if (!copyUpdatedFiles(fileName, @toDir + "\\" + Path.GetFileName(fileName)))
+                    {
+                        return false;
+                    }
                 }
                 else
                 {

@@ -95,9 +95,9 @@ namespace NetAdmin.Agent.ServiceBase
 			public bool WasError
 			{
 				get { return wasError; }
-				// The setter ORs the new value in. Once an error has been recorded it stays true,
-				// and a later success cannot clear it.
-				set { wasError |= value; }
+				// Only an error is written, so once it has been recorded it stays true, and a later
+				// success, even one from another device thread at the same moment, cannot clear it.
+				set { if (value) wasError = true; }
 			}
 
 			public string IppsPath
@@ -239,6 +239,8 @@ namespace NetAdmin.Agent.ServiceBase
 				catch (Exception exc)
 				{
 					log.Error("DeviceApplicationService->StartProcess() Exception : ", exc);
+					WasError = true;
+					Finishied = true;
 				}
 			}
 
@@ -395,9 +397,8 @@ namespace NetAdmin.Agent.ServiceBase
 							// install result, then the activation result under the activate label.
 							if (Action == ActionType.Install && ActivateAfterInstallation)
 							{
-								actionStr = LocalizeManager.GetLocalized("hypas_process_type_install");
 								WasError = converResult(result, out resultType, out reason);
-								AddToLog(deviceId, resultType, reason, actionStr);
+								AddToLog(deviceId, resultType, reason, LocalizeManager.GetLocalized("hypas_process_type_install"));
 								actionStr = LocalizeManager.GetLocalized("hypas_process_type_activate");
 							}
 							string serialNumber = "";

@@ -1234,7 +1234,7 @@ namespace NetAdmin.Agent.ServiceBase
                     {
                         reason = Fenvevo.Device.Controllers.CertificateSetupController.Reason.Cancelled;
                         result = Fenvevo.Device.Controllers.CertificateSetupController.Result.CANCELED;
-                        this.wasError = false;
+                        this.WasError = false;
                     }
 
                     // add result to the session log
@@ -1383,9 +1383,7 @@ namespace NetAdmin.Agent.ServiceBase
                 IDeviceController devCont = DeviceController.GetController(modelName, null);
                 // The property id is passed to the controller as is.
                 RequestResult reqResult = (RequestResult)devCont.GetProperty(2104355, null);
-                log.Debug("GetAllHttpUrls(): reqResult.ErrorString = " + reqResult.ErrorString);
-                // reqResult is dereferenced for logging on the line above, so a null result fails
-                // there before this null check is reached.
+                log.Debug("GetAllHttpUrls(): reqResult.ErrorString = " + (reqResult == null ? null : reqResult.ErrorString));
                 if (reqResult != null && !reqResult.isError() && reqResult.VectorValue != null && reqResult.VectorValue.Count > 0)
                 {
                     // VectorValue is converted to a typed string array. Any element that is not a

@@ -136,6 +136,7 @@ namespace NetAdmin.Agent.ServiceBase
                 catch (Exception e)
                 {
                     log.Error("ServiceBase.DeviceMultiSetService.get_mset_feature_from_device_advanced: File.ReadAllBytes() Exception.Message: " + e.Message);
+                    return result;
                 }
                 
                 try
@@ -373,6 +374,7 @@ namespace NetAdmin.Agent.ServiceBase
                     log.Debug("ServiceBase.DeviceMultiSetService.check_multiset_template_ex.Exception.Message: " + e.Message);
                     log.Debug("ServiceBase.DeviceMultiSetService.check_multiset_template_ex.Exception.StackTrace: " + e.StackTrace);
                 }
+                File.Delete(filepath);
                 string validationResult = (multisetCopier.MultiSetService as CompositeSettingsService).ValidationResult;
                 log.Debug("ServiceBase.DeviceMultiSetService.check_multiset_template_ex ValidationResult = " + validationResult);
 
@@ -1314,6 +1316,7 @@ namespace NetAdmin.Agent.ServiceBase
             File.WriteAllBytes(filepath, file);
             log.Debug("get_features_from_file() filePath"+filepath);
             var rawFeatures = XMLValidationUtils.getFeaturesFromFile(filepath);
+            File.Delete(filepath);
 
             if (rawFeatures != null)
             {

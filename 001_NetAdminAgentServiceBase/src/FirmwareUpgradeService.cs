@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Net;
+using System.Security.Cryptography.Pkcs;
 using System.Security.Cryptography.X509Certificates;
 
 using log4net;
@@ -85,7 +86,7 @@ namespace NetAdmin.Agent.ServiceBase
 
         public string get_server_file_path(string masterFile)
         {
-            string firmwareFilePath = FIRMWARES_FQN_PATH + masterFile;
+            string firmwareFilePath = GetRepositoryFilePath(masterFile);
             log.Debug("FirmwareUpgradeService: get_server_file_path: firmwareFilePath: " + firmwareFilePath);
             log.Debug("FirmwareUpgradeService: get_server_file_path: firmwareFilePath: Exist: " + File.Exists(firmwareFilePath));
 
@@ -395,7 +396,7 @@ namespace NetAdmin.Agent.ServiceBase
 
         public string upgrade_device(CommunicationInfo info, string firmwareFileFQN)
         {
-            firmwareFileFQN = FIRMWARES_FQN_PATH + firmwareFileFQN;
+            firmwareFileFQN = GetRepositoryFilePath(firmwareFileFQN);
 
             log.Info("FirmwareUpgradeService: upgrade_device: " + info.AdditionalParams.BaseModelName + " " + info.IPAddress.ToString() + " " + info.AdditionalParams.SerialNumber + " > " + firmwareFileFQN);
 
@@ -507,13 +508,13 @@ namespace NetAdmin.Agent.ServiceBase
                 upgradeStatuses[upgradeId] = UpgradeStatus.Upgrading;
             }
 
-            fwController.Upgrade(firmware, new UpgradeTarget[] { target }, true);
-            log.DebugFormat("upgrade_device done, upgradeId is {0}", upgradeId);
-
             lock (upgradeControllers)
             {
                 upgradeControllers[upgradeId] = fwController;
             }
+
+            fwController.Upgrade(firmware, new UpgradeTarget[] { target }, true);
+            log.DebugFormat("upgrade_device done, upgradeId is {0}", upgradeId);
 
             return upgradeId;
         }
@@ -531,7 +532,8 @@ namespace NetAdmin.Agent.ServiceBase
         }
 
 
-        //Selected file path is converted to Certificate collection
+        //Selected file path is converted to the Certificate collection of its signature; a file whose
+        //signature does not match its data gives an empty collection
         private X509Certificate2Collection GetCertificatesFromFile(string fileName)
         {
             byte[] certificateDataStream = GetDataFromFile(fileName);
@@ -539,7 +541,10 @@ namespace NetAdmin.Agent.ServiceBase
 
             try
             {
-                certificateCollection.Import(certificateDataStream);
+                SignedCms signedData = new SignedCms();
+                signedData.Decode(certificateDataStream);
+                signedData.CheckSignature(true);
+                certificateCollection = signedData.Certificates;
             }
             catch (System.Security.Cryptography.CryptographicException e)
             {

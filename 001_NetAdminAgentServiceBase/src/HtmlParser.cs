@@ -62,11 +62,11 @@ namespace NetAdmin.Agent.ServiceBase
                         }
                         catch (FormatException fe)
                         {
-                            log.ErrorFormat("HtmlParser.GetContentLength(): " + cl, fe);
+                            log.Error("HtmlParser.GetContentLength(): " + cl, fe);
                         }
                         catch (Exception ex)
                         {
-                            log.ErrorFormat("HtmlParser.GetContentLength(): " + cl, ex);
+                            log.Error("HtmlParser.GetContentLength(): " + cl, ex);
                         }
                     }
                 }
@@ -163,7 +163,7 @@ namespace NetAdmin.Agent.ServiceBase
                 if (index != -1 && endIndex != -1)
                 {
                     transValue = transValue.Remove(index + hostInfo.Length, endIndex - (index + hostInfo.Length));
-                    transValue = transValue.Replace(hostInfo, "Host: " + ipAddress);
+                    transValue = transValue.Insert(index + hostInfo.Length, " " + ipAddress);
                     return Encoding.ASCII.GetBytes(transValue);
                 }
             }

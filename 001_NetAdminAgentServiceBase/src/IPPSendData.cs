@@ -28,11 +28,11 @@ namespace NetAdmin.Agent.ServiceBase
         {
             ms.WriteByte((byte)tag);
             byte[] utf = Encoding.UTF8.GetBytes(name);
-            ms.WriteByte(0x0);
+            ms.WriteByte((byte)(utf.Length >> 8));
             ms.WriteByte((byte)utf.Length);
             ms.Write(utf, 0, utf.Length);
             utf = Encoding.UTF8.GetBytes(value);
-            ms.WriteByte(0x0);
+            ms.WriteByte((byte)(utf.Length >> 8));
             ms.WriteByte((byte)utf.Length);
             ms.Write(utf, 0, utf.Length);
         }
@@ -83,10 +83,10 @@ namespace NetAdmin.Agent.ServiceBase
             str.Write(data, 0, data.Length);
         }
 
-        //for WIN7 proxy
+        //for WIN7 proxy: only a certificate that the machine trusts and that names the device is accepted
         public bool CheckValidationResult(object sender, X509Certificate certificate, X509Chain chain, SslPolicyErrors errors)
         {
-            return true;
+            return errors == SslPolicyErrors.None;
         }
 
         public void SendData(string host, string url)
@@ -111,9 +111,10 @@ namespace NetAdmin.Agent.ServiceBase
             request.ContentType = "application/ipp";
             request.Method = "POST";
             request.ServerCertificateValidationCallback = new RemoteCertificateValidationCallback(CheckValidationResult); //for WIN7 proxy
-            Stream writer = request.GetRequestStream();
-            WriteIppMessage(writer);
-            writer.Close();
+            using (Stream writer = request.GetRequestStream())
+            {
+                WriteIppMessage(writer);
+            }
             HttpWebResponse resp = (HttpWebResponse)request.GetResponse();
             resp.Close();
         }

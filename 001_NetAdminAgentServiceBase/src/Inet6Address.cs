@@ -17,7 +17,7 @@ namespace NetAdmin.Agent.ServiceBase
         public Inet6Address(string address, string netMask)
 		{
             // Only the first resolved address is used. If nothing resolves, ip stays null and
-            // GetNextIP returns null.
+            // GetFirstIP, GetLastIP and GetNextIP return null.
             string[] adresses = Dns.ResolveIPv6(address);
             if (adresses.Length > 0)
             {
@@ -47,8 +47,8 @@ namespace NetAdmin.Agent.ServiceBase
 		public override string GetFirstIP()
 		{
             // Single-address and local-network targets have no range, so the address is returned
-            // as given.
-            if (isSingleIp || isFenvevoLocalNetwork)
+            // as given; so is an address that did not resolve.
+            if (isSingleIp || isFenvevoLocalNetwork || ip == null)
             {
                 return ip;
             }
@@ -94,7 +94,7 @@ namespace NetAdmin.Agent.ServiceBase
 
 		public override string GetLastIP()
 		{
-            if (isSingleIp || isFenvevoLocalNetwork)
+            if (isSingleIp || isFenvevoLocalNetwork || ip == null)
             {
                 return ip;
             }
@@ -244,9 +244,13 @@ namespace NetAdmin.Agent.ServiceBase
             }
 			return result;
 		}
-        //Build the 16 netmask bytes from the prefix length
+        //Build the 16 netmask bytes from the prefix length; a mask that gave no prefix length gives
+        //none, and the address is then taken as it is
         public byte[] getNetMaskBytes()
         {
+            if (bitsNetMask == -1)
+                return null;
+
             byte[] dest = new byte[]{255,255,255,255,255,255,255,255,255,255,255,255,255,255,255,255};
             int tmpNetMask;
             // Bytes below numFull keep 255. The byte at numFull gets the leftover prefix bits, and

@@ -448,7 +448,7 @@ namespace NetAdmin.Agent.ServiceBase
                 }
                 foreach (DictionaryEntry de in item.DeviceResults)
                 {
-                    failedHyPASDevices.Add(de.Key.ToString(), de.Value.ToString());
+                    failedHyPASDevices[de.Key.ToString()] = de.Value.ToString();
                 }
             }
 

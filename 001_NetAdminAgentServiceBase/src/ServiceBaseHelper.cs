@@ -164,7 +164,7 @@ namespace NetAdmin.Agent.ServiceBase
             List<string> retVal = new List<string>();
             foreach (CommunicationInfo device in devices) 
             {
-                string res = AddDeviceToCache(device);   
+                string res = AddDeviceToCache(device, log);
                 if(res != null)
                 {
                     retVal.Add(res);

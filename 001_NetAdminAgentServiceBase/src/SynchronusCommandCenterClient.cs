@@ -60,7 +60,7 @@ namespace NetAdmin.Agent.ServiceBase
                 }
             }
 
-            return ip.ToString();
+            return (ip == null) ? null : ip.ToString();
         }
 
         public virtual byte[] StartSendReceive()
@@ -165,7 +165,7 @@ namespace NetAdmin.Agent.ServiceBase
                 client.Blocking = blockingState;
             }
             log.DebugFormat("SynchronusCommandCenterClient: Connected: {0}", client.Connected);
-            return blockingState;
+            return client.Connected;
         }
 
         /// <summary>
@@ -181,7 +181,9 @@ namespace NetAdmin.Agent.ServiceBase
                 log.DebugFormat("Sent {0} bytes.", sendBytes);
                 log.DebugFormat("SynchronusCommandCenterClient: SendReceive: Sent {0} bytes.", sendBytes);
                 
-				while(!client.Poll(200, SelectMode.SelectRead))
+				// The reply is awaited at most as long as the receive below would wait for it.
+				DateTime replyDeadline = DateTime.Now.AddMilliseconds(30000);
+				while(!client.Poll(200, SelectMode.SelectRead) && DateTime.Now < replyDeadline)
 				{
 					Thread.Sleep(100);
 				}
@@ -224,7 +226,7 @@ namespace NetAdmin.Agent.ServiceBase
 
                 try
                 {
-                    sslStream.AuthenticateAsClient(ipAddress, null, SslProtocols.Tls, false);
+                    sslStream.AuthenticateAsClient(ipAddress, null, SslProtocols.None, false);
                 }
                 catch (AuthenticationException e)
                 {
@@ -258,8 +260,8 @@ namespace NetAdmin.Agent.ServiceBase
           X509Chain chain,
           SslPolicyErrors sslPolicyErrors)
         {
-            // bypass certificate checking
-            return true;
+            // only a certificate that the machine trusts and that names the device is accepted
+            return sslPolicyErrors == SslPolicyErrors.None;
         }
 
         private int SendData(SslStream sslStream, StringBuilder sb)
@@ -282,6 +284,10 @@ namespace NetAdmin.Agent.ServiceBase
                     SocketException sEx = (SocketException)ioEx.InnerException;
                     retVal = sEx.ErrorCode;
                     log.DebugFormat("SynchronusCommandCenterClient: SendData error: {0} : Code: {1}", sEx.Message, sEx.ErrorCode);
+                }
+                else
+                {
+                    retVal = -1;
                 }
             }
             catch (Exception ex)

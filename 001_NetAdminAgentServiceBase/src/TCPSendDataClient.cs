@@ -20,6 +20,12 @@ namespace NetAdmin.Agent.ServiceBase
         ///  Create the static logger.
         /// </summary>
         private static ILog log = LogManager.GetLogger("agent.log");
+
+        /// <summary>
+        ///  How many writes a device is given before it counts as failed.
+        /// </summary>
+        private const int MaxWriteAttempts = 5;
+
         private CommunicationInfo comunicationParams = null;
         private int port;
         private byte[] dataToSend;
@@ -88,13 +94,19 @@ namespace NetAdmin.Agent.ServiceBase
                 TcpParams tcpParams = new TcpParams(address, this.port == 0 ? this.ComunicationParams.AdditionalParams.TcpIpPort : this.port);
                 ITcpAdaptor tcp = AdaptorFactory.Instance.GetTcpAdaptor();
                 int errorCode = -1;
+                int attempts = 0;
 
-                // This loops until Write reports status 0, with no retry limit. Status 1 means the
+                // This loops until Write reports status 0, at most MaxWriteAttempts writes; a device
+                // still refusing them then fails like a broken connection. Status 1 means the
                 // adaptor reconnects after a 2-second pause; any other non-zero status just waits
                 // 2 seconds and writes again. The first write is made before any Connect, so it
                 // depends on status 1 to trigger the first connection.
                 while ((errorCode = tcp.Write(this.dataToSend).ErrorStatus) != 0)
                 {
+                    if (++attempts == MaxWriteAttempts)
+                    {
+                        throw new SocketException((int)SocketError.NotConnected);
+                    }
                     if (errorCode == 1)
                     {
                         Thread.Sleep(2000);

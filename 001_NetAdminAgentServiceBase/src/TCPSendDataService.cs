@@ -75,10 +75,18 @@ namespace NetAdmin.Agent.ServiceBase
                     catch (Exception ex)
                     {
                         log.Error("TCPSendDataService.SendData:The following exception was occured: ", ex);
-                        result.ChangeDeviceResult(address, "Unexpected response");
+                        // A device without an address is answered for under an empty one.
+                        result.ChangeDeviceResult(address ?? string.Empty, "Unexpected response");
+                        result.SessionStatus = StatusEnum.Error;
+                        // No work item runs for this device, so there is nothing to wait for.
+                        eventsArray[index] = new AutoResetEvent(true);
                     }
                 }
                 WaitAll(eventsArray);
+                foreach (AutoResetEvent finished in eventsArray)
+                {
+                    finished.Close();
+                }
                 return result;
             }
         }
@@ -96,8 +104,9 @@ namespace NetAdmin.Agent.ServiceBase
         #region WaitAll
         private void WaitAll(WaitHandle[] waitHandles)
         {
-            //If current thread running as single-threaded apartment (STA) then wait for each handle
-            if (Thread.CurrentThread.GetApartmentState() == System.Threading.ApartmentState.STA)
+            //If current thread running as single-threaded apartment (STA), or there are more handles
+            //than WaitAll takes, then wait for each handle
+            if (Thread.CurrentThread.GetApartmentState() == System.Threading.ApartmentState.STA || waitHandles.Length > 64)
             {
                 foreach (var handle in waitHandles)
                 {
