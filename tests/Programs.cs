@@ -90,10 +90,11 @@ namespace NetAdmin.Agent.Tests
 		{
 			using (var openssl = Process.Start(new ProcessStartInfo("openssl", command) { UseShellExecute = false, WorkingDirectory = dir, RedirectStandardOutput = true, RedirectStandardError = true }))
 			{
+				// Both pipes are drained at once, so neither can fill and stall openssl.
+				System.Threading.Tasks.Task<string> output = openssl.StandardOutput.ReadToEndAsync();
 				openssl.StandardError.ReadToEnd();
-				string output = openssl.StandardOutput.ReadToEnd();
 				openssl.WaitForExit();
-				return output;
+				return output.Result;
 			}
 		}
 

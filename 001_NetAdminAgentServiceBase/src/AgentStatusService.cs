@@ -158,8 +158,9 @@ namespace NetAdmin.Agent.ServiceBase
             {
                 if (Directory.Exists(@fileName))
                 {
-                    Directory.CreateDirectory(@toDir + "\\" + Path.GetFileName(fileName));
-                    if (!copyUpdatedFiles(fileName, @toDir + "\\" + Path.GetFileName(fileName)))
+                    string toSubDir = @toDir + "\\" + Path.GetFileName(fileName);
+                    Directory.CreateDirectory(toSubDir);
+                    if (!copyUpdatedFiles(fileName, toSubDir))
                     {
                         return false;
                     }
