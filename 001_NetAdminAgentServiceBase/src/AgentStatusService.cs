@@ -106,7 +106,10 @@ namespace NetAdmin.Agent.ServiceBase
                 return false;
             }
 
-            UpdateModelSupportVersion(@tempDirectory + @"\versions.xml", @modelSupportDirectory + "versions.xml");
+            if (!UpdateModelSupportVersion(@tempDirectory + @"\versions.xml", @modelSupportDirectory + "versions.xml"))
+            {
+                return false;
+            }
             Directory.Delete(@tempDirectory, true);
 
             return true;
@@ -200,7 +203,7 @@ namespace NetAdmin.Agent.ServiceBase
             return dateTime.Month + "-" + dateTime.Day + "-" + dateTime.Year + "-" + dateTime.Hour + "-" + dateTime.Minute;
         }
 
-        private void UpdateModelSupportVersion(String sourceFile, String targetFile)
+        private bool UpdateModelSupportVersion(String sourceFile, String targetFile)
         {
             try
             {
@@ -209,7 +212,7 @@ namespace NetAdmin.Agent.ServiceBase
                 sourceDocument.Load(sourceFile);
                 XmlNode sourceNode = sourceDocument.SelectSingleNode("versions/modelsupport");
                 if (sourceNode == null || sourceNode.Attributes == null)
-                    return;
+                    return true;
 
                 var sourceVersion = sourceNode.Attributes["version"].Value;
 
@@ -218,7 +221,7 @@ namespace NetAdmin.Agent.ServiceBase
                 destDocument.Load(targetFile);
                 XmlNode destNode = destDocument.SelectSingleNode("versions/modelsupport");
                 if (destNode == null || destNode.Attributes == null)
-                    return;
+                    return true;
 
                 destNode.Attributes["version"].Value = sourceVersion;
 
@@ -226,8 +229,10 @@ namespace NetAdmin.Agent.ServiceBase
             }
             catch
             {
-
+                return false;
             }
+
+            return true;
         }
     }// AgentStatusService
 }

@@ -953,6 +953,7 @@ namespace NetAdmin.Agent.ServiceBase
                 catch (Exception exception1)
                 {
                     log.Error("ServiceBase.DeviceMultiSetService.StartMultiSet File.WriteAllBytes > NG > Exception..." + exception1.Message);
+                    throw;
                 }
 
                 IMultiSetCopier copier = null;

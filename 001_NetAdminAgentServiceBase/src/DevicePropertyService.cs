@@ -390,14 +390,17 @@ namespace NetAdmin.Agent.ServiceBase
                 List<object> list = new List<object>();
                 try
                 {
-                    // When SetProperties throws, the list stays empty and the method returns no
-                    // results at all, not per-property failures.
+                    // When SetProperties throws, the list stays empty and each property gets an
+                    // exception result instead.
                     list = controller.SetProperties(propertiesDictinary);
                 }
                 catch (Exception e)
                 {
                     log.Error("ServiceBase.DevicePropertyService.set_properties_all_protocols_support.Exception.Message: " + e.Message);
                     log.Error("ServiceBase.DevicePropertyService.set_properties_all_protocols_support.Exception.StackTrace: " + e.StackTrace);
+
+                    foreach (int propertyId in propertiesDictinary.Keys)
+                        resutlsList.Add(CreateExceptionResult(propertyId, e));
                 }
 
                 // Every element must be a ResultEventArgs, or the foreach cast throws and is
@@ -419,6 +422,9 @@ namespace NetAdmin.Agent.ServiceBase
             {
                 log.Error("ServiceBase.DevicePropertyService.set_properties_all_protocols_support.Exception.Message: " + e.Message);
                 log.Error("ServiceBase.DevicePropertyService.set_properties_all_protocols_support.Exception.StackTrace: " + e.StackTrace);
+
+                foreach (Property prop in properties)
+                    resutlsList.Add(CreateExceptionResult(prop.Id, e));
             }
 
             DateTime end = new DateTime((System.DateTime.Now).Ticks - start.Ticks);

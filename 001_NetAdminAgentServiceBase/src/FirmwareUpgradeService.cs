@@ -327,10 +327,11 @@ namespace NetAdmin.Agent.ServiceBase
             log.Info("FirmwareUpgradeService: DownloadFile: " + url + " into " + fileFQN);
 
             Stream responseStream = WebRequest.Create(url).GetResponse().GetResponseStream();
-            FileStream writeStream = new FileStream(fileFQN, System.IO.FileMode.Create, System.IO.FileAccess.Write);
+            FileStream writeStream = null;
 
             try
             {
+                writeStream = new FileStream(fileFQN, System.IO.FileMode.Create, System.IO.FileAccess.Write);
                 ReadWriteStream(responseStream, writeStream);
             }
             finally
@@ -349,10 +350,11 @@ namespace NetAdmin.Agent.ServiceBase
             log.Info("FirmwareUpgradeService: DownloadFile: " + url + " into " + fileFQN);
 
             Stream responseStream = WebRequest.Create(url).GetResponse().GetResponseStream();
-            FileStream writeStream = new FileStream(fileFQN, System.IO.FileMode.Create, System.IO.FileAccess.Write);
+            FileStream writeStream = null;
 
             try
             {
+                writeStream = new FileStream(fileFQN, System.IO.FileMode.Create, System.IO.FileAccess.Write);
                 ReadWriteStream(responseStream, writeStream);
             }
             finally
