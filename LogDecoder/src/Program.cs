@@ -74,12 +74,12 @@ namespace LogDecoder
 		/// </summary>
 		private static void DecodeBuffer(byte[] buffer, int count)
 		{
-			var staticDataToDecode = new byte[] { 0x00, 0x00, 0x00, 0x00, 0x00, 0x00, 0x00 };
+			var decodingKey = new byte[] { 0x00, 0x00, 0x00, 0x00, 0x00, 0x00, 0x00 };
 			for (int i = 0; i < count; i++)
 			{
-				for (int j = 0; j < staticDataToDecode.Length; j++)
+				for (int j = 0; j < decodingKey.Length; j++)
 				{
-					buffer[i] = (byte)(buffer[i] ^ staticDataToDecode[j]);
+					buffer[i] = (byte)(buffer[i] ^ decodingKey[j]);
 				}
 			}
 		}
