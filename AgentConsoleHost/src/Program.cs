@@ -19,11 +19,9 @@ namespace NetAdmin.Agent.AgentConsoleHost
         {
             // configure logger
             string path = Path.Combine(Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location), "../conf/log4net.config");
-			// Get the directory where the currently executing assembly lives
-			FileInfo fInfo = new FileInfo(Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location));
 			// The primary log configuration sits one level above the executable's folder, under
 			// conf.
-			fInfo = new FileInfo(path);
+			FileInfo fInfo = new FileInfo(path);
 			if (!fInfo.Exists)
 			{
 				// Fallback is a relative path, so it resolves against the current working
@@ -121,10 +119,10 @@ namespace NetAdmin.Agent.AgentConsoleHost
             CreateFileRepository();
 
             // Make sure EventManager loaded into process at startup to subscribe for events
-            Fenvevo.Core.Services.Messaging.EventManager mgr = Fenvevo.Core.Services.Messaging.EventManagerFactory.GetEventManager();
+            EventManagerFactory.GetEventManager();
 
             // 1) Create & Start CoreStartup and all CoreServices
-            CoreStartup coreStartup = new ICSharpCode.Core.CoreStartup("Agent");
+            CoreStartup coreStartup = new CoreStartup("Agent");
 
             // Set Properties for Configuration in CoreService
             coreStartup.PropertiesName = "AgentProperties";
