@@ -28,16 +28,16 @@ namespace NetAdmin.Agent.AgentServiceHost
         private ServiceHost devicePropertyHost = null;
         private ServiceHost deviceDiscoveryHost = null;
         private ServiceHost snmpTrapHost = null;
-        private ServiceHost deviceCommandCenFor = null;
+        private ServiceHost commandCenterForwardingHost = null;
         private ServiceHost firmwareUpgradeHost = null;
         private ServiceHost deviceMultisetHost = null;
         private ServiceHost agentStatusHost = null;
         private ServiceHost tcpSendDataHost = null;
         private ServiceHost deviceRestartHost = null;
-        private ServiceHost RestartDeviceWizardHost = null;
+        private ServiceHost restartDeviceWizardHost = null;
         private ServiceHost deviceApplicationHost = null;
         private ServiceHost deviceCertificateSetupHost = null;
-        private ServiceHost optionFunctionManagementService = null;
+        private ServiceHost optionalFunctionManagementHost = null;
         private ServiceHost deviceRegistrationHost = null;
 
         private IContainer components = null;
@@ -62,9 +62,7 @@ namespace NetAdmin.Agent.AgentServiceHost
                 // create logger
                 string confFilePath = Path.Combine(Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location), "../conf/log4net.config");
                 
-                FileInfo fileInfo = new FileInfo(Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location));
-                               
-                fileInfo = new FileInfo(confFilePath);
+                FileInfo fileInfo = new FileInfo(confFilePath);
                 
                 // if not exist
                 if (fileInfo.Exists == false)
@@ -167,16 +165,16 @@ namespace NetAdmin.Agent.AgentServiceHost
                 devicePropertyHost = new ServiceHost(typeof(DevicePropertyService));
                 deviceDiscoveryHost = new ServiceHost(typeof(DeviceDiscoveryService));
                 snmpTrapHost = new ServiceHost(typeof(SnmpTrapService));
-                deviceCommandCenFor = new ServiceHost(typeof(CommandCenterForwardingService));
+                commandCenterForwardingHost = new ServiceHost(typeof(CommandCenterForwardingService));
                 firmwareUpgradeHost = new ServiceHost(typeof(FirmwareUpgradeService));
                 deviceMultisetHost = new ServiceHost(typeof(DeviceMultiSetService));
                 agentStatusHost = new ServiceHost(typeof(AgentStatusService));
                 tcpSendDataHost = new ServiceHost(typeof(TCPSendDataService));
                 deviceRestartHost = new ServiceHost(typeof(DeviceRestartService));
-                RestartDeviceWizardHost = new ServiceHost(typeof(RestartDeviceWizardService));
+                restartDeviceWizardHost = new ServiceHost(typeof(RestartDeviceWizardService));
                 deviceApplicationHost = new ServiceHost(typeof(DeviceApplicationService));
                 deviceCertificateSetupHost = new ServiceHost(typeof(DeviceCertificateSetupService));
-                optionFunctionManagementService = new ServiceHost(typeof(OptionalFunctionManagementService));
+                optionalFunctionManagementHost = new ServiceHost(typeof(OptionalFunctionManagementService));
                 deviceRegistrationHost = new ServiceHost(typeof(DeviceRegistrationService));
 
                 log.Info("Try to start WCF services...");
@@ -191,7 +189,7 @@ namespace NetAdmin.Agent.AgentServiceHost
                 snmpTrapHost.Open();
                 log.Info("SNMP Trap service started.");
 
-                deviceCommandCenFor.Open();
+                commandCenterForwardingHost.Open();
                 log.Info("Command Center Forwarding service started.");
 
                 firmwareUpgradeHost.Open();
@@ -209,7 +207,7 @@ namespace NetAdmin.Agent.AgentServiceHost
                 deviceRestartHost.Open();
                 log.Info("Device Restart service started.");
 
-                RestartDeviceWizardHost.Open();
+                restartDeviceWizardHost.Open();
                 log.Info("Restart Device Wizard service started.");
 
                 deviceApplicationHost.Open();
@@ -218,7 +216,7 @@ namespace NetAdmin.Agent.AgentServiceHost
                 deviceCertificateSetupHost.Open();
                 log.Info("Device Certificate Setup service started.");
 
-                optionFunctionManagementService.Open();
+                optionalFunctionManagementHost.Open();
                 log.Info("Option Function Managements service started.");
 
                 deviceRegistrationHost.Open();
@@ -378,11 +376,11 @@ namespace NetAdmin.Agent.AgentServiceHost
                 log.Info("State: " + snmpTrapHost.State.ToString());
             }
 
-            if (deviceCommandCenFor != null)
+            if (commandCenterForwardingHost != null)
             {
                 log.Info("Stop Command Center Forwarding service...");
-                deviceCommandCenFor.Close();
-                log.Info("State: " + deviceCommandCenFor.State.ToString());
+                commandCenterForwardingHost.Close();
+                log.Info("State: " + commandCenterForwardingHost.State.ToString());
             }
 
             if (firmwareUpgradeHost != null)
@@ -420,11 +418,11 @@ namespace NetAdmin.Agent.AgentServiceHost
                 log.Info("State: " + deviceRestartHost.State.ToString());
             }
 
-            if (RestartDeviceWizardHost != null)
+            if (restartDeviceWizardHost != null)
             {
                 log.Info("Stop Restart Device Wizard service...");
-                RestartDeviceWizardHost.Close();
-                log.Info("State: " + RestartDeviceWizardHost.State.ToString());
+                restartDeviceWizardHost.Close();
+                log.Info("State: " + restartDeviceWizardHost.State.ToString());
             }
 
             if (deviceApplicationHost != null)
@@ -441,11 +439,11 @@ namespace NetAdmin.Agent.AgentServiceHost
                 log.Info("State: " + deviceCertificateSetupHost.State.ToString());
             }
 
-            if (optionFunctionManagementService != null)
+            if (optionalFunctionManagementHost != null)
             {
                 log.Info("Stop Option Function Management service...");
-                optionFunctionManagementService.Close();
-                log.Info("State: " + optionFunctionManagementService.State.ToString());
+                optionalFunctionManagementHost.Close();
+                log.Info("State: " + optionalFunctionManagementHost.State.ToString());
             }
 
             if (deviceRegistrationHost != null)
@@ -462,16 +460,16 @@ namespace NetAdmin.Agent.AgentServiceHost
             this.devicePropertyHost = null;
             this.deviceDiscoveryHost = null;
             this.snmpTrapHost = null;
-            this.deviceCommandCenFor = null;
+            this.commandCenterForwardingHost = null;
             this.firmwareUpgradeHost = null;
             this.deviceMultisetHost = null;
             this.agentStatusHost = null;
             this.tcpSendDataHost = null;
             this.deviceRestartHost = null;
-            this.RestartDeviceWizardHost = null;
+            this.restartDeviceWizardHost = null;
             this.deviceApplicationHost = null;
             this.deviceCertificateSetupHost = null;
-            this.optionFunctionManagementService = null;
+            this.optionalFunctionManagementHost = null;
             this.deviceRegistrationHost = null;
 
             // log
@@ -1011,21 +1009,18 @@ namespace NetAdmin.Agent.AgentServiceHost
                 // check existense of critical threading config. file
                 if (File.Exists(xmlFilePath))
                 {
-                    string xmlPath = xmlFilePath;
-
                     var xmlDoc = new XmlDocument();
                     xmlDoc.XmlResolver = null;
-                    xmlDoc.Load(xmlPath);
+                    xmlDoc.Load(xmlFilePath);
 
-                    XmlAttribute foundAttribute = null;
-                    foundAttribute = Enumerable.Cast<XmlAttribute>(xmlDoc.SelectSingleNode(xmlNodeName).Attributes).FirstOrDefault(attrib => attrib.Name == xmlAttribName);
+                    XmlAttribute foundAttribute = Enumerable.Cast<XmlAttribute>(xmlDoc.SelectSingleNode(xmlNodeName).Attributes).FirstOrDefault(attrib => attrib.Name == xmlAttribName);
 
                     if (foundAttribute != null)
                     {
                         foundAttribute.Value = value.ToString();
                         // XmlDocument rewrites the whole file, and since PreserveWhitespace is
                         // off, the original whitespace layout may not be kept.
-                        xmlDoc.Save(xmlPath);
+                        xmlDoc.Save(xmlFilePath);
                         updated = true;
                     }
                 }
