@@ -28,7 +28,7 @@ namespace Jalrovik.LocalDeviceComponents.CommandCodec.Operators
 
         public override string GetValue(string response, int index)
         {
-            List<string[]> rows = ParseTable(response, InputModelNameOp.TABLE1_START_MARKER);
+            List<string[]> rows = ParseTable(response, InputModelNameOp.INTRAY_STATUS_START_MARKER);
             if (rows.Count == 0 || index > rows.Count)
             {
                 throw new CommandCodecException(String.Format("Index {0} isn't supported by current device.", index));

@@ -12,8 +12,8 @@ namespace Jalrovik.LocalDeviceComponents.CommandCodec.Operators
         /// of returning an empty string.
         /// </summary>
         private const string FIRMWARE_KEY = "ENGINE VERSION";
-        private const string SEPARATOR1 = "/";
-        private const string SEPARATOR2 = "-";
+        private const string PREFIX_SEPARATOR = "/";
+        private const string SUFFIX_SEPARATOR = "-";
 
         /// <summary>
         /// Gets the requested command.
@@ -41,13 +41,13 @@ namespace Jalrovik.LocalDeviceComponents.CommandCodec.Operators
             // at the first dash in what remains. For "AB/1234-56" the result is "1234".
             if (responseMap.TryGetValue(FIRMWARE_KEY, out engineFirmware))
             {
-                if (engineFirmware.IndexOf(SEPARATOR1) >= 0)
+                if (engineFirmware.IndexOf(PREFIX_SEPARATOR) >= 0)
                 {
-                    engineFirmware = engineFirmware.Substring(engineFirmware.IndexOf(SEPARATOR1) + 1);
+                    engineFirmware = engineFirmware.Substring(engineFirmware.IndexOf(PREFIX_SEPARATOR) + 1);
                 }
-                if (engineFirmware.IndexOf(SEPARATOR2) >= 0)
+                if (engineFirmware.IndexOf(SUFFIX_SEPARATOR) >= 0)
                 {
-                    engineFirmware = engineFirmware.Substring(0, engineFirmware.IndexOf(SEPARATOR2));
+                    engineFirmware = engineFirmware.Substring(0, engineFirmware.IndexOf(SUFFIX_SEPARATOR));
                 }
 
                 return engineFirmware;

@@ -9,11 +9,11 @@ namespace Jalrovik.LocalDeviceComponents.CommandCodec.Operators
     public class InputModelNameOp : BaseOperator
     {
 
-        public const string TABLE1_START_MARKER = "IN TRAY STATUS";        
+        public const string INTRAY_STATUS_START_MARKER = "IN TRAY STATUS";        
 
-        public const string TABLE2_START_MARKER = "UNIT NAME";    
+        public const string UNIT_NAME_START_MARKER = "UNIT NAME";    
         
-        public const string TABLE3_START_MARKER = "IN TRAYS"; 
+        public const string IN_TRAYS_START_MARKER = "IN TRAYS"; 
 
         private bool isFullPrintMode;
 
@@ -155,11 +155,11 @@ namespace Jalrovik.LocalDeviceComponents.CommandCodec.Operators
                 string unitNameStr = responseSet[1];
                 string configStr = responseSet[2];
 
-                List<string[]> intrayStatusTable = ParseTable(intrayStatus, TABLE1_START_MARKER);
+                List<string[]> intrayStatusTable = ParseTable(intrayStatus, INTRAY_STATUS_START_MARKER);
 
-                List<string[]> unitNameTable =  ParseTable(unitNameStr, TABLE2_START_MARKER);
+                List<string[]> unitNameTable =  ParseTable(unitNameStr, UNIT_NAME_START_MARKER);
 
-                List<string[]> configTable = ParseTable(configStr, TABLE3_START_MARKER);
+                List<string[]> configTable = ParseTable(configStr, IN_TRAYS_START_MARKER);
 
                 unitNameTable = cleanupUnitNameTable(unitNameTable);
 

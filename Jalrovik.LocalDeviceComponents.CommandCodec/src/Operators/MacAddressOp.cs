@@ -1,5 +1,3 @@
-using Jalrovik.LocalDeviceComponents.CommandCodec.Operators;
-
 namespace Jalrovik.LocalDeviceComponents.CommandCodec.Operators
 {
     /// <summary>

@@ -72,20 +72,20 @@ namespace Jalrovik.LocalDeviceComponents.CommandCodec.Operators
 
             SplitResponse(responseItems[0], ref i, ref scope, ref oidValue, ref type);
 
-            int value1;
+            int timerValue;
             // An empty or non-integer object value throws, with the cleaned reply included in the
             // message.
-            if (string.IsNullOrEmpty(oidValue) || !int.TryParse(oidValue, out value1))
+            if (string.IsNullOrEmpty(oidValue) || !int.TryParse(oidValue, out timerValue))
             {
                 throw new UnexpectedResponseException(CleanUpResponse(responseItems[0]));
             }
             if (_logicType == 1)
             {
                 // Logic type 1 reports in steps of five, so a raw 3 becomes 15.
-                value1 *= 5;
+                timerValue *= 5;
             }
 
-            return value1.ToString();            
+            return timerValue.ToString();            
         }
 	}
 }
