@@ -10,7 +10,6 @@ using Fenvevo.Core.Adaptors.Snmp;
 using Fenvevo.Core.Security;
 using Fenvevo.Core.Security.Protection;
 using log4net;
-using NetAdmin.Agent;
 
 namespace NetAdmin.Agent {
     [DataContract]

@@ -84,8 +84,8 @@ namespace NetAdmin.Agent
         /// <summary>
         /// A new result reports success with an empty message until a field is set.
         /// </summary>
-        private bool isSuccessfulBool = true;
-        private string messageString = "";
+        private bool isSuccessful = true;
+        private string message = "";
 
         /// <summary>
         /// Bool state of registration
@@ -93,8 +93,8 @@ namespace NetAdmin.Agent
         [DataMember]
         public bool IsSuccessful
         {
-            get { return this.isSuccessfulBool; }
-            set { this.isSuccessfulBool = value; }
+            get { return this.isSuccessful; }
+            set { this.isSuccessful = value; }
         }
 
         /// <summary>
@@ -103,8 +103,8 @@ namespace NetAdmin.Agent
         [DataMember]
         public string Message
         {
-            get { return this.messageString; }
-            set { this.messageString = value; }
+            get { return this.message; }
+            set { this.message = value; }
         }
     }
 #endregion // End Data Contracts
