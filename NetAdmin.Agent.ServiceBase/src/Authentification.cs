@@ -52,20 +52,20 @@ namespace NetAdmin.Agent.ServiceBase
                 }
 
                 Fenvevo.Device.Services.DeviceConnection.ValueObjects.ConnectionInfo info = DeviceConnection.Instance.GetPrimaryConnection(deviceID);
-                ILoginController controller = Fenvevo.Device.Controllers.LoginController.LoginController.GetLoginController(
+                ILoginController controller = LoginController.GetLoginController(
                     info.GetAdaptorParams(), info.ModelName, info.DeviceId);
 
-                string gene = Fenvevo.Device.Controllers.DeviceController.DeviceController.GetDeviceGeneration(info.ModelName);
+                string generation = Fenvevo.Device.Controllers.DeviceController.DeviceController.GetDeviceGeneration(info.ModelName);
 
-                Fenvevo.Device.Controllers.LoginController.LoginController.LoginLevel role = Fenvevo.Device.Controllers.LoginController.LoginController.LoginLevel.user;
+                LoginController.LoginLevel role = LoginController.LoginLevel.user;
 
-                if ("GDI3".Equals(gene))
+                if ("GDI3".Equals(generation))
                 {
-                    role = Fenvevo.Device.Controllers.LoginController.LoginController.LoginLevel.admin;
+                    role = LoginController.LoginLevel.admin;
                 }
                 else
                 {
-                    role = Fenvevo.Device.Controllers.LoginController.LoginController.LoginLevel.user;
+                    role = LoginController.LoginLevel.user;
                 }
 
                 bool res = controller.Login(role);

@@ -53,13 +53,13 @@ namespace NetAdmin.Agent.ServiceBase
                 if (hostEntry.AddressList.Length > 0)
                 {
                     ipAddr = hostEntry.AddressList[0];
-                    if (ipAddr.AddressFamily.ToString() == ProtocolFamily.InterNetworkV6.ToString())
+                    if (ipAddr.AddressFamily == AddressFamily.InterNetworkV6)
                         ret = new Inet6Address(address, netMask);
                 }
             }
             else
             {
-                if (ipAddr.AddressFamily.ToString() == ProtocolFamily.InterNetworkV6.ToString())
+                if (ipAddr.AddressFamily == AddressFamily.InterNetworkV6)
                     ret = new Inet6Address(address, netMask);
             }
 

@@ -65,21 +65,21 @@ namespace NetAdmin.Agent.ServiceBase
             str.WriteByte(0x0);
             str.WriteByte((byte)operation);
             str.WriteByte(0x0);
-            str.WriteByte((byte)0x0);
-            str.WriteByte((byte)0x0);
-            str.WriteByte((byte)0x1);
+            str.WriteByte(0x0);
+            str.WriteByte(0x0);
+            str.WriteByte(0x1);
 
             // operation-attributes
-            str.WriteByte((byte)0x1);
+            str.WriteByte(0x1);
 
             foreach (IppTagMsg tag in tags)
             {
                 tag.WriteBytes(str);
             }
             //Attributes 
-            str.WriteByte((byte)0x2);
+            str.WriteByte(0x2);
             //End of tag 
-            str.WriteByte((byte)0x3);
+            str.WriteByte(0x3);
             str.Write(data, 0, data.Length);
         }
 
@@ -97,7 +97,7 @@ namespace NetAdmin.Agent.ServiceBase
             {
                 if (ipAddress.AddressFamily == AddressFamily.InterNetworkV6)
                 {
-                    request = (HttpWebRequest)WebRequest.Create("https://[" + host.Replace(@"%" + ipAddress.ScopeId, "").ToString() + "]" + url);
+                    request = (HttpWebRequest)WebRequest.Create("https://[" + host.Replace(@"%" + ipAddress.ScopeId, "") + "]" + url);
                 }
                 else
                 {

@@ -22,8 +22,8 @@ namespace NetAdmin.Agent.ServiceBase
         protected byte[] dataToSend;
 
         private byte[] receiveBuffer = new byte[1024];
-        private MemoryStream receiveStraem;
-        private bool isSLL = false;
+        private MemoryStream receiveStream;
+        private bool isSsl = false;
 
         public SynchronusCommandCenterClient(string ipAddress, int port, byte[] data)
         {
@@ -31,12 +31,12 @@ namespace NetAdmin.Agent.ServiceBase
                 throw new ArgumentNullException("SynchronusCommandCenterClient: The IPAddress or data to send can not be null");
 
             this.ipAddress = ensureIpAddress(ipAddress);
-            isSLL = ((port & 0x10000000) == 0x10000000);
-            portNumber = (isSLL) ? (port - 0x10000000) : port;
+            isSsl = ((port & 0x10000000) == 0x10000000);
+            portNumber = (isSsl) ? (port - 0x10000000) : port;
             dataToSend = HtmlParser.ReplaceHost(data, ipAddress);
-            log.Debug("SynchronusCommandCenterClient: " + ipAddress + " | " + port + " | " + data.Length + " | " + isSLL + " | " + portNumber);
+            log.Debug("SynchronusCommandCenterClient: " + ipAddress + " | " + port + " | " + data.Length + " | " + isSsl + " | " + portNumber);
 
-            receiveStraem = new MemoryStream();
+            receiveStream = new MemoryStream();
         }
 
         private string ensureIpAddress(string address)
@@ -72,7 +72,7 @@ namespace NetAdmin.Agent.ServiceBase
             thread.Join();
 
             // return the response
-            return receiveStraem.ToArray();
+            return receiveStream.ToArray();
         }
 
         private void TaskSendReceive(object state)
@@ -96,7 +96,7 @@ namespace NetAdmin.Agent.ServiceBase
                     {
                         if(IsConnected(client, ipEndPoint))
                         {
-                            int result = (isSLL) ? SSLSendReceive(client, ipEndPoint) : SendReceive(client, ipEndPoint);
+                            int result = (isSsl) ? SSLSendReceive(client, ipEndPoint) : SendReceive(client, ipEndPoint);
                             if (result != 0)
                             {
                                 throw new SocketException(result);
@@ -176,8 +176,7 @@ namespace NetAdmin.Agent.ServiceBase
         {
             try
             {
-                int sendBytes = 0;
-                sendBytes = client.Send(dataToSend, 0, dataToSend.Length, SocketFlags.None);
+                int sendBytes = client.Send(dataToSend, 0, dataToSend.Length, SocketFlags.None);
                 log.DebugFormat("Sent {0} bytes.", sendBytes);
                 log.DebugFormat("SynchronusCommandCenterClient: SendReceive: Sent {0} bytes.", sendBytes);
                 
@@ -189,24 +188,24 @@ namespace NetAdmin.Agent.ServiceBase
 				}
 				
                 client.ReceiveTimeout = 30000;
-                int readBuffer = client.Receive(receiveBuffer, 0, receiveBuffer.Length, SocketFlags.None);
-                receiveStraem.Write(receiveBuffer, 0, readBuffer);
-                HtmlParser headerParser = new HtmlParser(Encoding.ASCII.GetString(receiveBuffer, 0, readBuffer));
+                int bytesRead = client.Receive(receiveBuffer, 0, receiveBuffer.Length, SocketFlags.None);
+                receiveStream.Write(receiveBuffer, 0, bytesRead);
+                HtmlParser headerParser = new HtmlParser(Encoding.ASCII.GetString(receiveBuffer, 0, bytesRead));
                 int contentLength = headerParser.ContentLength;
                 int headerLen = headerParser.GetHeaderLength();
 
                 do
                 {
                     client.ReceiveTimeout = 500;
-                    readBuffer = client.Receive(receiveBuffer, 0, receiveBuffer.Length, SocketFlags.None);
-                    receiveStraem.Write(receiveBuffer, 0, readBuffer);
+                    bytesRead = client.Receive(receiveBuffer, 0, receiveBuffer.Length, SocketFlags.None);
+                    receiveStream.Write(receiveBuffer, 0, bytesRead);
                 }
-                while (readBuffer > 0);
+                while (bytesRead > 0);
             }
             catch (SocketException se)
             {
                 log.DebugFormat("SynchronusCommandCenterClient: SendReceive error: {0} : Code: {1}", se.Message, se.ErrorCode);
-                return (int)se.ErrorCode;
+                return se.ErrorCode;
             }
             return 0;
         }
@@ -308,11 +307,11 @@ namespace NetAdmin.Agent.ServiceBase
 
                 double timeStream = 0;
                 sslStream.ReadTimeout = 30000;
-                int readBuffer = sslStream.Read(receiveBuffer, 0, receiveBuffer.Length);
-                receiveStraem.Write(receiveBuffer, 0, readBuffer);
+                int bytesRead = sslStream.Read(receiveBuffer, 0, receiveBuffer.Length);
+                receiveStream.Write(receiveBuffer, 0, bytesRead);
                 Decoder decode = Encoding.ASCII.GetDecoder();
-                char[] charBuf = new char[decode.GetCharCount(receiveBuffer, 0, readBuffer)];
-                decode.GetChars(receiveBuffer, 0, readBuffer, charBuf, 0);
+                char[] charBuf = new char[decode.GetCharCount(receiveBuffer, 0, bytesRead)];
+                decode.GetChars(receiveBuffer, 0, bytesRead, charBuf, 0);
                 HtmlParser headerParser = new HtmlParser(new string(charBuf));
                 int contentLength = headerParser.ContentLength;
                 int headerLen = headerParser.GetHeaderLength();
@@ -320,13 +319,13 @@ namespace NetAdmin.Agent.ServiceBase
                 do
                 {
                     sslStream.ReadTimeout = 500;
-                    readBuffer = sslStream.Read(receiveBuffer, 0, receiveBuffer.Length);
-                    receiveStraem.Write(receiveBuffer, 0, readBuffer);
+                    bytesRead = sslStream.Read(receiveBuffer, 0, receiveBuffer.Length);
+                    receiveStream.Write(receiveBuffer, 0, bytesRead);
                 }
-                while (readBuffer > 0);
+                while (bytesRead > 0);
 
                 timeStream = (DateTime.Now - start).TotalSeconds;
-                sb.AppendFormat("{0} bytes received in {1} seconds.\n", receiveStraem.Length.ToString(), timeStream.ToString("F1"));
+                sb.AppendFormat("{0} bytes received in {1} seconds.\n", receiveStream.Length.ToString(), timeStream.ToString("F1"));
             }
             catch (IOException ioEx)
             {
