@@ -101,23 +101,23 @@ namespace NetAdmin.Agent.ServiceBase
             }
 
             string modelSupportDirectory = getModelSupportDirectory();
-            if (!copyUpdatedFiles(@tempDirectory + @"\shared\def\", @modelSupportDirectory))
+            if (!copyUpdatedFiles(tempDirectory + @"\shared\def\", modelSupportDirectory))
             {
                 return false;
             }
 
-            if (!UpdateModelSupportVersion(@tempDirectory + @"\versions.xml", @modelSupportDirectory + "versions.xml"))
+            if (!UpdateModelSupportVersion(tempDirectory + @"\versions.xml", modelSupportDirectory + "versions.xml"))
             {
                 return false;
             }
-            Directory.Delete(@tempDirectory, true);
+            Directory.Delete(tempDirectory, true);
 
             return true;
         }
 
         private bool stageUpdateFiles(string updateFileName, string stagingDirectory)
         {
-            Directory.CreateDirectory(@stagingDirectory);
+            Directory.CreateDirectory(stagingDirectory);
 
             using (ZipFile zip = ZipFile.Read(updateFileName))
             {
@@ -128,7 +128,7 @@ namespace NetAdmin.Agent.ServiceBase
                         log.Error("Archive entry points outside the staging directory: " + e.FileName);
                         return false;
                     }
-                    e.Extract(@stagingDirectory, ExtractExistingFileAction.OverwriteSilently);
+                    e.Extract(stagingDirectory, ExtractExistingFileAction.OverwriteSilently);
                 }
             }
 
@@ -145,12 +145,12 @@ namespace NetAdmin.Agent.ServiceBase
 
         private bool copyUpdatedFiles(string fromDir, string toDir)
         {
-            if (!Directory.Exists(@fromDir))
+            if (!Directory.Exists(fromDir))
             {
                 log.Error("Source directory does not exist: " + fromDir);
                 return false;
             }
-            if (!Directory.Exists(@toDir))
+            if (!Directory.Exists(toDir))
             {
                 log.Error("Destination directory does not exist: " + toDir);
                 return false;
@@ -159,9 +159,9 @@ namespace NetAdmin.Agent.ServiceBase
             string[] fileEntries = Directory.GetFileSystemEntries(fromDir);
             foreach (string fileName in fileEntries)
             {
-                if (Directory.Exists(@fileName))
+                if (Directory.Exists(fileName))
                 {
-                    string toSubDir = @toDir + "\\" + Path.GetFileName(fileName);
+                    string toSubDir = toDir + "\\" + Path.GetFileName(fileName);
                     Directory.CreateDirectory(toSubDir);
                     if (!copyUpdatedFiles(fileName, toSubDir))
                     {
@@ -170,7 +170,7 @@ namespace NetAdmin.Agent.ServiceBase
                 }
                 else
                 {
-                    File.Copy(@fileName, @toDir + "\\" + Path.GetFileName(fileName), true);
+                    File.Copy(fileName, toDir + "\\" + Path.GetFileName(fileName), true);
                 }
             }
 

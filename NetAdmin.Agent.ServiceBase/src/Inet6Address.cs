@@ -222,17 +222,17 @@ namespace NetAdmin.Agent.ServiceBase
 			// digit up to the last F, plus 1, 2 or 3 when the next digit is 8, C or E. For
 			// example, "FFFF:FFFF:FFFF:FFFF::" gives 16 digits * 4 = 64, and "FFFF:FFE0::" gives 7
 			// * 4 + 3 = 31. If there is no F, the result stays -1.
-			string netMask1 = netMask.Replace("[/]", "");
-			netMask1 = netMask1.Replace(":", "").ToUpper();
+			string maskDigits = netMask.Replace("[/]", "");
+			maskDigits = maskDigits.Replace(":", "").ToUpper();
 
-            int lastIndex = netMask1.LastIndexOf("F");
+            int lastIndex = maskDigits.LastIndexOf("F");
             if (lastIndex > -1)
             {
                 result = (lastIndex + 1) * 4;
 
-                if (lastIndex + 1 < netMask1.Length)
+                if (lastIndex + 1 < maskDigits.Length)
                 {
-                    string lastSign = netMask1.Substring(lastIndex + 1, 1);
+                    string lastSign = maskDigits.Substring(lastIndex + 1, 1);
 
                     if (lastSign.Equals("8"))
                         result++;
