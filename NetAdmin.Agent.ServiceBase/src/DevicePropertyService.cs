@@ -50,7 +50,7 @@ namespace NetAdmin.Agent.ServiceBase
             log.Debug("ServiceBase.DevicePropertyService.get_properties: Properties Count = " + properties.Length);
             
             DateTime start = System.DateTime.Now;
-            List<Result> resutlsList = new List<Result>();
+            List<Result> resultsList = new List<Result>();
 
             // The controller is built outside the loop's try, so an unknown model or bad
             // parameters throw straight to the WCF caller instead of producing per-property
@@ -74,7 +74,7 @@ namespace NetAdmin.Agent.ServiceBase
                 }
                 catch (Exception e)
                 {
-                    resutlsList.Add(CreateExceptionResult(prop.Id, (Exception)e));
+                    resultsList.Add(CreateExceptionResult(prop.Id, e));
 
                     log.Error("ServiceBase.DevicePropertyService.get_properties.Exception.Message: " + e.Message);
                     log.Error("ServiceBase.DevicePropertyService.get_properties.Exception.StackTrace: " + e.StackTrace);
@@ -83,7 +83,7 @@ namespace NetAdmin.Agent.ServiceBase
                 }
 
                 log.Debug("ServiceBase.DevicePropertyService.get_properties.End.prop.Id: " + prop.Id);
-                resutlsList.Add(CopyResult(prop.Id, requestResult));
+                resultsList.Add(CopyResult(prop.Id, requestResult));
 
             }
 
@@ -94,7 +94,7 @@ namespace NetAdmin.Agent.ServiceBase
             log.DebugFormat("ServiceBase.DevicePropertyService.get_properties: End. Work time: minutes: {0}, seconds {1}, miliseconds {2}",
                 end.Minute, end.Second, end.Millisecond);
 
-            return resutlsList.ToArray();
+            return resultsList.ToArray();
         }
 
         public Result get_property(string modelName, SnmpParams snmpParams, Property property)
@@ -112,7 +112,7 @@ namespace NetAdmin.Agent.ServiceBase
             log.Debug("ServiceBase.DevicePropertyService.set_properties: PropertiesCount = " + properties.Length);
 
             DateTime start = System.DateTime.Now;
-            List<Result> resutlsList = new List<Result>();
+            List<Result> resultsList = new List<Result>();
 
             var adaptorParams = new AdaptorParams(snmpParams.ConvertToHashtable());
             var controller = DeviceController.GetController(modelName, adaptorParams);
@@ -140,13 +140,13 @@ namespace NetAdmin.Agent.ServiceBase
                     log.Error("ServiceBase.DevicePropertyService.set_properties.Exception.Message: " + e.Message);
                     log.Error("ServiceBase.DevicePropertyService.set_properties.Exception.StackTrace: " + e.StackTrace);
 
-                    resutlsList.Add(CreateExceptionResult(prop.Id, (Exception)e));
+                    resultsList.Add(CreateExceptionResult(prop.Id, e));
 
                     continue;
                 }
 
                 log.Debug("ServiceBase.DevicePropertyService.set_properties.End.prop.Id: " + prop.Id);
-                resutlsList.Add(CopyResult(prop.Id, requestResult));
+                resultsList.Add(CopyResult(prop.Id, requestResult));
 
             }
 
@@ -154,7 +154,7 @@ namespace NetAdmin.Agent.ServiceBase
             log.DebugFormat("ServiceBase.DevicePropertyService.set_properties: End. Work time: minutes: {0}, seconds {1}, miliseconds {2}", 
                 end.Minute, end.Second, end.Millisecond);
 
-            return resutlsList.ToArray();
+            return resultsList.ToArray();
         }
 
         public Result set_property(string modelName, SnmpParams snmpParams, Property property)
@@ -178,7 +178,7 @@ namespace NetAdmin.Agent.ServiceBase
 
         public Result[] get_properties_all_protocols_support(CommunicationInfo communicationInfo, Property[] properties)
         {
-            List<Result> resutlsList = new List<Result>();
+            List<Result> resultsList = new List<Result>();
             
             DateTime start = System.DateTime.Now;
             StringBuilder propertyValues = new StringBuilder();
@@ -233,7 +233,7 @@ namespace NetAdmin.Agent.ServiceBase
                             // Index is cleared on returned items here. The log line above has
                             // already printed it.
                             item.Index = null;
-                            resutlsList.Add(item);
+                            resultsList.Add(item);
                         }
 
                         propertyValues.Append(Environment.NewLine);
@@ -262,7 +262,7 @@ namespace NetAdmin.Agent.ServiceBase
             
             log.Debug(infoMsg.ToString());
             
-            return resutlsList.ToArray();
+            return resultsList.ToArray();
         }
 
         private Object ProcessPropertiesAsync(object hashPollingDataAll)
@@ -327,18 +327,17 @@ namespace NetAdmin.Agent.ServiceBase
             Result resultItem;
             try
             {
-                RequestResult requestResult = new RequestResult();
-                requestResult = (RequestResult)controller.GetProperty(prop.Id, prop.ConvertParametersToHashtable());
+                RequestResult requestResult = (RequestResult)controller.GetProperty(prop.Id, prop.ConvertParametersToHashtable());
                 resultItem = CopyResult(prop.Id, requestResult);
             }
             catch (DeviceControllerTimeoutException te)
             {
-                resultItem = CreateExceptionResult(prop.Id, (Exception)te);
+                resultItem = CreateExceptionResult(prop.Id, te);
             }
             catch (Exception e)
             {
                 log.Error("ProcessOnePropertyAsync: ", e);
-                resultItem = CreateExceptionResult(prop.Id, (Exception)e);
+                resultItem = CreateExceptionResult(prop.Id, e);
             }
             return resultItem;
         }
@@ -361,7 +360,7 @@ namespace NetAdmin.Agent.ServiceBase
             log.Debug("ServiceBase.DevicePropertyService.set_properties_all_protocols_support: PropertiesCount = " + properties.Length);
 
             DateTime start = System.DateTime.Now;
-            List<Result> resutlsList = new List<Result>();
+            List<Result> resultsList = new List<Result>();
 
             try
             {
@@ -369,7 +368,7 @@ namespace NetAdmin.Agent.ServiceBase
 
                 var controller = DeviceController.GetController(communicationInfo.AdditionalParams.BaseModelName, adaptorParams);
 
-                Dictionary<int, object> propertiesDictinary = new Dictionary<int, object>();
+                Dictionary<int, object> propertiesDictionary = new Dictionary<int, object>();
 
                 foreach (Property prop in properties)
                 {
@@ -384,7 +383,7 @@ namespace NetAdmin.Agent.ServiceBase
 
                     // Duplicate Ids overwrite earlier values, so only the last value for each Id
                     // is sent.
-                    propertiesDictinary[prop.Id] = propValue;
+                    propertiesDictionary[prop.Id] = propValue;
                 }
 
                 List<object> list = new List<object>();
@@ -392,15 +391,15 @@ namespace NetAdmin.Agent.ServiceBase
                 {
                     // When SetProperties throws, the list stays empty and each property gets an
                     // exception result instead.
-                    list = controller.SetProperties(propertiesDictinary);
+                    list = controller.SetProperties(propertiesDictionary);
                 }
                 catch (Exception e)
                 {
                     log.Error("ServiceBase.DevicePropertyService.set_properties_all_protocols_support.Exception.Message: " + e.Message);
                     log.Error("ServiceBase.DevicePropertyService.set_properties_all_protocols_support.Exception.StackTrace: " + e.StackTrace);
 
-                    foreach (int propertyId in propertiesDictinary.Keys)
-                        resutlsList.Add(CreateExceptionResult(propertyId, e));
+                    foreach (int propertyId in propertiesDictionary.Keys)
+                        resultsList.Add(CreateExceptionResult(propertyId, e));
                 }
 
                 // Every element must be a ResultEventArgs, or the foreach cast throws and is
@@ -414,7 +413,7 @@ namespace NetAdmin.Agent.ServiceBase
                     // defaults.
                     requestResult.Error = item.Result ? (int)ResultEventArgsResult.OK : (int)ResultEventArgsResult.FAIL;
 
-                    resutlsList.Add(requestResult);
+                    resultsList.Add(requestResult);
                 }
 
             }
@@ -424,7 +423,7 @@ namespace NetAdmin.Agent.ServiceBase
                 log.Error("ServiceBase.DevicePropertyService.set_properties_all_protocols_support.Exception.StackTrace: " + e.StackTrace);
 
                 foreach (Property prop in properties)
-                    resutlsList.Add(CreateExceptionResult(prop.Id, e));
+                    resultsList.Add(CreateExceptionResult(prop.Id, e));
             }
 
             DateTime end = new DateTime((System.DateTime.Now).Ticks - start.Ticks);
@@ -432,7 +431,7 @@ namespace NetAdmin.Agent.ServiceBase
             log.DebugFormat("ServiceBase.DevicePropertyService.set_properties_all_protocols_support: End. Work time: minutes: {0}, seconds {1}, miliseconds {2}",
                 end.Minute, end.Second, end.Millisecond);
 
-            return resutlsList.ToArray();
+            return resultsList.ToArray();
         }
 
         public PropertyServiceResponse get_property_ex(CommunicationInfo communicationInfo, Property property)
@@ -490,10 +489,6 @@ namespace NetAdmin.Agent.ServiceBase
                 response.OperationResult = OperationResultEnum.GENERAL_ERROR;
                 response.ErrorDescription = exception.Message;
             }
-            finally
-            {
-            }
-
             return response;
         }
 
@@ -630,15 +625,15 @@ namespace NetAdmin.Agent.ServiceBase
                 
                         // The reply must hold an ArrayList. Nested lists are joined with ":" and
                         // top-level items with "~". For example, [[1,2],3] becomes "1:2~3".
-                        System.Collections.ArrayList arrayList = (System.Collections.ArrayList)requestResult.VectorValue;
+                        ArrayList arrayList = (ArrayList)requestResult.VectorValue;
 
                         StringBuilder stringBuilder = new StringBuilder();
 
                         for (int i = 0; i < arrayList.Count; i++)
                         {
-                            if (arrayList[i] is System.Collections.ArrayList)
+                            if (arrayList[i] is ArrayList)
                             {
-                                System.Collections.ArrayList itemList = (System.Collections.ArrayList)arrayList[i];
+                                ArrayList itemList = (ArrayList)arrayList[i];
                                 for (int k = 0; k < itemList.Count; k++)
                                 {
                                     stringBuilder.Append(itemList[k]);
@@ -685,8 +680,7 @@ namespace NetAdmin.Agent.ServiceBase
                         // For PJL DEVICE STATUS ONLY!!!
                         if (prop == 60005)
                         {
-                            Hashtable hashTableValue = new Hashtable();
-                            hashTableValue = (Hashtable)requestResult.getValue();
+                            Hashtable hashTableValue = (Hashtable)requestResult.getValue();
                             StringBuilder sb = new StringBuilder();
                             Boolean first = true;
                             foreach (DictionaryEntry item in hashTableValue)
@@ -709,12 +703,12 @@ namespace NetAdmin.Agent.ServiceBase
             {
                 // Each element of Index must be boxed as an int, or the cast throws. Longs or
                 // other types fail here.
-                int[] Index = new int[requestResult.Index.Count];
+                int[] index = new int[requestResult.Index.Count];
                 for (int i = 0; i < requestResult.Index.Count; i++)
                 {
-                    Index[i] = (int)requestResult.Index[i];
+                    index[i] = (int)requestResult.Index[i];
                 }
-                result.Index = Index;
+                result.Index = index;
             }
 
             if (result.Value != null)
