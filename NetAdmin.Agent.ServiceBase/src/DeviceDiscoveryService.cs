@@ -73,8 +73,8 @@ namespace NetAdmin.Agent.ServiceBase
                 // when IPv6 is available.
                 if (Inet6Address.IsIPv6Supported() && !netmask.Equals("255.255.255.255", StringComparison.OrdinalIgnoreCase))
 				{
-                    string address = null;
-                    string networkMaskIpv6 = null;
+                    string firstAddressIpv6 = null;
+                    string lastAddressIpv6 = null;
 
 					IPAddress ipAddress = null;
 					// Only a literal that parses as an IPv6 address gets a range; an IPv4 address
@@ -92,18 +92,18 @@ namespace NetAdmin.Agent.ServiceBase
                                 (string)attributes["snmp-discovery:network-address"]);
 
                             Inet6Address networkInfoIpv6 = new Inet6Address(networkAddress, netmask);
-                            address = networkInfoIpv6.GetFirstIP();
-                            networkMaskIpv6 = networkInfoIpv6.GetLastIP();
+                            firstAddressIpv6 = networkInfoIpv6.GetFirstIP();
+                            lastAddressIpv6 = networkInfoIpv6.GetLastIP();
 						}
 					}
 
                     // Range keys are added only when both ends were computed, so a scan never gets
                     // a start without an end.
-                    if (address != null && networkMaskIpv6 != null)
+                    if (firstAddressIpv6 != null && lastAddressIpv6 != null)
                     {
-                        log.Info("Use FENVEVO discovery by IPv6 range between " + address + " and " + networkMaskIpv6);
-                        attributes.Add("snmp-discovery:range-start", address);
-                        attributes.Add("snmp-discovery:range-end", networkMaskIpv6);
+                        log.Info("Use FENVEVO discovery by IPv6 range between " + firstAddressIpv6 + " and " + lastAddressIpv6);
+                        attributes.Add("snmp-discovery:range-start", firstAddressIpv6);
+                        attributes.Add("snmp-discovery:range-end", lastAddressIpv6);
                     }
                 }
 
@@ -127,12 +127,12 @@ namespace NetAdmin.Agent.ServiceBase
                     }
                     #endregion
 
-                    string networkAddress1 = (string)attributes["snmp-discovery:network-address"];
-                    string networkMask1 = (string)attributes["snmp-discovery:netmask"];
+                    string discoveryNetworkAddress = (string)attributes["snmp-discovery:network-address"];
+                    string discoveryNetmask = (string)attributes["snmp-discovery:netmask"];
                     string rangeStart = (string)attributes["snmp-discovery:range-start"];
                     string rangeEnd = (string)attributes["snmp-discovery:range-end"];
 
-                    log.InfoFormat("start_device_discovery: networkAddress: {0}, networkMask: {1}, rangeStart: {2}, rangeEnd: {3}", networkAddress1, networkMask1, rangeStart, rangeEnd);
+                    log.InfoFormat("start_device_discovery: networkAddress: {0}, networkMask: {1}, rangeStart: {2}, rangeEnd: {3}", discoveryNetworkAddress, discoveryNetmask, rangeStart, rangeEnd);
                     // On any exception above, the handle stays null and null is returned to the
                     // caller instead of an error.
                     networkHandle = discovery.StartNetworkDiscovery(attributes);
@@ -178,8 +178,7 @@ namespace NetAdmin.Agent.ServiceBase
 				{
 					AdaptorParams adaptorParams = ServiceBaseHelper.GetAdaptorParams(communicationInfo);
 
-					IDeviceController controller = (IDeviceController)
-						Fenvevo.Device.Controllers.DeviceController.DeviceController.GetController(
+					IDeviceController controller = DeviceController.GetController(
 						communicationInfo.AdditionalParams.BaseModelName, adaptorParams);
 					// Reading one property acts as a connectivity probe; any failure is rethrown
 					// as ConnectException, which the outer catch logs and turns into a null
@@ -581,8 +580,8 @@ namespace NetAdmin.Agent.ServiceBase
             int numberOfThreads = 50;
             try
             {
-                FileInfo fileInfoOfThis = new FileInfo(Assembly.GetExecutingAssembly().Location);
-                FileInfo deviceServiceSettingsFile = new FileInfo(Path.Combine(fileInfoOfThis.Directory.FullName, @"conf\DeviceServiceSettings.xml"));
+                FileInfo assemblyFile = new FileInfo(Assembly.GetExecutingAssembly().Location);
+                FileInfo deviceServiceSettingsFile = new FileInfo(Path.Combine(assemblyFile.Directory.FullName, @"conf\DeviceServiceSettings.xml"));
 
                 if (!deviceServiceSettingsFile.Exists)
                 {
@@ -603,8 +602,7 @@ namespace NetAdmin.Agent.ServiceBase
                         break;
                     }
 
-                    string timeOfThisDebugBlockMessage = "GetProcessingThreadNumber() After Foreach Thread Number used for DeviceDiscoveryService SmartThreadPool: " + numberOfThreads;
-                    log.Debug(timeOfThisDebugBlockMessage);
+                    log.Debug("GetProcessingThreadNumber() After Foreach Thread Number used for DeviceDiscoveryService SmartThreadPool: " + numberOfThreads);
                 }
 
                 string debugMessage = "GetProcessingThreadNumber() " + "Thread Number used for DeviceDiscoveryService SmartThreadPool: " + numberOfThreads;
@@ -617,9 +615,9 @@ namespace NetAdmin.Agent.ServiceBase
                 log.Error(errmsg, e);
             }
 
-            string timeOfThisDebugBlockEnd = "GetProcessingThreadNumber() ProcessingThreadNumber: " + numberOfThreads;
-            logm.Debug(timeOfThisDebugBlockEnd);
-            log.Debug(timeOfThisDebugBlockEnd);
+            string endMessage = "GetProcessingThreadNumber() ProcessingThreadNumber: " + numberOfThreads;
+            logm.Debug(endMessage);
+            log.Debug(endMessage);
 
             return numberOfThreads;
         }
