@@ -80,7 +80,7 @@ namespace NetAdmin.Agent.ServiceBase
 				set { commInfoList = value; }
 			}
 
-			public bool Finishied
+			public bool Finished
 			{
 				get { return finished; }
 				set { finished = value; }
@@ -240,7 +240,7 @@ namespace NetAdmin.Agent.ServiceBase
 				{
 					log.Error("DeviceApplicationService->StartProcess() Exception : ", exc);
 					WasError = true;
-					Finishied = true;
+					Finished = true;
 				}
 			}
 
@@ -839,7 +839,7 @@ namespace NetAdmin.Agent.ServiceBase
 		{
 			try
 			{
-				bool res = sessions[operationSessionID].Finishied;
+				bool res = sessions[operationSessionID].Finished;
 				return res;
 			}
 			catch (Exception)

@@ -284,7 +284,7 @@ namespace NetAdmin.Agent.ServiceBase
                 // An unknown or closed session id throws KeyNotFoundException. The catch reports
                 // such a session as finished, so a polling caller stops instead of waiting
                 // forever.
-                return this.sessions[operationSessionID].Finishied;
+                return this.sessions[operationSessionID].Finished;
             }
             catch (Exception)
             {
@@ -443,7 +443,7 @@ namespace NetAdmin.Agent.ServiceBase
         /// <summary>
         /// Holds the settings for one session and runs it. StartProcess identifies the devices on
         /// the calling thread. Then a bounded set of worker threads processes them one device per
-        /// thread, appending CSV lines to OperationLog and setting Finishied when all are done.
+        /// thread, appending CSV lines to OperationLog and setting Finished when all are done.
         /// </summary>
         private class SessionInfo
         {
@@ -569,7 +569,7 @@ namespace NetAdmin.Agent.ServiceBase
 
             // flag telling whether session was finished or not
 
-            public bool Finishied
+            public bool Finished
             {
                 get { return this.finished; }
                 set { this.finished = value; }

@@ -562,7 +562,7 @@ namespace NetAdmin.Agent.ServiceBase
         {
             try
             {
-                return this.sessions[msetSessionID].Finishied;
+                return this.sessions[msetSessionID].Finished;
             }
             catch (Exception)
             {
@@ -748,7 +748,7 @@ namespace NetAdmin.Agent.ServiceBase
                 }
             }
 
-            public Boolean Finishied
+            public Boolean Finished
             {
                 get
                 {
@@ -1047,7 +1047,7 @@ namespace NetAdmin.Agent.ServiceBase
                 catch
                 {
                 }
-                sessionInfo.Finishied = true;
+                sessionInfo.Finished = true;
                 if (isQueued && sessionInfo.IsRestartDestination)
                 {
                     log.Debug("ServiceBase.DeviceMultiSetService.StartMultiSet: isQueued && sessionInfo.IsRestartDestination == true => Waiting for device to reboot");

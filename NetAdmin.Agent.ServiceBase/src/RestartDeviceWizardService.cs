@@ -74,7 +74,7 @@ namespace NetAdmin.Agent.ServiceBase
                 get { return started; }
             }
 
-            public bool Finishied
+            public bool Finished
             {
                 set { finished = value; }
                 get { return finished; }
@@ -187,7 +187,7 @@ namespace NetAdmin.Agent.ServiceBase
                     return;
                 }
 
-                SessionInfo session = (SessionInfo)sessions[rstSessionID];
+                SessionInfo session = sessions[rstSessionID];
 
                 if (session.Started)
                 {
@@ -233,7 +233,7 @@ namespace NetAdmin.Agent.ServiceBase
             }
             finally
             {
-                sessionInfo.Finishied = true;
+                sessionInfo.Finished = true;
                 ThreadPool.QueueUserWorkItem(new WaitCallback(SessionKiller), sessionInfo.SessionID);
             }
         }
@@ -274,7 +274,7 @@ namespace NetAdmin.Agent.ServiceBase
         {
             try
             {
-                return sessions[rstSessionID].Finishied;
+                return sessions[rstSessionID].Finished;
             }
             catch (Exception)
             {
@@ -313,7 +313,7 @@ namespace NetAdmin.Agent.ServiceBase
                 return null;
             }
 
-            SessionInfo session = (SessionInfo)sessions[rstSessionID];
+            SessionInfo session = sessions[rstSessionID];
 
             if (session.RestartLog != null)
             {
@@ -336,7 +336,7 @@ namespace NetAdmin.Agent.ServiceBase
                 return null;
             }
 
-            SessionInfo session = (SessionInfo)sessions[rstSessionID];
+            SessionInfo session = sessions[rstSessionID];
 
             if (session.failedCommDevices != null)
             {
@@ -368,7 +368,7 @@ namespace NetAdmin.Agent.ServiceBase
                     return;
                 }
 
-                ((SessionInfo)(sessions[rstSessionID])).Canceled = true;
+                sessions[rstSessionID].Canceled = true;
             }
         }
 
@@ -386,7 +386,7 @@ namespace NetAdmin.Agent.ServiceBase
                 return false;
             }
 
-            return ((SessionInfo)(sessions[rstSessionID])).WasError;
+            return sessions[rstSessionID].WasError;
         }
 
         public bool IsRestartSupported(string modelName, string systemFirmware)
@@ -397,7 +397,7 @@ namespace NetAdmin.Agent.ServiceBase
             try
             {
 
-                RequestResult result = (RequestResult)Fenvevo.Device.Controllers.DeviceController.DeviceController.GetController(modelName, null).GetProperty((int)DeviceProperty.VERSION_RESTART_DEV);
+                RequestResult result = (RequestResult)DeviceController.GetController(modelName, null).GetProperty((int)DeviceProperty.VERSION_RESTART_DEV);
                 if (result.VectorValue != null && result.VectorValue.Count > 0)
                 {
                     string minimumVersion = (string)result.VectorValue[0];
@@ -433,9 +433,9 @@ namespace NetAdmin.Agent.ServiceBase
                 log.Error("ServiceBase.RestartDeviceWizardService.AddRestartDevicesToLog not exist session: " + sessionID);
                 return;
             }
-            SessionInfo session = (SessionInfo)sessions[sessionID];
+            SessionInfo session = sessions[sessionID];
 
-            Dictionary<string, string> failedHyPASDevices = new Dictionary<string, string>();
+            Dictionary<string, string> failedDevices = new Dictionary<string, string>();
 
             SessionResult[] sessionResult = session.sessionResult;
             bool skipToLogNotAuthDevices = session.SkipToLogNotAuthDevices;
@@ -448,7 +448,7 @@ namespace NetAdmin.Agent.ServiceBase
                 }
                 foreach (DictionaryEntry de in item.DeviceResults)
                 {
-                    failedHyPASDevices[de.Key.ToString()] = de.Value.ToString();
+                    failedDevices[de.Key.ToString()] = de.Value.ToString();
                 }
             }
 
@@ -468,7 +468,7 @@ namespace NetAdmin.Agent.ServiceBase
                 ip = cur.IPAddress;
                 hostname = cur.HostName;
 
-                if (failedHyPASDevices == null || failedHyPASDevices.Count == 0)
+                if (failedDevices == null || failedDevices.Count == 0)
                 {
                     msg = "";
                     result = LocalizeManager.GetLocalized("hypas_result_success");
@@ -477,7 +477,7 @@ namespace NetAdmin.Agent.ServiceBase
                 }
                 else
                 {
-                    if (!failedHyPASDevices.TryGetValue(ip, out msg))
+                    if (!failedDevices.TryGetValue(ip, out msg))
                     {
                         result = LocalizeManager.GetLocalized("hypas_result_success");
 
@@ -525,7 +525,7 @@ namespace NetAdmin.Agent.ServiceBase
                 log.Error("ServiceBase.RestartDeviceWizardService.getErrorDevicesCount() not exist session: " + sessionID);
                 return 0;
             }
-            return ((SessionInfo)(sessions[sessionID])).ErrorDevicesCount;
+            return sessions[sessionID].ErrorDevicesCount;
         }
 
         #endregion
