@@ -495,7 +495,7 @@ namespace NetAdmin.Agent.ServiceBase
             private List<Thread> threads = new List<Thread>();
 
             // devices not yet proccessed
-            private List<string> notProccessedDevices;
+            private List<string> notProcessedDevices;
 
             // counter of the total number of devices
             private int totalNumber;
@@ -839,7 +839,7 @@ namespace NetAdmin.Agent.ServiceBase
                     logm.Debug("START |Total Device info initialization started for " + this.commInfoList.Count() + " devices");
 
                     // initialize all requested devices
-                    this.notProccessedDevices = new List<string>();
+                    this.notProcessedDevices = new List<string>();
 
                     foreach (var ci in commInfoList)
                     {
@@ -870,16 +870,16 @@ namespace NetAdmin.Agent.ServiceBase
                         {
                             string bm = (string)CorrectNull(DeviceInfoMemoryDB.GetPropertyByColumnName(deviceId, "MODEL_NAME"));
                             logm.Debug("INFO  |      Device " + ci.IPAddress + " is identified as " + bm);
-                            this.notProccessedDevices.Add(deviceId);
+                            this.notProcessedDevices.Add(deviceId);
                         }
                     }
 
                     TimeSpan spentTime = DateTime.Now - startTime;
-                    logm.Debug("FINISH|Total Device info initialization ended. " + this.notProccessedDevices.Count + " devices were identified. Operation lasted " + spentTime);
+                    logm.Debug("FINISH|Total Device info initialization ended. " + this.notProcessedDevices.Count + " devices were identified. Operation lasted " + spentTime);
 
                     // The total counts identified devices only, so it is the target that
                     // processedNumber must reach for completion.
-                    this.totalNumber = this.notProccessedDevices.Count;
+                    this.totalNumber = this.notProcessedDevices.Count;
 
                     this.waitingNumber = this.totalNumber;
                     this.processedNumber = 0;
@@ -914,11 +914,11 @@ namespace NetAdmin.Agent.ServiceBase
                 {
                     // The queue is taken and trimmed under the session lock, so two finishing
                     // threads cannot pick the same device.
-                    if (this.notProccessedDevices.Count > 0)
+                    if (this.notProcessedDevices.Count > 0)
                     {
                         // there are devices to be processed -> start new thread
-                        string deviceId = notProccessedDevices[0];
-                        notProccessedDevices.Remove(deviceId);
+                        string deviceId = notProcessedDevices[0];
+                        notProcessedDevices.Remove(deviceId);
 
                         Thread processingThread = new Thread(this.ProcessOneDevice);
                         threads.Add(processingThread);

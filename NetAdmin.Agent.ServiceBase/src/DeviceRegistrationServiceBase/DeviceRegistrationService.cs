@@ -231,7 +231,7 @@ namespace NetAdmin.Agent.ServiceBase.DeviceRegistrationServiceBase
             private string description;
             #endregion
 
-            private List<string> notProccessedDevices;
+            private List<string> notProcessedDevices;
 
             private List<Thread> threads = new List<Thread>();
 
@@ -428,7 +428,7 @@ namespace NetAdmin.Agent.ServiceBase.DeviceRegistrationServiceBase
                     // The header columns must match the six quoted fields that AddToLog writes for
                     // each device.
                     this.AddMessageToLog("Model name,IP address,Host name,Process type,Result,Reason" + Environment.NewLine);
-                    this.notProccessedDevices = new List<string>();
+                    this.notProcessedDevices = new List<string>();
                     foreach (CommunicationInfo comInfo in this.commInfoList)
                     {
                         // Null login fields are replaced with empty strings so the Equals checks
@@ -479,13 +479,13 @@ namespace NetAdmin.Agent.ServiceBase.DeviceRegistrationServiceBase
 
                         }
 
-                        this.notProccessedDevices.Add(deviceId);
+                        this.notProcessedDevices.Add(deviceId);
                     }
 
                     // Finished is set when the last queued device has its log row.
                     lock (this)
                     {
-                        this.totalNumber = this.notProccessedDevices.Count;
+                        this.totalNumber = this.notProcessedDevices.Count;
                     }
                     for (int i = 0; i < this.totalNumber; i++)
                     {
@@ -507,10 +507,10 @@ namespace NetAdmin.Agent.ServiceBase.DeviceRegistrationServiceBase
             {
                 lock (this)
                 {
-                    if (notProccessedDevices.Count > 0)
+                    if (notProcessedDevices.Count > 0)
                     {
-                        string deviceId = notProccessedDevices[0];
-                        this.notProccessedDevices.Remove(deviceId);
+                        string deviceId = notProcessedDevices[0];
+                        this.notProcessedDevices.Remove(deviceId);
                         Thread t = new Thread(ProcessOneDevice);
                         threads.Add(t);
                         t.Start(deviceId);
