@@ -294,14 +294,14 @@ namespace NetAdmin.Agent.ServiceBase
 
         private FtpParams makeFTPparams(string ftpParams)
         {
-            String[] splittedFtnParams = ftpParams.Split(':');
-            FtpParams ftp = new FtpParams(splittedFtnParams[0]);
-            ftp.Port = Int32.Parse(splittedFtnParams[1]);
-            ftp.Timeout = Int32.Parse(splittedFtnParams[2]);
-            if (splittedFtnParams.Length == 5)
+            String[] splittedFtpParams = ftpParams.Split(':');
+            FtpParams ftp = new FtpParams(splittedFtpParams[0]);
+            ftp.Port = Int32.Parse(splittedFtpParams[1]);
+            ftp.Timeout = Int32.Parse(splittedFtpParams[2]);
+            if (splittedFtpParams.Length == 5)
             {
-                ftp.User = splittedFtnParams[3];
-                ftp.Pass = splittedFtnParams[4];
+                ftp.User = splittedFtpParams[3];
+                ftp.Pass = splittedFtpParams[4];
             }
             return ftp;
         }
@@ -331,7 +331,7 @@ namespace NetAdmin.Agent.ServiceBase
 
             try
             {
-                writeStream = new FileStream(fileFQN, System.IO.FileMode.Create, System.IO.FileAccess.Write);
+                writeStream = new FileStream(fileFQN, FileMode.Create, FileAccess.Write);
                 ReadWriteStream(responseStream, writeStream);
             }
             finally
@@ -354,7 +354,7 @@ namespace NetAdmin.Agent.ServiceBase
 
             try
             {
-                writeStream = new FileStream(fileFQN, System.IO.FileMode.Create, System.IO.FileAccess.Write);
+                writeStream = new FileStream(fileFQN, FileMode.Create, FileAccess.Write);
                 ReadWriteStream(responseStream, writeStream);
             }
             finally
@@ -368,13 +368,13 @@ namespace NetAdmin.Agent.ServiceBase
 
         private void ReadWriteStream(Stream readStream, Stream writeStream)
         {
-            int Length = 1024;
-            Byte[] buffer = new Byte[Length];
-            int bytesRead = readStream.Read(buffer, 0, Length);
+            int length = 1024;
+            Byte[] buffer = new Byte[length];
+            int bytesRead = readStream.Read(buffer, 0, length);
             while (bytesRead > 0)
             {
                 writeStream.Write(buffer, 0, bytesRead);
-                bytesRead = readStream.Read(buffer, 0, Length);
+                bytesRead = readStream.Read(buffer, 0, length);
             }
         }
 
@@ -400,7 +400,7 @@ namespace NetAdmin.Agent.ServiceBase
         {
             firmwareFileFQN = GetRepositoryFilePath(firmwareFileFQN);
 
-            log.Info("FirmwareUpgradeService: upgrade_device: " + info.AdditionalParams.BaseModelName + " " + info.IPAddress.ToString() + " " + info.AdditionalParams.SerialNumber + " > " + firmwareFileFQN);
+            log.Info("FirmwareUpgradeService: upgrade_device: " + info.AdditionalParams.BaseModelName + " " + info.IPAddress + " " + info.AdditionalParams.SerialNumber + " > " + firmwareFileFQN);
 
             log.Debug("#region Initialize controller");
             IFirmwareController fwController = FirmwareController.GetController();
@@ -538,13 +538,13 @@ namespace NetAdmin.Agent.ServiceBase
         //signature does not match its data gives an empty collection
         private X509Certificate2Collection GetCertificatesFromFile(string fileName)
         {
-            byte[] certificateDataStream = GetDataFromFile(fileName);
+            byte[] signedFileData = GetDataFromFile(fileName);
             X509Certificate2Collection certificateCollection = new X509Certificate2Collection();
 
             try
             {
                 SignedCms signedData = new SignedCms();
-                signedData.Decode(certificateDataStream);
+                signedData.Decode(signedFileData);
                 signedData.CheckSignature(true);
                 certificateCollection = signedData.Certificates;
             }
@@ -602,7 +602,7 @@ namespace NetAdmin.Agent.ServiceBase
         //Verification of Cerificate to get the desired result like trusted or not...
         private bool CheckForSpecificResult(string targetResult, X509Certificate2Collection certificatesCollectionFromFile)
         {
-            bool? telleBol = null;
+            bool? allChainsBuilt = null;
             foreach (X509Certificate2 certificate in certificatesCollectionFromFile)
             {
                 X509Chain xChain = new X509Chain();
@@ -613,12 +613,12 @@ namespace NetAdmin.Agent.ServiceBase
                     xChain.ChainPolicy.ExtraStore.AddRange(certificatesCollectionFromFile);
                 }
 
-                if (telleBol == null)
-                    telleBol = xChain.Build(certificate);
+                if (allChainsBuilt == null)
+                    allChainsBuilt = xChain.Build(certificate);
                 else
-                    telleBol = xChain.Build(certificate) ? telleBol : false;
+                    allChainsBuilt = xChain.Build(certificate) ? allChainsBuilt : false;
             }
-            return (telleBol == null) ? default(bool) : (bool)telleBol;
+            return (allChainsBuilt == null) ? default(bool) : (bool)allChainsBuilt;
         }
     }
 }
