@@ -51,7 +51,7 @@ namespace NetAdmin.Agent.ServiceBase
 			private string applicationID;
 			private ActivationInfo[] activationInfo;
 
-			private List<string> notProccessedDevices;
+			private List<string> notProcessedDevices;
 			private List<Thread> threads = new List<Thread>();
 
 			private int totalNumber;
@@ -187,7 +187,7 @@ namespace NetAdmin.Agent.ServiceBase
 					}
 
 					//Create list of devices to process
-					notProccessedDevices = new List<string>();
+					notProcessedDevices = new List<string>();
 					// Null login fields are replaced with empty strings before the device is added
 					// to the cache.
 					foreach (CommunicationInfo currInfo in commInfoList)
@@ -221,13 +221,13 @@ namespace NetAdmin.Agent.ServiceBase
 							continue;
 						}
 
-					    notProccessedDevices.Add(strID);
+					    notProcessedDevices.Add(strID);
 
 					}
 
 					// The counters are set only after the queue is complete, so finish detection
 					// compares against the final device count.
-					totalNumber = notProccessedDevices.Count;
+					totalNumber = notProcessedDevices.Count;
 					waitingNumber = totalNumber;
 					processedNumber = 0;
 					// Starts at most five device threads. Each finished thread calls
@@ -255,11 +255,11 @@ namespace NetAdmin.Agent.ServiceBase
 			{
 				lock (this)
 				{
-					if (notProccessedDevices.Count > 0)
+					if (notProcessedDevices.Count > 0)
 					{
-						string device = notProccessedDevices[0];
+						string device = notProcessedDevices[0];
 
-						notProccessedDevices.Remove(device);
+						notProcessedDevices.Remove(device);
 
 						Thread t = new Thread(new ParameterizedThreadStart(ProcessOneDevice));
 						threads.Add(t);
@@ -397,7 +397,7 @@ namespace NetAdmin.Agent.ServiceBase
 							// install result, then the activation result under the activate label.
 							if (Action == ActionType.Install && ActivateAfterInstallation)
 							{
-								WasError = converResult(result, out resultType, out reason);
+								WasError = convertResult(result, out resultType, out reason);
 								AddToLog(deviceId, resultType, reason, LocalizeManager.GetLocalized("hypas_process_type_install"));
 								actionStr = LocalizeManager.GetLocalized("hypas_process_type_activate");
 							}
@@ -410,7 +410,7 @@ namespace NetAdmin.Agent.ServiceBase
 						}
 					    // WasError only ORs in, so a success here does not undo an earlier install
 					    // failure for this device.
-					    WasError = converResult(result, out resultType, out reason);
+					    WasError = convertResult(result, out resultType, out reason);
 
                 
 				    }
@@ -452,7 +452,7 @@ namespace NetAdmin.Agent.ServiceBase
 			/// Maps a controller result to a log result. It returns true on failure, which is what
 			/// feeds WasError. Result 0 means success with an empty reason.
 			/// </summary>
-			private bool converResult(HyPasResult result, out ResultType resultType, out string reason)
+			private bool convertResult(HyPasResult result, out ResultType resultType, out string reason)
 			{
 				if (result.Result == 0)
 				{
@@ -492,27 +492,27 @@ namespace NetAdmin.Agent.ServiceBase
 					resultStr = LocalizeManager.GetLocalized("hypas_result_failed");
 				}
 
-				string model_name = (string)CorrectNull(DeviceInfoMemoryDB.GetPropertyByColumnName(deviceId, "MODEL_NAME"));
-				string ip_address = (string)CorrectNull(DeviceInfoMemoryDB.GetPropertyByColumnName(deviceId, "IP_ADDRESS"));
-				string host_name = (string)CorrectNull(DeviceInfoMemoryDB.GetPropertyByColumnName(deviceId, "HOST_NAME"));
-				string device_status = (string)CorrectNull(DeviceInfoMemoryDB.GetPropertyByColumnName(deviceId, "DEVICE_STATUS"));
+				string modelName = (string)CorrectNull(DeviceInfoMemoryDB.GetPropertyByColumnName(deviceId, "MODEL_NAME"));
+				string ipAddress = (string)CorrectNull(DeviceInfoMemoryDB.GetPropertyByColumnName(deviceId, "IP_ADDRESS"));
+				string hostName = (string)CorrectNull(DeviceInfoMemoryDB.GetPropertyByColumnName(deviceId, "HOST_NAME"));
+				string deviceStatus = (string)CorrectNull(DeviceInfoMemoryDB.GetPropertyByColumnName(deviceId, "DEVICE_STATUS"));
 
 				if (reason.Equals(LocalizeManager.GetLocalized("hypas_reason_device_status_error"), StringComparison.OrdinalIgnoreCase))
 				{
 					AddMessageToLog(string.Format("\"{0}\",\"{1}\",\"{2}\",\"{3}\",\"{4}\",\"{5} ({6})\"",
-												  model_name,
-												  ip_address,
-												  host_name,
+												  modelName,
+												  ipAddress,
+												  hostName,
 												  actionTypeStr,
 												  resultStr,
 												  LocalizeManager.GetLocalized(reason),
-												  device_status) + Environment.NewLine);
+												  deviceStatus) + Environment.NewLine);
 				}
 				else {
 					AddMessageToLog(string.Format("\"{0}\",\"{1}\",\"{2}\",\"{3}\",\"{4}\",\"{5}\"",
-					 							  model_name,
-												  ip_address,
-												  host_name,
+					 							  modelName,
+												  ipAddress,
+												  hostName,
 					 							  actionTypeStr,
 												  resultStr,
 												  LocalizeManager.GetLocalized(reason)) + Environment.NewLine);
@@ -839,8 +839,7 @@ namespace NetAdmin.Agent.ServiceBase
 		{
 			try
 			{
-				bool res = sessions[operationSessionID].Finished;
-				return res;
+				return sessions[operationSessionID].Finished;
 			}
 			catch (Exception)
 			{
