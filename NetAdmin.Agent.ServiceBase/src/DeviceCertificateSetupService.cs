@@ -32,7 +32,7 @@ namespace NetAdmin.Agent.ServiceBase
     /// With PerCall, WCF creates a new instance for each call, so this constructor and its fields
     /// are set up again on every request.
     /// </summary>
-    [System.ServiceModel.ServiceBehaviorAttribute(InstanceContextMode = System.ServiceModel.InstanceContextMode.PerCall)]
+    [ServiceBehavior(InstanceContextMode = InstanceContextMode.PerCall)]
     public class DeviceCertificateSetupService : IDeviceCertificateSetupService
     {
         private string startupDirectory;
@@ -215,10 +215,10 @@ namespace NetAdmin.Agent.ServiceBase
             }
         }
 
-        public void retrieve_device_certificate(string operationSessionID, string installationArea, string caServerAddress, string caChallengePassword, bool verifyServerCert, bool isServerCertEmpty, bool verifyDeviceCert, bool isDeviceCertEmpty, int timeout, bool autoRenew, bool isAutoRenewEmpty, int renewalPeriod, int autoCertVerLevel, int checkInterval, Fenvevo.Core.Services.Soap.DeviceSettingManagement.DeviceSettings.SCEP_REVOCATION_CHECK_TYPE revocType, bool isRevocTypeEmpty, string proxyUsername, string proxyPassword, string countryCode, string state, string localName, string orgName, string orgUnName, string commonName, string email, Fenvevo.Core.Services.Soap.DeviceSettingManagement.CertificationManagement.CREATE_SELF_CERTIFICATE_KEY_LENGTH_TYPE keyLenth, Fenvevo.Core.Services.Soap.DeviceSettingManagement.CertificationManagement.SUBJECT_ALTERNATIVE_NAME_TYPE subjAltName)
+        public void retrieve_device_certificate(string operationSessionID, string installationArea, string caServerAddress, string caChallengePassword, bool verifyServerCert, bool isServerCertEmpty, bool verifyDeviceCert, bool isDeviceCertEmpty, int timeout, bool autoRenew, bool isAutoRenewEmpty, int renewalPeriod, int autoCertVerLevel, int checkInterval, Fenvevo.Core.Services.Soap.DeviceSettingManagement.DeviceSettings.SCEP_REVOCATION_CHECK_TYPE revocType, bool isRevocTypeEmpty, string proxyUsername, string proxyPassword, string countryCode, string state, string localName, string orgName, string orgUnName, string commonName, string email, CREATE_SELF_CERTIFICATE_KEY_LENGTH_TYPE keyLength, SUBJECT_ALTERNATIVE_NAME_TYPE subjAltName)
         {
             // Both passwords are written as "***" so they never reach the log.
-            log.Debug(string.Format("[DeviceCertificateSetupService] ServiceBase.DeviceCertificateSetupService.retrieve_device_certificate() session={0}; installationArea={1}; caServerAddress={2}; caChallengePassword={3}; verifyServerCert={4}; isServerCertEmpty={5}; verifyDeviceCert={6}; isDeviceCertEmpty={7} timeout={8}; autoRenew={9}; isAutoRenewEmpty={10}; renewalPeriod={11}; autoCertVerLevel={12}; checkInterval={13}; revoceType={14};isRevocTypeEmpty={15}; proxyUsername={16}; proxyPassword={17}; countryCode={18}; state={19}; localName={20}; orgName={21}; orgUnName={22}; commonName={23}; email={24}; keyLenth={25}; subjAltName={26};", operationSessionID, installationArea, caServerAddress, "***", verifyServerCert, isServerCertEmpty, verifyDeviceCert, isDeviceCertEmpty, timeout, autoRenew, isAutoRenewEmpty, renewalPeriod, autoCertVerLevel, checkInterval, revocType, isRevocTypeEmpty, proxyUsername, "***", countryCode, state, localName, orgName, orgUnName, commonName, email, keyLenth, subjAltName));
+            log.Debug(string.Format("[DeviceCertificateSetupService] ServiceBase.DeviceCertificateSetupService.retrieve_device_certificate() session={0}; installationArea={1}; caServerAddress={2}; caChallengePassword={3}; verifyServerCert={4}; isServerCertEmpty={5}; verifyDeviceCert={6}; isDeviceCertEmpty={7} timeout={8}; autoRenew={9}; isAutoRenewEmpty={10}; renewalPeriod={11}; autoCertVerLevel={12}; checkInterval={13}; revoceType={14};isRevocTypeEmpty={15}; proxyUsername={16}; proxyPassword={17}; countryCode={18}; state={19}; localName={20}; orgName={21}; orgUnName={22}; commonName={23}; email={24}; keyLenth={25}; subjAltName={26};", operationSessionID, installationArea, caServerAddress, "***", verifyServerCert, isServerCertEmpty, verifyDeviceCert, isDeviceCertEmpty, timeout, autoRenew, isAutoRenewEmpty, renewalPeriod, autoCertVerLevel, checkInterval, revocType, isRevocTypeEmpty, proxyUsername, "***", countryCode, state, localName, orgName, orgUnName, commonName, email, keyLength, subjAltName));
 
             SessionInfo sinfo;
             if (this.tryGetSessionInfo(operationSessionID, out sinfo))
@@ -255,7 +255,7 @@ namespace NetAdmin.Agent.ServiceBase
                 sinfo.OrgUnName = orgUnName;
                 sinfo.CommonName = commonName;
                 sinfo.Email = email;
-                sinfo.KeyLength = keyLenth;
+                sinfo.KeyLength = keyLength;
                 sinfo.SubjAltName = subjAltName;
 
                 sinfo.StartProcess();
@@ -266,9 +266,8 @@ namespace NetAdmin.Agent.ServiceBase
         {
             log.Debug("[DeviceCertificateSetupService] is_auto_cert_supported: " + baseModelName);
 
-            bool isAutoCertSupported = false;
             // The answer depends only on the base model name. No device is contacted.
-            isAutoCertSupported = AutoCertSupport.IsAutoCertSuppported(baseModelName);
+            bool isAutoCertSupported = AutoCertSupport.IsAutoCertSuppported(baseModelName);
 
             log.Debug("[DeviceCertificateSetupService] isAutoCertSupported: " + isAutoCertSupported.ToString());
 
@@ -546,8 +545,8 @@ namespace NetAdmin.Agent.ServiceBase
             private string orgUnName;
             private string commonName;
             private string email;
-            private Fenvevo.Core.Services.Soap.DeviceSettingManagement.CertificationManagement.CREATE_SELF_CERTIFICATE_KEY_LENGTH_TYPE keyLength;
-            private Fenvevo.Core.Services.Soap.DeviceSettingManagement.CertificationManagement.SUBJECT_ALTERNATIVE_NAME_TYPE subjAltName;
+            private CREATE_SELF_CERTIFICATE_KEY_LENGTH_TYPE keyLength;
+            private SUBJECT_ALTERNATIVE_NAME_TYPE subjAltName;
 
             // from agent_certsetup.log
             internal static ILog logm = LogManager.GetLogger("agent_certsetup.log");
@@ -813,13 +812,13 @@ namespace NetAdmin.Agent.ServiceBase
                 set { this.email = value; }
             }
 
-            public Fenvevo.Core.Services.Soap.DeviceSettingManagement.CertificationManagement.CREATE_SELF_CERTIFICATE_KEY_LENGTH_TYPE KeyLength
+            public CREATE_SELF_CERTIFICATE_KEY_LENGTH_TYPE KeyLength
             {
                 get { return this.keyLength; }
                 set { this.keyLength = value; }
             }
 
-            public Fenvevo.Core.Services.Soap.DeviceSettingManagement.CertificationManagement.SUBJECT_ALTERNATIVE_NAME_TYPE SubjAltName
+            public SUBJECT_ALTERNATIVE_NAME_TYPE SubjAltName
             {
                 get { return this.subjAltName; }
                 set { this.subjAltName = value; }
@@ -855,21 +854,18 @@ namespace NetAdmin.Agent.ServiceBase
                         var deviceId = ServiceBaseHelper.AddDeviceToCache(ci, log);
                         if (deviceId == null)
                         {
-                            string modelName_ = ci.AdditionalParams.BaseModelName;
-                            string address_ = ci.IPAddress;
-                            string hostName_ = ci.HostName;
                             // Devices that cannot be identified never reach a worker thread, so
                             // their failure line is written here and the session error flag is set
                             // directly.
-                            this.AddMessageToLog(string.Format("\"{0}\",\"{1}\",\"{2}\",\"{3}\",\"{4}\"", modelName_, address_, hostName_, "Failed", "Device Status Error (Not connected)") + Environment.NewLine);
+                            this.AddMessageToLog(string.Format("\"{0}\",\"{1}\",\"{2}\",\"{3}\",\"{4}\"", ci.AdditionalParams.BaseModelName, ci.IPAddress, ci.HostName, "Failed", "Device Status Error (Not connected)") + Environment.NewLine);
                             this.wasError = true;
 
                             logm.Debug("INFO  |      Device " + ci.IPAddress + " is not identified");
                         }
                         else
                         {
-                            string bm = (string)CorrectNull(DeviceInfoMemoryDB.GetPropertyByColumnName(deviceId, "MODEL_NAME"));
-                            logm.Debug("INFO  |      Device " + ci.IPAddress + " is identified as " + bm);
+                            string modelName = (string)CorrectNull(DeviceInfoMemoryDB.GetPropertyByColumnName(deviceId, "MODEL_NAME"));
+                            logm.Debug("INFO  |      Device " + ci.IPAddress + " is identified as " + modelName);
                             this.notProcessedDevices.Add(deviceId);
                         }
                     }
@@ -977,8 +973,8 @@ namespace NetAdmin.Agent.ServiceBase
                     }
 
                     // defaults
-                    Fenvevo.Device.Controllers.CertificateSetupController.Result result = CertificateSetupController.Result.FAILURE;
-                    Fenvevo.Device.Controllers.CertificateSetupController.Reason reason = CertificateSetupController.Reason.Unknown;
+                    CertificateSetupController.Result result = CertificateSetupController.Result.FAILURE;
+                    CertificateSetupController.Reason reason = CertificateSetupController.Reason.Unknown;
 
                     // Cancellation is checked once per device, before any device I/O. Devices
                     // already being processed run to completion, and only devices started later
@@ -987,7 +983,7 @@ namespace NetAdmin.Agent.ServiceBase
                     {
                         try
                         {
-                            CertificateSetupController.OperationResult p = new CertificateSetupController.OperationResult(CertificateSetupController.Result.FAILURE, CertificateSetupController.Reason.Unknown);
+                            CertificateSetupController.OperationResult operationResult = new CertificateSetupController.OperationResult(CertificateSetupController.Result.FAILURE, CertificateSetupController.Reason.Unknown);
 
                             ConnectionInfo ci = DeviceConnection.Instance.GetPrimaryConnection(deviceId);
                             logm.Debug("START |      " + operationName + " started for " + ci.IpAddress + ":" + ci.ModelName);
@@ -1007,12 +1003,12 @@ namespace NetAdmin.Agent.ServiceBase
                             commSettings.BasedModelName = modelName;
                             commSettings.UseHttps = false;
                             commSettings.AdaptorParams = ci.GetAdaptorParams();
-                            ICertificateController cc = CertificateControllerFactory.GetCertificateController(commSettings);
+                            ICertificateController certificateController = CertificateControllerFactory.GetCertificateController(commSettings);
 
                             // A model without a certificate controller is reported through the
                             // catch below, which records it as an Unknown failure rather than
                             // skipping the device.
-                            if (cc == null)
+                            if (certificateController == null)
                             {
                                 log.Error(string.Format("Certificate setup not supported for the Model {0}", modelName));
                                 throw new NotSupportedException(string.Format("Certificate setup not supported for the Model {0}", modelName));
@@ -1029,30 +1025,30 @@ namespace NetAdmin.Agent.ServiceBase
                                             // KeyNotFoundException, and a null Protocols array
                                             // throws ArgumentNullException. Both are caught below
                                             // and recorded as an Unknown failure for this device.
-                                            List<ASSIGNMENT_PROTOCOL_TYPE> protToAssign = Protocols.Select(prot => protocolsMap[prot]).ToList();
+                                            List<ASSIGNMENT_PROTOCOL_TYPE> importProtocols = Protocols.Select(prot => protocolsMap[prot]).ToList();
                                             // add HTTPS_Client if none other was specified
-                                            if (!protToAssign.Any())
+                                            if (!importProtocols.Any())
                                             {
-                                                protToAssign = new List<ASSIGNMENT_PROTOCOL_TYPE>();
-                                                protToAssign.Add(ASSIGNMENT_PROTOCOL_TYPE.HTTPS_Client);
+                                                importProtocols = new List<ASSIGNMENT_PROTOCOL_TYPE>();
+                                                importProtocols.Add(ASSIGNMENT_PROTOCOL_TYPE.HTTPS_Client);
                                             }
-                                            p = cc.ImportDeviceCertificate(CertificateFileName, CertificatePassword, protToAssign);
+                                            operationResult = certificateController.ImportDeviceCertificate(CertificateFileName, CertificatePassword, importProtocols);
                                             break;
                                         case Action.Delete:
-                                            p = cc.DeleteDevicCertificate(CertificateSubject);
+                                            operationResult = certificateController.DeleteDevicCertificate(CertificateSubject);
                                             break;
                                         case Action.Assign:
                                             // Assign uses the same mapping and the same
                                             // HTTPS_Client fallback as Import, so an empty list
                                             // behaves the same in both actions.
-                                            List<ASSIGNMENT_PROTOCOL_TYPE> protToAssign_ = Protocols.Select(prot => protocolsMap[prot]).ToList();
+                                            List<ASSIGNMENT_PROTOCOL_TYPE> assignProtocols = Protocols.Select(prot => protocolsMap[prot]).ToList();
                                             // add HTTPS_Client if none other was specified
-                                            if (!protToAssign_.Any())
+                                            if (!assignProtocols.Any())
                                             {
-                                                protToAssign_ = new List<ASSIGNMENT_PROTOCOL_TYPE>();
-                                                protToAssign_.Add(ASSIGNMENT_PROTOCOL_TYPE.HTTPS_Client);
+                                                assignProtocols = new List<ASSIGNMENT_PROTOCOL_TYPE>();
+                                                assignProtocols.Add(ASSIGNMENT_PROTOCOL_TYPE.HTTPS_Client);
                                             }
-                                            p = cc.AssignCertificateToProtocols(CertificateSubject, protToAssign_);
+                                            operationResult = certificateController.AssignCertificateToProtocols(CertificateSubject, assignProtocols);
                                             break;
                                         case Action.Retrieve:
                                             log.Debug("[DeviceCertificateSetupService] Retrieve certificate via SCEP");
@@ -1070,23 +1066,23 @@ namespace NetAdmin.Agent.ServiceBase
                                             // which the catch below turns into an Unknown failure.
                                             if (InstallationArea.Equals("Device certificate 2", StringComparison.OrdinalIgnoreCase))
                                             {
-                                                scepVal.InstallationArea = Fenvevo.Core.Services.Soap.DeviceSettingManagement.CertificationManagement.DEVICE_CERTIFICATE_INSTALLATION_AREA_TYPE.Device_certificate_2;
-                                                csrVal.InstallationArea = Fenvevo.Core.Services.Soap.DeviceSettingManagement.CertificationManagement.DEVICE_CERTIFICATE_INSTALLATION_AREA_TYPE.Device_certificate_2;
+                                                scepVal.InstallationArea = DEVICE_CERTIFICATE_INSTALLATION_AREA_TYPE.Device_certificate_2;
+                                                csrVal.InstallationArea = DEVICE_CERTIFICATE_INSTALLATION_AREA_TYPE.Device_certificate_2;
                                             }
                                             else if (InstallationArea.Equals("Device certificate 3", StringComparison.OrdinalIgnoreCase))
                                             {
-                                                scepVal.InstallationArea = Fenvevo.Core.Services.Soap.DeviceSettingManagement.CertificationManagement.DEVICE_CERTIFICATE_INSTALLATION_AREA_TYPE.Device_certificate_3;
-                                                csrVal.InstallationArea = Fenvevo.Core.Services.Soap.DeviceSettingManagement.CertificationManagement.DEVICE_CERTIFICATE_INSTALLATION_AREA_TYPE.Device_certificate_3;
+                                                scepVal.InstallationArea = DEVICE_CERTIFICATE_INSTALLATION_AREA_TYPE.Device_certificate_3;
+                                                csrVal.InstallationArea = DEVICE_CERTIFICATE_INSTALLATION_AREA_TYPE.Device_certificate_3;
                                             }
                                             else if (InstallationArea.Equals("Device certificate 4", StringComparison.OrdinalIgnoreCase))
                                             {
-                                                scepVal.InstallationArea = Fenvevo.Core.Services.Soap.DeviceSettingManagement.CertificationManagement.DEVICE_CERTIFICATE_INSTALLATION_AREA_TYPE.Device_certificate_4;
-                                                csrVal.InstallationArea = Fenvevo.Core.Services.Soap.DeviceSettingManagement.CertificationManagement.DEVICE_CERTIFICATE_INSTALLATION_AREA_TYPE.Device_certificate_4;
+                                                scepVal.InstallationArea = DEVICE_CERTIFICATE_INSTALLATION_AREA_TYPE.Device_certificate_4;
+                                                csrVal.InstallationArea = DEVICE_CERTIFICATE_INSTALLATION_AREA_TYPE.Device_certificate_4;
                                             }
                                             else if (InstallationArea.Equals("Device certificate 5",  StringComparison.OrdinalIgnoreCase))
                                             {
-                                                scepVal.InstallationArea = Fenvevo.Core.Services.Soap.DeviceSettingManagement.CertificationManagement.DEVICE_CERTIFICATE_INSTALLATION_AREA_TYPE.Device_certificate_5;
-                                                csrVal.InstallationArea = Fenvevo.Core.Services.Soap.DeviceSettingManagement.CertificationManagement.DEVICE_CERTIFICATE_INSTALLATION_AREA_TYPE.Device_certificate_5;
+                                                scepVal.InstallationArea = DEVICE_CERTIFICATE_INSTALLATION_AREA_TYPE.Device_certificate_5;
+                                                csrVal.InstallationArea = DEVICE_CERTIFICATE_INSTALLATION_AREA_TYPE.Device_certificate_5;
                                             }
 
                                             scepVal.CaServerAddress = CaServerAddress;
@@ -1147,9 +1143,9 @@ namespace NetAdmin.Agent.ServiceBase
                                             // in the debug log. p is overwritten by the enrollment
                                             // call below, so the per-device outcome comes from
                                             // enrollment alone.
-                                            p = cc.SetScepValuesToDevice(scepVal);
+                                            operationResult = certificateController.SetScepValuesToDevice(scepVal);
 
-                                            log.Debug("[DeviceCertificateSetupService] SetScepValuesToDevice RESULT: " + p.Result + " | REASON: " + p.Reason);
+                                            log.Debug("[DeviceCertificateSetupService] SetScepValuesToDevice RESULT: " + operationResult.Result + " | REASON: " + operationResult.Reason);
 
                                             csrVal.CountryCode = CountryCode;
                                             csrVal.State = State;
@@ -1161,9 +1157,9 @@ namespace NetAdmin.Agent.ServiceBase
                                             csrVal.KeyLength = KeyLength;
                                             csrVal.SubjAltName = SubjAltName;
 
-                                            p = cc.EnrollCertificate(csrVal);
+                                            operationResult = certificateController.EnrollCertificate(csrVal);
 
-                                            log.Debug("[DeviceCertificateSetupService] EnrollCertificate RESULT: " + p.Result + " | REASON: " + p.Reason);
+                                            log.Debug("[DeviceCertificateSetupService] EnrollCertificate RESULT: " + operationResult.Result + " | REASON: " + operationResult.Reason);
                                             break;
                                     }
                                     break;
@@ -1171,10 +1167,10 @@ namespace NetAdmin.Agent.ServiceBase
                                     switch (ActionType)
                                     {
                                         case Action.Import:
-                                            p = cc.ImportRootCertificate(CertificateFileName);
+                                            operationResult = certificateController.ImportRootCertificate(CertificateFileName);
                                             break;
                                         case Action.Delete:
-                                            p = cc.DeleteRootCertificate(CertificateSubject);
+                                            operationResult = certificateController.DeleteRootCertificate(CertificateSubject);
                                             break;
                                         // No controller call is made, so p keeps its initial
                                         // FAILURE/Unknown value and the device is logged as failed
@@ -1190,9 +1186,9 @@ namespace NetAdmin.Agent.ServiceBase
                             }
 
                             // For Retrieve, this reports only the enrollment step.
-                            log.Debug("DeviceCertificateSetupService->ProcessOneDevice() Result = " + p.Result + " Reason = " + p.Reason);
+                            log.Debug("DeviceCertificateSetupService->ProcessOneDevice() Result = " + operationResult.Result + " Reason = " + operationResult.Reason);
 
-                            if (p.Result == CertificateSetupController.Result.SUCCESS)
+                            if (operationResult.Result == CertificateSetupController.Result.SUCCESS)
                             {
                                 result = CertificateSetupController.Result.SUCCESS;
                                 reason = CertificateSetupController.Reason.None;
@@ -1200,7 +1196,7 @@ namespace NetAdmin.Agent.ServiceBase
                             else
                             {
                                 result = CertificateSetupController.Result.FAILURE;
-                                reason = p.Reason;
+                                reason = operationResult.Reason;
                                 // Failures are written to the field directly.
                                 this.wasError = true;
                             }
@@ -1222,10 +1218,10 @@ namespace NetAdmin.Agent.ServiceBase
                             }
                             if (ex is CertificateControllerException)
                             {
-                                CertificateControllerException excExc = ex as CertificateControllerException;
-                                if (excExc != null && excExc.OperationResult != null)
+                                CertificateControllerException certificateException = ex as CertificateControllerException;
+                                if (certificateException != null && certificateException.OperationResult != null)
                                 {
-                                    reason = excExc.OperationResult.Reason;
+                                    reason = certificateException.OperationResult.Reason;
                                 }
                             }
                         }
@@ -1274,7 +1270,7 @@ namespace NetAdmin.Agent.ServiceBase
             /// <param name="result">whether retrieving was successfull or not</param>
             /// <param name="reason">a reason in a case of failure</param>
             /// <param name="startTime">the start time of this operation</param>
-            private void AddToLog(string deviceId, Fenvevo.Device.Controllers.CertificateSetupController.Result result, Fenvevo.Device.Controllers.CertificateSetupController.Reason reason, DateTime startTime)
+            private void AddToLog(string deviceId, CertificateSetupController.Result result, CertificateSetupController.Reason reason, DateTime startTime)
             {
                 string resultMessage;
                 if (result == CertificateSetupController.Result.SUCCESS)
@@ -1319,19 +1315,19 @@ namespace NetAdmin.Agent.ServiceBase
                         reasonMessage = "Cancelled on the way";
                         break;
 
-                    case Fenvevo.Device.Controllers.CertificateSetupController.Reason.InvalidOrExistCertificate:
+                    case CertificateSetupController.Reason.InvalidOrExistCertificate:
                         reasonMessage = "Invalid certificate error or already exists on device";
                         break;
 
-                    case Fenvevo.Device.Controllers.CertificateSetupController.Reason.InvalidPasswordError:
+                    case CertificateSetupController.Reason.InvalidPasswordError:
                         reasonMessage = "Invalid password error";
                         break;
 
-                    case Fenvevo.Device.Controllers.CertificateSetupController.Reason.Failed_to_send_data_with_HTTPS:
+                    case CertificateSetupController.Reason.Failed_to_send_data_with_HTTPS:
                         reasonMessage = "Failed to send data with HTTPS";
                         break;
 
-                    case Fenvevo.Device.Controllers.CertificateSetupController.Reason.Failed_to_send_data_with_WSD:
+                    case CertificateSetupController.Reason.Failed_to_send_data_with_WSD:
                         reasonMessage = "Failed to send data with Enhanced WSD over SSL.";
                         break;
                 }
