@@ -31,7 +31,7 @@ namespace NetAdmin.Agent.ServiceBase
 
         public DeviceMultiSetService()
 		{
-            this.startupDirectory = System.IO.Path.GetDirectoryName(
+            this.startupDirectory = Path.GetDirectoryName(
                 System.Reflection.Assembly.GetExecutingAssembly().Location);
 
             this.instanceGuid = Guid.NewGuid().ToString();
@@ -48,8 +48,8 @@ namespace NetAdmin.Agent.ServiceBase
             result.Result = LoadResult.UNEXPECTED_ERROR;
 
             string instanceFolder = this.GetInstanceFolder();
-            string filename = System.DateTime.Now.Ticks + ".xml";
-            string filepath = System.IO.Path.Combine(instanceFolder, filename);
+            string filename = DateTime.Now.Ticks + ".xml";
+            string filepath = Path.Combine(instanceFolder, filename);
             log.Debug("ServiceBase.DeviceMultiSetService.get_mset_feature_from_device_advanced: filename: "+filename);
             log.Debug("ServiceBase.DeviceMultiSetService.get_mset_feature_from_device_advanced: filepath: " + filepath);
 
@@ -174,8 +174,8 @@ namespace NetAdmin.Agent.ServiceBase
             result.Result = LoadResult.UNEXPECTED_ERROR;
 
             string instanceFolder = this.GetInstanceFolder();
-            string filename = System.DateTime.Now.Ticks + ".zip";
-            string filepath = System.IO.Path.Combine(instanceFolder, filename);
+            string filename = DateTime.Now.Ticks + ".zip";
+            string filepath = Path.Combine(instanceFolder, filename);
 
             //event get`s fired if cannot read passwords. so we can rise flag.
             IEventManager eventManager = EventManagerFactory.GetEventManager();
@@ -210,8 +210,6 @@ namespace NetAdmin.Agent.ServiceBase
 
                 eventManager.AddHandler(CANNOT_READ_USERS_PASSWORD_EVENT, globalEventHandler);
 
-                List<string> sourceDevs = new List<string>();
-                sourceDevs.Add(deviceID);
                 copier.SetEmptyGroupsAndCopiers(modelName, copiers);
 
                 copier.SetSourceDevice(deviceID);
@@ -280,8 +278,8 @@ namespace NetAdmin.Agent.ServiceBase
             log.Debug("ServiceBase.DeviceMultiSetService.check_multiset_template called. Feature: "+feature);
 
             string instanceFolder = this.GetInstanceFolder();
-            string filename = System.DateTime.Now.Ticks + ".xml";
-            string filepath = System.IO.Path.Combine(instanceFolder, filename);
+            string filename = DateTime.Now.Ticks + ".xml";
+            string filepath = Path.Combine(instanceFolder, filename);
             log.Debug("ServiceBase.DeviceMultiSetService.check_multiset_template Filepath: "+filepath);
 
             File.WriteAllBytes(filepath, templateFile);
@@ -345,8 +343,8 @@ namespace NetAdmin.Agent.ServiceBase
             try
             {
                 string instanceFolder = this.GetInstanceFolder();
-                string filename = System.DateTime.Now.Ticks + ".zip";
-                string filepath = System.IO.Path.Combine(instanceFolder, filename);
+                string filename = DateTime.Now.Ticks + ".zip";
+                string filepath = Path.Combine(instanceFolder, filename);
                 File.WriteAllBytes(filepath, templateFile);
 
                 MultiSetCompositeCopier multisetCopier = new MultiSetCompositeCopier();
@@ -457,8 +455,8 @@ namespace NetAdmin.Agent.ServiceBase
                 // prepare file
 
                 string instanceFolder = this.GetInstanceFolder();
-                string filename = System.DateTime.Now.Ticks + (this.IsZipFile(session) ? ".zip" : ".xml");
-                filePath = System.IO.Path.Combine(instanceFolder, filename);
+                string filename = DateTime.Now.Ticks + (this.IsZipFile(session) ? ".zip" : ".xml");
+                filePath = Path.Combine(instanceFolder, filename);
 
                 string deviceID = null;
                 foreach (CommunicationInfo comInfo in session.CommInfoList)
@@ -583,15 +581,15 @@ namespace NetAdmin.Agent.ServiceBase
                 return null;
             }
 
-            MultisetResult mr = new MultisetResult();
+            MultisetResult result = new MultisetResult();
             SessionInfo session = this.sessions[msetSessionID];
 
-            mr.IsSuccessful = !session.WasError;
-            mr.DeviceUserUpdateParams = session.DeviceUserUpdateParams.ToArray();
+            result.IsSuccessful = !session.WasError;
+            result.DeviceUserUpdateParams = session.DeviceUserUpdateParams.ToArray();
             
-            mr.Message = "";
+            result.Message = "";
 
-            return mr;
+            return result;
         }
 
         public byte[] get_multiset_log(string msetSessionID) {
@@ -655,17 +653,17 @@ namespace NetAdmin.Agent.ServiceBase
 
         private string GetInstanceFolder()
         {
-            string multisetTempepoorFolder = Path.Combine(
+            string multisetTempFolder = Path.Combine(
                 this.startupDirectory, 
                 "Repository"
                 );
 
-            if (!Directory.Exists(multisetTempepoorFolder))
+            if (!Directory.Exists(multisetTempFolder))
             {
-                Directory.CreateDirectory(multisetTempepoorFolder);
+                Directory.CreateDirectory(multisetTempFolder);
             }
 
-            return multisetTempepoorFolder;
+            return multisetTempFolder;
         }
 
         private bool IsZipFile(SessionInfo session)
@@ -855,7 +853,7 @@ namespace NetAdmin.Agent.ServiceBase
         {
             string instanceFolder = this.GetInstanceFolder();
             string filename = Guid.NewGuid().ToString() + ".zip";
-            string filepath = System.IO.Path.Combine(instanceFolder, filename);
+            string filepath = Path.Combine(instanceFolder, filename);
 
             File.WriteAllBytes(filepath, file);
 
@@ -942,17 +940,17 @@ namespace NetAdmin.Agent.ServiceBase
 
                 
                 string instanceFolder = this.GetInstanceFolder();
-                string filename = System.DateTime.Now.Ticks + (this.IsZipFile(sessionInfo) ? ".zip" : ".xml");
-                tempFilePath = System.IO.Path.Combine(instanceFolder, filename);
+                string filename = DateTime.Now.Ticks + (this.IsZipFile(sessionInfo) ? ".zip" : ".xml");
+                tempFilePath = Path.Combine(instanceFolder, filename);
 
                 try
                 {
                     File.WriteAllBytes(tempFilePath, sessionInfo.TemplateFile);
                     log.Debug("ServiceBase.DeviceMultiSetService.StartMultiSet File.WriteAllBytes COMPLETED..."+tempFilePath+"... template file:"+sessionInfo.TemplateFile);
                 }
-                catch (Exception exception1)
+                catch (Exception writeException)
                 {
-                    log.Error("ServiceBase.DeviceMultiSetService.StartMultiSet File.WriteAllBytes > NG > Exception..." + exception1.Message);
+                    log.Error("ServiceBase.DeviceMultiSetService.StartMultiSet File.WriteAllBytes > NG > Exception..." + writeException.Message);
                     throw;
                 }
 
@@ -1219,15 +1217,15 @@ namespace NetAdmin.Agent.ServiceBase
         }
 
 
-        private bool IsMultiSetCanNotBeStart(IEnumerable<string> canditatesForMultiSet)
+        private bool IsMultiSetCanNotBeStart(IEnumerable<string> candidatesForMultiSet)
         {
             try
             {
                 this.log.Debug("ServiceBase.DeviceMultiSetService.IsMultiSetCanNotBeStart: Trying to run Multi-Set");
 
-                foreach (string deviceId in canditatesForMultiSet)
+                foreach (string deviceId in candidatesForMultiSet)
                 {
-                    this.log.DebugFormat("ServiceBase.DeviceMultiSetService.IsMultiSetCanNotBeStart: canditatesForMultiSet ID = {0}", deviceId);
+                    this.log.DebugFormat("ServiceBase.DeviceMultiSetService.IsMultiSetCanNotBeStart: candidatesForMultiSet ID = {0}", deviceId);
                 }
 
                 foreach (string deviceId in this.currentMultiSetDevIds)
@@ -1242,7 +1240,7 @@ namespace NetAdmin.Agent.ServiceBase
             {
                 foreach (string id in this.currentMultiSetDevIds)
                 {
-                    foreach (string devId in canditatesForMultiSet)
+                    foreach (string devId in candidatesForMultiSet)
                     {
                         if (id == devId)
                         {
@@ -1253,7 +1251,7 @@ namespace NetAdmin.Agent.ServiceBase
                         }
                     }
                 }
-                foreach (string devId in canditatesForMultiSet)
+                foreach (string devId in candidatesForMultiSet)
                 {
                     log.DebugFormat("ServiceBase.DeviceMultiSetService.IsMultiSetCanNotBeStart: AddCurrentMSDevice ID = {0}", devId);
                     this.currentMultiSetDevIds.Add(devId);
@@ -1306,13 +1304,13 @@ namespace NetAdmin.Agent.ServiceBase
             log.Debug("get_features_from_file() started file.size="+file.Length);
 
             string instanceFolder = this.GetInstanceFolder();
-            string filename = System.DateTime.Now.Ticks.ToString();
+            string filename = DateTime.Now.Ticks.ToString();
             if (this.isZipFile(file))
                 filename += ".zip";
             else
                 filename += ".xml";
             log.Debug("get_features_from_file() fileName"+filename);
-            string filepath = System.IO.Path.Combine(instanceFolder, filename);
+            string filepath = Path.Combine(instanceFolder, filename);
 
             File.WriteAllBytes(filepath, file);
             log.Debug("get_features_from_file() filePath"+filepath);
