@@ -5,7 +5,7 @@ namespace NetAdmin.Agent.ServiceBase
 
     public class Activator : Fenvevo.Core.Extension.IActivator
     {
-        private object pOwner;
+        private object owner;
 
         public event EventHandler OwnerChanged;
 
@@ -19,10 +19,10 @@ namespace NetAdmin.Agent.ServiceBase
         /// <summary>
         /// Initializes a new instance of the <see cref="Activator"/> class.
         /// </summary>
-        /// <param name="pOwner">The p owner.</param>
-        public Activator(object pOwner)
+        /// <param name="owner">The owner.</param>
+        public Activator(object owner)
         {
-            this.pOwner = pOwner;
+            this.owner = owner;
         }
 
         /// <summary>
@@ -32,11 +32,11 @@ namespace NetAdmin.Agent.ServiceBase
         {
             get
             {
-                return pOwner;
+                return owner;
             }
             set
             {
-                pOwner = value;
+                owner = value;
             }
         }
 
